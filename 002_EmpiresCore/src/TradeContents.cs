@@ -1,0 +1,184 @@
+namespace Empires.Core
+{
+    using Empires.Core.Crypto;
+    using Empires.Core.Serialization;
+    using Newtonsoft.Json;
+    using Newtonsoft.Json.Linq;
+    using System;
+    using System.Collections.Generic;
+    using System.Diagnostics.Contracts;
+    using System.Linq;
+
+    /// <summary>
+    /// Represents a collection of items within a trade.
+    /// </summary>
+    [Pure]
+    public sealed class TradeContents : IDeserializable, ISerializable, IHashable
+    {
+        /// <summary>
+        /// Initializes a new TradeContents with an empty collection of items.
+        /// </summary>
+        /// <param name="trade">The parent trade object.</param>
+        public TradeContents(Trade trade)
+        {
+            // Each side keeps a link to its trade so that items are checked against the trade's
+            // From and To empires.
+            Contract.Requires<ArgumentNullException>(trade != null, "trade");
+
+            this.items = new List<ITradeItem>();
+            this.trade = trade;
+        }
+
+        /// <summary>
+        /// Adds an item to the TradeContents.
+        /// </summary>
+        /// <param name="item">The item to add.</param>
+        public void Add(ITradeItem item)
+        {
+            Contract.Requires<ArgumentNullException>(item != null, "item");
+
+            // An item is refused, with an exception, when it cannot be done now or an equal item
+            // (by SameAs) is already listed. Duplicates never enter the list through Add.
+            if (item.CanPerform(trade.From, trade.To) && !Contains(item))
+                items.Add(item);
+            else throw new EmpiresException("Cannot offer the item: "+item+".");
+        }
+
+        /// <summary>
+        /// Removes an item from the TradeContents.
+        /// </summary>
+        /// <param name="item">The item to remove.</param>
+        public void Remove(ITradeItem item)
+        {
+            Contract.Requires<ArgumentNullException>(item != null, "item");
+
+            // Every item equal by SameAs is removed, not only the instance passed in. Removing an
+            // item that is not there does nothing.
+            items.RemoveAll(i => i.SameAs(item));
+        }
+
+        /// <summary>
+        /// Determines whether this collection contains a specified item.
+        /// </summary>
+        /// <param name="item">The item to check for.</param>
+        /// <returns>true if the TradeContents contains the item, false if it does not.</returns>
+        public bool Contains(ITradeItem item)
+        {
+            Contract.Requires<ArgumentNullException>(item != null, "item");
+
+            // Membership uses SameAs rather than reference equality, so two separate instances for
+            // the same tile, unit or empire match.
+            return items.Any(i => i.SameAs(item));
+        }
+
+        /// <summary>
+        /// Performs all the items in this collection.
+        /// </summary>
+        internal void Accept()
+        {
+            // Items run in the order they were added. They are not checked again here, so a
+            // condition that has changed since Add is not caught.
+            foreach (var item in items)
+                item.Perform(trade.From, trade.To);
+        }
+
+        #region IDeserializable Members
+
+        /// <summary>
+        /// Deserializes this object from a JSON object.
+        /// </summary>
+        /// <param name="root">The JSON object to deserialize from.</param>
+        public void Deserialize(JToken root)
+        {
+            Contract.Requires<ArgumentNullException>(root != null);
+
+            // Loading skips Add, so items are not checked against CanPerform or for duplicates.
+            items.Clear();
+
+            foreach (var child in root)
+            {
+                // "Type" holds the full type name written by each item's Serialize. Type.GetType
+                // with a name but no assembly only finds types in the calling assembly or in
+                // mscorlib.
+                var type = (string)child["Type"];
+                var value = child["Value"];
+
+                try
+                {
+                    var itemType = Type.GetType(type);
+                    // Only types that implement ITradeItem are created, and each is built through
+                    // its constructor that takes a JToken. A missing "Value" reaches it as null.
+                    var item = itemType != null && typeof(ITradeItem).IsAssignableFrom(itemType)
+                        ? (ITradeItem)Activator.CreateInstance(itemType, value)
+                        : null;
+                    // An item that cannot be found or built is logged and skipped, so one bad
+                    // entry does not stop the rest of the list from loading.
+                    if (item != null)
+                        items.Add(item);
+                    else Debug.Error("Unable to find a valid trade item of type {0}", type);
+                }
+                catch (Exception e)
+                {
+                    Debug.Error("Unable to find a valid trade item of type {0} with exception {1}", type, e);
+                }
+            }
+        }
+
+        #endregion
+
+        #region ISerializable Members
+
+        /// <summary>
+        /// Serializes this object.
+        /// </summary>
+        /// <param name="w">The JSON writer.</param>
+        /// <param name="detailLevel">The level of detail to serialize at.</param>
+        public void Serialize(JsonWriter w, SerializeLevel detailLevel)
+        {
+            Contract.Requires<ArgumentNullException>(w != null);
+
+            w.WriteStartArray();
+
+            foreach (var item in items)
+                item.Serialize(w, detailLevel);
+
+            w.WriteEndArray();
+        }
+
+        #endregion
+
+        #region IHashable Members
+
+        /// <summary>
+        /// Updates <paramref name="h"/> with the hash of this object's 
+        /// current state.
+        /// </summary>
+        /// <param name="h">The hasher.</param>
+        public void Hash(Hasher h)
+        {
+            Contract.Requires<ArgumentNullException>(h != null);
+
+            // Items are hashed in list order, so the same items added in a different order give a
+            // different hash.
+            h.UpdateMany(items);
+        }
+
+        #endregion
+
+        #region Properties
+
+        /// <summary>
+        /// Gets the contained items.
+        /// </summary>
+        public IEnumerable<ITradeItem> Items => this.items;
+
+        #endregion
+
+        #region Fields
+
+        readonly Trade trade;        
+        readonly List<ITradeItem> items;
+
+        #endregion
+    }
+}

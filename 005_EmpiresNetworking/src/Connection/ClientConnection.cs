@@ -1,0 +1,213 @@
+using System;
+using System.Diagnostics.Contracts;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using Newtonsoft.Json.Bson;
+using Newtonsoft.Json.Linq;
+
+namespace Empires.Networking.Connection
+{
+    public sealed class ClientConnection : BaseConnection, IDisposable
+    {
+        public delegate void MessageReceivedHandler(object sender, ReceivedMessageEventArgs e);
+        public event MessageReceivedHandler MessageReceived;
+
+        private Socket sender;
+        
+        private readonly static int BufferSize = Environment.SystemPageSize * 4;
+        private readonly byte[] buffer;
+        private readonly ByteBuffer stream = new ByteBuffer();
+
+        private bool disposed;
+
+        public ClientConnection()
+        {
+            this.buffer = new byte[BufferSize];
+        }
+
+        [Pure]
+        public bool Connected
+        {
+            get
+            {
+                return this.sender != null && this.sender.Connected;
+            }
+        }
+
+        [Pure]
+        public int ConnectedPort
+        {
+            get
+            {
+                if (this.sender == null)
+                {
+                    return -1;
+                }
+
+                IPEndPoint endpoint = this.sender.LocalEndPoint as IPEndPoint;
+
+                if (endpoint == null)
+                {
+                    return -1;
+                }
+
+                return endpoint.Port;
+            }
+        }
+
+        public void Connect(string host, int port)
+        {
+            Contract.Requires<ArgumentNullException>(host != null, "host");
+            Contract.Requires<ArgumentOutOfRangeException>(port > 0, "port negative or 0");
+
+            Core.Debug.Network("Buffer size: {0}KB", BufferSize / 1024);
+
+            IPHostEntry ipHostInfo = Dns.GetHostEntry(host);
+
+            if(ipHostInfo == null)
+            {
+                throw new Exception(string.Format("Unable to query DNS about {0}", host));
+            }
+
+            Core.Debug.Network("Possible IP Addresses:");
+
+            foreach(IPAddress ipAddr in ipHostInfo.AddressList)
+            {
+                Core.Debug.Network("\t{0}", ipAddr);
+            }
+
+            IPAddress address = ipHostInfo.AddressList.FirstOrDefault(ip => ip.AddressFamily == AddressFamily.InterNetworkV6) ??
+                ipHostInfo.AddressList.FirstOrDefault(ip => ip.AddressFamily == AddressFamily.InterNetwork);
+
+
+            if (address == null)
+            {
+                throw new Exception(string.Format("Unable to find a valid address to connect to {0}:{1}.", host, port));
+            }
+
+            this.sender = new Socket(address.AddressFamily, SocketType.Stream, ProtocolType.Tcp);
+
+            this.sender.Connect(address, port);
+
+            this.sender.BeginReceive(buffer, 0, BufferSize, SocketFlags.None, ReceiveCallback, null);
+        }
+
+        // Tcp is a stream so will often receive one endcode per call, so parse message
+        private void ReceiveCallback(IAsyncResult ar)
+        {
+            int received = this.sender.EndReceive(ar);
+
+            if(received > 0)
+            {
+                this.stream.Append(this.buffer, 0, received);
+            }
+            else
+            {
+                return;
+            }
+            
+            if (EndsWithFrame(this.stream.Buffer, this.stream.Length))
+            {
+                foreach (ArraySegment<byte> part in Frames(this.stream.Buffer, this.stream.Length))
+                {
+                    JObject element;
+
+                    using (var mem = new MemoryStream(part.Array, part.Offset, part.Count, false))
+                    using (var reader = new BsonReader(mem))
+                    {
+                        element = JObject.Load(reader);
+                    }
+
+                    if (this.MessageReceived != null)
+                    {
+                        this.MessageReceived(this.sender, new ReceivedMessageEventArgs(element));
+                    }
+                }
+
+                this.stream.Clear();
+            }
+
+            this.sender.BeginReceive(buffer, 0, BufferSize, SocketFlags.None, ReceiveCallback, null);
+        }
+
+        public void Send(byte[] byteData)
+        {
+            Contract.Requires<ArgumentNullException>(byteData != null);
+
+            if(this.sender == null)
+            {
+                throw new Exception("A connection must be made before attempting to send data");
+            }
+
+            // WARNING: This is designed to not conflict with bson since bson docs can't start with *, but
+            // is not bulletproof.
+            this.sender.BeginSend(new[]
+            { 
+                new ArraySegment<byte>(byteData),
+                new ArraySegment<byte>(Frame)
+            }, 
+            SocketFlags.None,
+            SendCallback, null);
+        }
+
+        private void SendCallback(IAsyncResult ar)
+        {
+            this.sender.EndSend(ar);
+        }
+
+        public void Dispose()
+        {
+            Dispose(true);
+            GC.SuppressFinalize(this);
+        }
+
+        private void Dispose(bool disposing)
+        {
+            if (this.disposed)
+            {
+                return;
+            }
+
+            this.disposed = true;
+            
+            if (disposing)
+            {
+                if (this.sender != null)
+                {
+                    try
+                    {
+                        this.sender.Shutdown(SocketShutdown.Both);
+                        this.sender.Close();
+                        this.sender = null;
+                    }
+                    catch (Exception e)
+                    {
+                        Core.Debug.Error(e.ToString());
+                    }
+                }
+            }
+        }
+
+        ~ClientConnection()
+        {
+            Dispose(false);
+        }
+    }
+
+    public sealed class ReceivedMessageEventArgs : EventArgs
+    {
+        private JObject message;
+
+        public JObject Message { get { return this.message; } set { this.message = value; } }
+
+        public ReceivedMessageEventArgs(JObject message)
+            : base()
+        {
+            Contract.Requires<ArgumentNullException>(message != null);
+
+            this.Message = message;
+        }
+    }
+}

@@ -1,0 +1,183 @@
+#region USING
+
+using System;
+using System.Collections.Concurrent;
+using System.Diagnostics.Contracts;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using Empires.Core;
+using Newtonsoft.Json.Bson;
+using Newtonsoft.Json.Linq;
+
+#endregion
+
+namespace Empires.Networking.Connection {
+    public sealed class ServerConnection : BaseConnection, IDisposable {
+        #region Private classes
+        private sealed class ConnState {
+            public static readonly int BufferSize = Environment.SystemPageSize * 4;
+            public readonly byte[] Buffer;
+            public readonly ByteBuffer Stream = new ByteBuffer();
+
+            public ConnState(Socket workSocket) {
+                Buffer = new byte[BufferSize];
+                WorkSocket = workSocket;
+            }
+
+            public Socket WorkSocket { get; private set; }
+        }
+        #endregion
+
+        #region Public delegates
+        public delegate void ConnectHandler(object sender, EventArgs e);
+        public delegate void MessageReceivedHandler(object sender, ReceivedMessageEventArgs e);
+        #endregion
+
+        #region Public events
+        public event MessageReceivedHandler MessageReceived;
+        public event ConnectHandler ClientConnected;
+        #endregion
+
+        #region Private fields
+        private Socket listener;
+        private const int ListenerBackLog = 32;
+        private readonly ConcurrentBag<Socket> connectedSockets = new ConcurrentBag<Socket>();
+        private bool disposed;
+        #endregion
+
+        #region Public methods
+
+        #region Constructors
+        public ServerConnection() {}
+        #endregion
+
+        #region Other public methods
+        public void Listen(int port) {
+            Debug.Network("Buffer size: {0}KB", ConnState.BufferSize/1024);
+
+            var local = new IPEndPoint(IPAddress.IPv6Any, port);
+
+            listener = new Socket(AddressFamily.InterNetworkV6, SocketType.Stream, ProtocolType.Tcp);
+            listener.SetSocketOption(SocketOptionLevel.IPv6, SocketOptionName.IPv6Only, 0);
+
+            Debug.Network("Bound on {0}", local);
+
+            listener.Bind(local);
+            listener.Listen(ListenerBackLog);
+
+            Debug.Network("Waiting for client...");
+
+            while(true) {
+                var s = listener.Accept();
+                if(s != null) {
+                    Debug.Network("Client ({0}) Connected!", s.RemoteEndPoint);
+                    var state = new ConnState(s);
+                    connectedSockets.Add(s);
+                    if(ClientConnected != null)
+                        ClientConnected(s, EventArgs.Empty);
+                    s.BeginReceive(state.Buffer, 0, ConnState.BufferSize, SocketFlags.None, ReceiveCallback, state);
+                }
+                else {
+                    Debug.Error("Accepted a null socket");
+                }
+            }
+        }
+
+        private void ReceiveCallback(IAsyncResult ar) {
+            var state = (ConnState)ar.AsyncState;
+            Socket destSocket = state.WorkSocket;
+            int received = destSocket.EndReceive(ar);
+            if(received > 0) {
+                state.Stream.Append(state.Buffer, 0, received);
+            }
+            else {
+                return;
+            }
+
+            if(EndsWithFrame(state.Stream.Buffer, state.Stream.Length)) {
+                foreach(ArraySegment<byte> frame in Frames(state.Stream.Buffer, state.Stream.Length)) {
+                    JObject o;
+                    using(MemoryStream s = new MemoryStream(frame.Array, frame.Offset, frame.Count, false))
+                    using(BsonReader r = new BsonReader(s))
+                        o = JObject.Load(r);
+
+                    if(MessageReceived != null)
+                        MessageReceived(destSocket, new ReceivedMessageEventArgs(o));
+                }
+                state.Stream.Clear();
+            }
+            destSocket.BeginReceive(state.Buffer, 0, ConnState.BufferSize, SocketFlags.None, ReceiveCallback, state);
+        }
+
+        public void SendToAll(byte[] byteData) {
+            Contract.Requires<ArgumentNullException>(byteData != null, "byteData");
+            foreach(Socket s in connectedSockets) {
+                SendTo(s, byteData);
+            }
+        }
+
+        public void SendTo(Socket destination, byte[] byteData) {
+            Contract.Requires<ArgumentNullException>(destination != null, "destination");
+            Contract.Requires<ArgumentNullException>(byteData != null, "byteData");
+
+            destination.BeginSend(new[] {new ArraySegment<byte>(byteData), new ArraySegment<byte>(Frame)},
+                SocketFlags.None, SendCallback, destination);
+        }
+
+        private void SendCallback(IAsyncResult ar) {
+            Socket handler = (Socket)ar.AsyncState;
+            handler.EndSend(ar);
+        }
+
+        public void Dispose() {
+            Dispose(true);
+            GC.SuppressFinalize(this);
+        }
+        #endregion
+
+        #region Private methods
+        private void Dispose(bool disposing) {
+            if(!disposed) {
+                disposed = true;
+                if(disposing) {
+                    if(listener != null) {
+                        try {
+                            listener.Shutdown(SocketShutdown.Both);
+                            listener.Close();
+                            listener = null;
+                        }
+                        catch(Exception e) {
+                            Debug.Error(e.ToString());
+                        }
+                    }
+
+                    while(!connectedSockets.IsEmpty) {
+                        Socket s;
+                        if(!connectedSockets.TryTake(out s))
+                            continue;
+                        if(s != null) {
+                            try {
+                                s.Shutdown(SocketShutdown.Both);
+                                s.Close();
+                            }
+                            catch(Exception e) {
+                                Debug.Error(e.ToString());
+                            }
+                        }
+                    }
+                }
+            }
+        }
+        #endregion
+
+        #endregion
+
+        #region Destructors
+        ~ServerConnection() {
+            Dispose(false);
+        }
+        #endregion
+    }
+}

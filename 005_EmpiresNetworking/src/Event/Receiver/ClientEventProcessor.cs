@@ -1,0 +1,34 @@
+#region
+
+using System.Threading;
+using Empires.Core.Locking;
+using Empires.Core.Event;
+
+#endregion
+
+namespace Empires.Networking.Event.Receiver {
+    public sealed class ClientEventProcessor : EventProcessor {
+        private readonly CancellationToken token;
+
+        public ClientEventProcessor(CancellationToken token) {
+            this.token = token;
+        }
+
+        public void Run() {
+            ProcessEvents();
+        }
+
+        private void ProcessEvents() {
+            while(!token.IsCancellationRequested) {
+                GameEvent item = workQueue.Take();
+                if(item == null) // Blocking collection returned nothing
+                    continue;
+
+                using(var controller = new LockManager(GameLock.Lock)) {
+                    controller.EnterWriteLock();
+                    ProcessEvent(item);
+                }
+            }
+        }
+    }
+}
