@@ -729,6 +729,18 @@ namespace Empires.Core
         }
         #endregion
 
+        /// <summary>
+        /// Exception when an item is not in this queue.
+        /// </summary>
+        [Serializable]
+        public sealed class InvalidItem : EmpiresException
+        {
+            public InvalidItem(Item item)
+                : base("The item " + item + " is not in the queue.")
+            {
+            }
+        }
+
         [ContractInvariantMethod]
         private void Contracts()
         {

@@ -126,7 +126,7 @@ namespace Empires.Core
                 return false;
             }
 
-            if (building.BuildRestrictions != Building.BuildingRestriction.NoRestriction)
+            if (building.BuildRestrictions != Building.BuildingRestriction.None)
             {
                 var globalBuildings = world.AllBuildings();
                 var localBuildings = world.EmpireBuildings(Owner);

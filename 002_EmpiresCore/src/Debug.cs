@@ -84,7 +84,7 @@ namespace Empires.Core
 				}
 
 				int pid = System.Diagnostics.Process.GetCurrentProcess().Id;
-				dynamic directory = Path.Combine(Game.Parameters["LogFileLocation"], "Logs");
+				dynamic directory = Path.Combine((string)Game.Parameters["LogFileLocation"], "Logs");
 				Directory.CreateDirectory(directory);
 				// Naming the file by process id gives each running process its own log.
 				dynamic file = Path.Combine(directory, pid + ".empires.log");

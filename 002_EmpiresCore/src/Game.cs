@@ -1,5 +1,4 @@
 using Empires.Core.Serialization;
-using InverseTypeExtensions;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using System;

@@ -37,8 +37,6 @@ namespace Empires.Core {
 			engine	= Python.CreateEngine(new Dictionary<string, object> { { "LightweightScopes", ScriptingRuntimeHelpers.True } });
 			var options = (PythonCompilerOptions)engine.GetCompilerOptions();
 			options.Optimized				= true;
-			options.AllowWithStatement		= true;
-			options.PrintFunction			= true;
 
 			// These are fixed, machine-specific paths to the standard Python library; imports of
 			// standard modules fail where they do not exist.

@@ -313,7 +313,7 @@ namespace Empires.Core
         [ContractInvariantMethod]
         private void Invariant()
         {
-            Contract.Invariant(!name.IsNullOrEmpty());
+            Contract.Invariant(!string.IsNullOrEmpty(name));
             Contract.Invariant(Contract.ForAll(status, pair => Contract.Exists(Game.Universe.Empires, empire => empire == pair.Key)));
         }
     }

@@ -9,7 +9,6 @@ using Empires.Core.Event;
 using Empires.Core.Serialization;
 using Empires.Utils;
 using Empires.Utils.Collections;
-using Empires.Utils.Logic;
 using Empires.Utils.Numeric;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
@@ -49,8 +48,8 @@ namespace Empires.Core
             this.type = type;
 
             strength = this.type.Strength;
-            MaximumMovement = this.type.MaximumMovement;
-            MovementRemaining = MaximumMovement;
+            maximumMovement = this.type.MaximumMovement;
+            movementRemaining = maximumMovement;
         }
 
         [Pure]

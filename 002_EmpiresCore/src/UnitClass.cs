@@ -87,7 +87,7 @@ namespace Empires.Core {
     public bool CanTravelOn(Improvement improvement) {
       Contract.Requires<ArgumentNullException>(improvement != null, "improvement != null");
       //Cannot travel on impassable improvements.
-      if (improvement.TravelableFor == Travelable.Impassable)
+      if (improvement.TravelableFor == Travelable.None)
         return false;
       //Only land units can travel on land.
       if (type == Type.Land && improvement.TravelableFor == Travelable.Land)

@@ -7,7 +7,6 @@ using Empires.Core.Event;
 using Empires.Core.Serialization;
 using Empires.Utils;
 using Empires.Utils.Collections;
-using Empires.Utils.Random;
 #if CONTRACTS_FULL
 using System.Diagnostics.Contracts;
 

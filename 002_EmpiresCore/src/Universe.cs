@@ -174,7 +174,7 @@ namespace Empires.Core
       Contract.Ensures(Contract.Result<Empire>() != null);
       Contract.Ensures(Contract.Result<Empire>().Team != null);
       Contract.Ensures(Contract.Result<Empire>().Team.Members.Contains(Contract.Result<Empire>()));
-      Contract.Ensures(Contract.Result<Empire>().Stats != null);
+      Contract.Ensures(Contract.Result<Empire>().History != null);
 
       // A fresh team is made for each empire created here. If creation fails for any reason the
       // team is removed again and the exception rethrown, so a failed call leaves no orphan team.
@@ -223,7 +223,7 @@ namespace Empires.Core
       Contract.Ensures(Contract.Result<Empire>() != null);
       Contract.Ensures(Contract.Result<Empire>().Team == team);
       Contract.Ensures(Contract.Result<Empire>().Team.Members.Contains(Contract.Result<Empire>()));
-      Contract.Ensures(Contract.Result<Empire>().Stats != null);
+      Contract.Ensures(Contract.Result<Empire>().History != null);
 
       // The trait count must equal the configured "EmpireTraits" value exactly; both fewer and
       // more are rejected. The check runs before any state changes.

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Diagnostics.Contracts;
 using System.Linq;
 using System.Threading.Tasks;
-using Empires.Core.Diplomacy;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Empires.Core.Map;

@@ -1,5 +1,4 @@
 using Empires.Core.Map.Attributes;
-using Empires.Core.Map.Exceptions;
 using Empires.Core.Map.Util;
 using System;
 using System.ComponentModel.DataAnnotations;

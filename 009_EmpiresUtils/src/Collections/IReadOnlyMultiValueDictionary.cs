@@ -1,0 +1,32 @@
+using System.Collections.Generic;
+
+namespace Empires.Utils.Collections
+{
+	/// <summary>
+	/// A read only view of a dictionary holding a set of values per key. It enumerates one
+	/// pair per value.
+	/// </summary>
+	public interface IReadOnlyMultiValueDictionary<TKey, TValue> : IEnumerable<KeyValuePair<TKey, TValue>>
+	{
+		IEnumerable<TKey> Keys { get; }
+
+		IEnumerable<TValue> Values { get; }
+
+		/// <summary>The values of the key, empty for an unknown key.</summary>
+		IEnumerable<TValue> this[TKey key] { get; }
+
+		IEnumerable<TValue> GetValues(TKey key);
+
+		bool TryGetValue(TKey key, out IEnumerable<TValue> values);
+
+		bool ContainsEntry(TKey key, TValue value);
+
+		bool ContainsValue(TValue value);
+
+		/// <summary>The number of keys.</summary>
+		int Count { get; }
+
+		/// <summary>The number of values under all keys.</summary>
+		int CountValues();
+	}
+}

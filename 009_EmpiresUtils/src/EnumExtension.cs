@@ -1,0 +1,17 @@
+using System;
+
+namespace Empires.Utils
+{
+	public static class EnumExtension
+	{
+		private static readonly System.Random random = new System.Random();
+
+		/// <summary>One of the values TEnum declares, picked at random.</summary>
+		public static TEnum RandomValue<TEnum>() where TEnum : struct
+		{
+			Array values = Enum.GetValues(typeof(TEnum));
+			lock (random)
+				return (TEnum)values.GetValue(random.Next(values.Length));
+		}
+	}
+}
