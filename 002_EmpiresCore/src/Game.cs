@@ -93,6 +93,8 @@ namespace Empires.Core
 				// Resource conversion //
 				ConvertResources();
 
+				ProcessQueues();
+
 				// Settlement population growth //
 				PopulationGrowth();
 
@@ -251,6 +253,29 @@ namespace Empires.Core
 		/// <summary>
 		/// Increase population of settlements by dynamic settlement growth rates.
 		/// </summary>
+		/// <summary>
+		/// Puts this turn's production, research and improvement work into every queue.
+		/// </summary>
+		private static void ProcessQueues()
+		{
+			foreach (var world in universe.Worlds)
+			{
+				foreach (var settlement in world.Settlements)
+				{
+					settlement.BuildingQueue.Process();
+					settlement.UnitQueue.Process();
+				}
+				foreach (var tile in world.WorldMap.Tiles.Where(tile => tile.Owner != null))
+				{
+					tile.ImprovementQueue.Process();
+				}
+			}
+			foreach (var empire in universe.Empires)
+			{
+				empire.ResearchQueue.Process();
+			}
+		}
+
 		private static void PopulationGrowth()
 		{
 			foreach (var world in universe.Worlds)

@@ -128,10 +128,10 @@ namespace Empires.Core {
 		[Pure]
 		internal static object ConvertJToken(JToken token) {
 			switch(token.Type) {
-				// Integers are cast to int and floats to float, so values outside the range of
-				// int, or needing double precision, overflow or lose precision here.
+				// Integers are cast to int and floats to double, as the Config readers unbox them;
+				// integers outside the range of int overflow here.
 				case JTokenType.Integer:	return (int)token;
-				case JTokenType.Float:		return (float)token;
+				case JTokenType.Float:		return (double)token;
 				case JTokenType.String:		return (string)token;
 				case JTokenType.Boolean:	return (bool)token;
 				case JTokenType.Array:		return ((JArray)token).Select(ConvertJToken).ToArray();
