@@ -9,6 +9,7 @@ using System.Diagnostics.Contracts;
 using System.IO;
 using System.Threading;
 using Empires.Client.AI.Thinking;
+using Diplomacy = Empires.Client.AI.Thinking.Diplomacy;
 
 namespace Empires.Client.AI
 {

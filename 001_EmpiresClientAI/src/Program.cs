@@ -82,7 +82,7 @@ namespace Empires.Client.AI
                 if((bool)Game.Parameters["DebugHashFail"])
                     Game.Save($@"HashFail\{Game.TurnCount}.client",
                         Formatting.Indented,
-                        SerializeLevel.Debug,
+                        SerializeLevel.Detailed,
                         CompressionLevel.NoCompression);
             });
 

@@ -28,7 +28,8 @@ namespace Empires.Core
 		None,
 		Land,
 		Air,
-		Sea
+		Sea,
+		Both // land and sea
 	}
 
 	public enum WorkingFocus

@@ -57,7 +57,7 @@ namespace Empires.Server {
                 gameHashes [Game.TurnCount] = currentHash;
 
                 if ((bool) Game.Parameters ["DebugHashFail"]) {
-                    Game.Save ($@"HashFail\{Game.TurnCount}.server", Formatting.Indented, SerializeLevel.Everything, System.IO.Compression.CompressionLevel.NoCompression);
+                    Game.Save ($@"HashFail\{Game.TurnCount}.server", Formatting.Indented, SerializeLevel.Detailed, System.IO.Compression.CompressionLevel.NoCompression);
                 }
             });
 
@@ -240,7 +240,7 @@ namespace Empires.Server {
                 bw.WriteValue ("RequestGame-R");
                 //Game
                 bw.WritePropertyName ("Game");
-                Game.Serialize (bw);
+                Game.Serialize (bw, SerializeLevel.Minimum);
                 //}
                 bw.WriteEndObject ();
 

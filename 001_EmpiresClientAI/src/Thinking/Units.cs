@@ -1,14 +1,13 @@
-using Empires.Core;
-using Empires.Networking.Sender;
+using System;
 using System.Linq;
+using Empires.Core;
 
 namespace Empires.Client.AI.Thinking
 {
     internal sealed class Units
     {
-        readonly AI ai;
-        EventSender sender => Program.Sender;
-
+        private readonly AI ai;
+        private readonly Random r = new Random();
         public Units(AI ai)
         {
             this.ai = ai;
@@ -16,65 +15,62 @@ namespace Empires.Client.AI.Thinking
 
         public void Explore()
         {
-            var exploreMission  = NamedResource<UnitMission>.Obtain("Explore");
-
-            var exploreUnits    = ai.Empire.OwnedUnits.Where(unit => unit.Type.Class.Missions.Contains(exploreMission));
-            // Sent once per turn, before the units are handled, and only when at least one
-            // explorer exists.
-            if(exploreUnits.Any())
-                sender.Send(ai.Empire, "PickupUnitsInEmbarkingCity");
-
-            foreach(var unit in exploreUnits)
+            foreach (var unit in ai.Empire.OwnedUnits.Where(unit => !unit.IsGrouped).Where(unit => !unit.Type.Class.Missions.Contains("Settle")))
             {
-                // Units with no movement left are skipped.
-                if(unit.MovementBudget <= 0)
+                // Units with queued missions keep them; only idle units are sent exploring.
+                if (unit.MissionQueueLength != 0)
                     continue;
-
-                MissionLogEntry curr    = unit.MissionLog.Log.FirstOrDefault();
-                // A unit whose current mission is not Explore has its log cleared, and gets
-                // Explore only if the mission's condition allows it.
-                if(curr == null || curr.Mission != exploreMission)
+                var t = RandomSurroundingTile(unit.Location, (int)Math.Floor(unit.MovementRemaining));
+                // Adjust can return null, for example off the map edge, and the random tile may be
+                // unreachable, so both are checked before sending a move.
+                if (t != null && unit.CanMove(t))
                 {
-                    sender.Send(unit, "ClearMissionLog");
-                    if(exploreMission.Condition(unit))
-                        sender.Send(unit, "EnqueueMission", exploreMission);
-                    else
-                        continue;
+                    Program.Sender.Send(unit, "Move", t);
                 }
-
-                var cmd = exploreMission.Commands.FirstOrDefault();
-                if(cmd == null)
-                    continue;
-
-                // The command runs directly on the client state rather than being sent as an
-                // event.
-                cmd.Invoke(unit, null);
             }
+            foreach (var group in ai.Empire.OwnedUnitGroups)
+            {
+                var t = RandomSurroundingTile(group.Location, (int)Math.Floor(group.MovementRemaining));
+                if (t != null && group.CanMove(t))
+                {
+                        Program.Sender.Send(group, "Move", t);
+                }
+            }
+
         }
-        
+        private Tile RandomSurroundingTile(Tile tile, int radius)
+        {
+            // Negative remaining movement would otherwise make Random.Next throw.
+            radius = Math.Abs(radius);
+            // Each offset is drawn from -radius to radius inclusive, since Random.Next excludes
+            // its upper bound; with 2 moves left, dx and dy each fall in -2..2, and 0,0 picks the
+            // unit's own tile.
+            return tile.Adjust(r.Next(-radius, radius + 1), r.Next(-radius, radius + 1));
+        }
+
         public void UpgradeUnits()
         {
-            foreach(var unit in ai.Empire.OwnedUnits)
+            foreach (var unit in ai.Empire.OwnedUnits)
             {
-                if(unit.Type.Upgrades.Any())
-                    sender.Send(unit.UnitGroup, "UpgradeTypies");
+                var t = unit.CanUpgradeTo();
+                if (t.Any())
+                {
+                    Program.Sender.Send(unit, "Upgrade", t.First());
+                }
             }
         }
 
         public void PromoteUnits()
         {
-            foreach(var unit in ai.Empire.OwnedUnits)
+            foreach (var unit in ai.Empire.OwnedUnits)
             {
-                // Only considers types in the same class, and only when the current type's status
-                // is not Always; the highest rank wins, but the request sent does not name it.
-                UnitType promotableType = unit.Type.PromotesInto
-                    .Where(x => x != null && unit.Type.Class == x.Class && unit.Type.PromotableStatus != UnitTypePromotableStatus.Always)
-                    .OrderByDescending(x => x.PromoteRank)
-                    .FirstOrDefault();
-
-                if(promotableType != null)
-                    sender.Send(unit.UnitGroup, "PromoteTypies");
+                var t = unit.CanPromoteTo();
+                if (t.Any())
+                {
+                    Program.Sender.Send(unit, "Promote", t.First());
+                }
             }
-         }
+        }
+
     }
 }

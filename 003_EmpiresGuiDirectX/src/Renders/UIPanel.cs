@@ -145,7 +145,7 @@ namespace Empires.Gui.DirectX.Renders {
       textureShader.SetConstantBuffer(d3d, Camera.WorldMatrix, camera.BaseViewMatrix, camera.OrthoMatrix);
       foreach(KeyValuePair<UnitType, InstancingModel> kvp in unitsModels) {
         kvp.Value.Render(d3d);
-        ShaderResourceView resourceView = Graphics.WorldMap.GetTexture(d3d, kvp.Key);
+        ShaderResourceView resourceView = GameEngine.Graphics.WorldMap.GetTexture(d3d, kvp.Key);
         textureShader.Render(d3d, kvp.Value.VertexCount, kvp.Value.InstanceCount, resourceView);
       }
     }

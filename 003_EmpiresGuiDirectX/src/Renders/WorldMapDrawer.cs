@@ -4,6 +4,7 @@ using System.Diagnostics.Contracts;
 using System.Linq;
 using System.Runtime.CompilerServices;
 using Empires.Core;
+using Resource = Empires.Core.Resource;
 using Empires.Core.Event;
 using Empires.Core.Locking;
 using Empires.Gui.DirectX.Engine;
