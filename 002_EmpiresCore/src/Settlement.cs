@@ -663,7 +663,11 @@ namespace Empires.Core
         /// </summary>
         public void ChooseFocus()
         {
+            // The tiles are released, so that CanWork offers them to this and other settlements.
+            var released = working.ToArray();
             working.Clear();
+            foreach (var tile in released)
+                tile.WorkedBy = null;
             enlisted.Clear();
 
             var open = CanWork().ToList();
@@ -706,6 +710,7 @@ namespace Empires.Core
                     if (!didSatisfyWorkingOverride)
                     {
                         working.Add(bestWorking);
+                        bestWorking.WorkedBy = this;
                         open.Remove(bestWorking);
                     }
                     else if (!didSatisfyEnlistOverride)
@@ -733,6 +738,7 @@ namespace Empires.Core
                         if ((openSpecialists.Count() == 0) || (open.Count > 0 && FocusValue(bestWorking) >= FocusValue(bestEnlisted)))
                         {
                             working.Add(bestWorking);
+                            bestWorking.WorkedBy = this;
                             open.Remove(bestWorking);
                         }
                         else
@@ -784,6 +790,7 @@ namespace Empires.Core
             if (worstEnlisted == null || (worstWorking != null && FocusValue(worstWorking) < FocusValue(worstEnlisted)))
             {
                 working.Remove(worstWorking);
+                worstWorking.WorkedBy = null;
             }
             else if (worstWorking == null || (worstEnlisted != null && FocusValue(worstEnlisted) < FocusValue(worstWorking)))
             {

@@ -16,12 +16,12 @@ def set_up_empire(args):
 
 def claim_settlement_land(args):
     # A settlement is named by its owner, has a road through it that connects it to the land
-    # around, and claims the free tiles within the city radius.
+    # around, and claims the free tiles up to two beyond the city radius.
     settlement = args["Settlement"]
     empire = settlement.Owner
     settlement.Name = empire.NextSettlementName()
     settlement.Location.World.CreateImprovement(Improvement.Obtain("Road"), settlement.Location)
-    for tile in settlement.Location.SurroundingTiles(GameResources.Config["CityRadius"], True):
+    for tile in settlement.Location.SurroundingTiles(GameResources.Config["CityRadius"] + 2, True):
         if tile.Owner is None:
             tile.Owner = empire
     settlement.ChooseFocus()

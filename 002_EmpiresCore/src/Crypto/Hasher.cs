@@ -253,7 +253,7 @@ namespace Empires.Core.Crypto
         /// Parallel hashing should only be used when hashing large amounts of data, and the order in which the items are
         /// hashed is not important.
         /// </summary>
-        public async void ParallelUpdate<T>(IReadOnlyList<T> many)
+        public void ParallelUpdate<T>(IReadOnlyList<T> many)
             where T : IHashable
         {
             Contract.Requires<ArgumentNullException>(many != null);
@@ -270,10 +270,10 @@ namespace Empires.Core.Crypto
                 // pressure, but given how this code runs, it should not matter.
                 tasks[i] = Task.Factory.StartNew(() => Hasher.UpdateNewRange(many, start, end));
             }
-            // Digests are awaited and added in range order, so the same list gives the same hash.
-            // This differs from hashing the items directly.
+            // Digests are waited for and added in range order before this returns, so the same list
+            // gives the same hash. This differs from hashing the items directly.
             foreach (var task in tasks)
-                Update(await task);
+                Update(task.Result);
         }
 
         [MethodImpl(MethodImplOptions.AggressiveInlining)]
