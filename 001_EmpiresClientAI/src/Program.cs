@@ -40,6 +40,9 @@ namespace Empires.Client.AI
         /// </summary>
         public static void Main(string[] args)
         {
+            // The options turn logging on, which the usage below is printed through.
+            Game.ReadOptions("Assets");
+
             if(args.Length != 3)
             {
                 Error("Invalid number of arguments given.");
@@ -64,8 +67,6 @@ namespace Empires.Client.AI
             string empNames = args[2];
 
             Console.Title   = $"AIClient of {empNames}";
-
-            Game.ReadOptions("Assets");
 
             GameResources.InitScripting();
             GameResources.LoadScriptAssembly("EmpiresTest");

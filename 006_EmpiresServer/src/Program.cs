@@ -18,6 +18,7 @@ using Empires.Networking.Event.Receiver;
 using Empires.Utils.Collections;
 using Debug = Empires.Core.Debug;
 using Empires.Core.Event;
+using Empires.Core.Locking;
 using Empires.Gui.DirectX.Engine;
 
 namespace Empires.Server {
@@ -232,8 +233,11 @@ namespace Empires.Server {
         }
 
         private static void ReceiveRequestGame(Socket socket, JToken root) {
+            // The game is read under the lock, so events applied meanwhile cannot tear it.
+            using (var lockManager = new LockManager (GameLock.Lock))
             using (var ms = new MemoryStream ())
             using (var bw = new BsonWriter (ms)) {
+                lockManager.EnterReadLock ();
                 bw.WriteStartObject ();
                 //Type
                 bw.WritePropertyName ("Type");
