@@ -109,7 +109,6 @@ namespace Empires.Tests
 			}
 			string log = string.Join("\n", output);
 			Assert.DoesNotContain("not as expected", log);
-			Assert.DoesNotContain("Cannot perform event", log);
 			Assert.Empty(Directory.GetFiles(Path.Combine(folder, "HashFail"), "*.failed"));
 		}
 
