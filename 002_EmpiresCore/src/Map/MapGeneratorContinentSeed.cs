@@ -39,7 +39,7 @@ namespace Empires.Core.Map
                 // Seed heights lie in [0.5, 1.0). For example, NextDouble 0.4 gives 0.5 + 0.2 =
                 // 0.7.
                 this.heightMap[row, col] = 0.5f + (float)this.rnd.NextDouble() * 0.5f;
-                toVisit.Enqueue(this.WorldMap.Get(col, row));
+                toVisit.Enqueue(this.WorldMap.Get(row + 1, col + 1));
             }
             //Visit all surrounding tiles and add some of them to the todo list.
             while (toVisit.Any())

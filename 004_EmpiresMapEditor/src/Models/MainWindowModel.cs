@@ -41,9 +41,9 @@ namespace Empires.MapEditor.Models
                 this.floras.Add(flora);
 
             this.resources.Add(None);
-            // Only material resources are paintable; other resource types are skipped.
+            // Only gathered resources lie on tiles, so only they are paintable.
             foreach (Resource resource in NamedResource<Resource>.All())
-                if (resource.ResourceType == Resource.Type.MaterialResource)
+                if (resource.ResourceType == Resource.Type.Gathered)
                     this.resources.Add(resource);
         }
     }

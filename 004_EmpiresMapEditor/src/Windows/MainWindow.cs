@@ -283,7 +283,7 @@ namespace Empires.MapEditor.Windows
                 jsonWriter.IndentChar = '\t';
                 jsonWriter.Indentation = 1;
 
-                map.Serialize(jsonWriter, SerializeLevel.DataOnly);
+                map.Serialize(jsonWriter, SerializeLevel.Minimum);
             }
         }
 
@@ -678,7 +678,7 @@ namespace Empires.MapEditor.Windows
 
                 if (result == MessageBoxResult.Yes)
                 {
-                    Debug.Log(Debug.Type.UploadGeneration, "Saving changes...");
+                    Debug.Log(Debug.Type.Info, "Saving changes...");
                     // After Yes, the window closes even if the save dialog is cancelled, since
                     // Cancel is not set here.
                     Save_Click(sender, null);
@@ -689,7 +689,7 @@ namespace Empires.MapEditor.Windows
                 }
             }
 
-            Debug.Log(Debug.Type.UploadGeneration, "Closing GUI.");
+            Debug.Log(Debug.Type.Info, "Closing GUI.");
             // Logging stops on every close attempt, even one that Cancel keeps open.
             Debug.StopLogging();
         }
