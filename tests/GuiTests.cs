@@ -15,10 +15,17 @@ namespace Empires.Tests
 	{
 		public GuiFixture()
 		{
-			TestGame.NewGame();
+			World world = TestGame.NewGame();
+			// Rome holds B2, near the map's top left, with two units on it.
+			Tile = world.WorldMap.Get("B2");
+			Tile.Owner = TestGame.Rome;
+			foreach (string type in new[] { "Warrior", "Worker" })
+				world.CreateUnit(NamedResource<UnitType>.Obtain(type), TestGame.Rome, Tile);
 			GameEngine.Initialise();
 			Application.DoEvents();
 		}
+
+		public Tile Tile { get; }
 
 		public void Dispose() => GameEngine.Dispose();
 	}
@@ -26,6 +33,10 @@ namespace Empires.Tests
 	/// <summary>The window's jobs through GameEngine and Graphics on the Direct3D stand-in.</summary>
 	public class GuiTests : IClassFixture<GuiFixture>
 	{
+		readonly Tile tile;
+
+		public GuiTests(GuiFixture fixture) => tile = fixture.Tile;
+
 		static void Raise(string name, EventArgs args) =>
 			typeof(Control).GetMethod("On" + name, BindingFlags.NonPublic | BindingFlags.Instance).Invoke(GameEngine.Form, new object[] { args });
 
@@ -64,13 +75,12 @@ namespace Empires.Tests
 		[Fact]
 		public void HoveringNamesTheTileUnderTheMouseInItsOwnersColour()
 		{
-			Tile capital = TestGame.Capital(TestGame.Rome).Location;
-			Assert.Equal(capital, HoverOn(capital));
-			Assert.Equal($"Tile: ({capital.Name})", Text("Tile"));
+			Assert.Equal(tile, HoverOn(tile));
+			Assert.Equal($"Tile: ({tile.Name})", Text("Tile"));
 			Color4 colour = new Color4();
 			TestGame.Rome.Colour.ToColor(ref colour);
 			Assert.Equal(colour, GameEngine.Graphics.Text.GetSentence("Tile").Color);
-			Vector3 point = ScreenPoint(capital);
+			Vector3 point = ScreenPoint(tile);
 			Assert.Equal($"Mouse Position: ({(int)point.X},{(int)point.Y})", Text("MousePosition"));
 
 			MoveMouse(10, GameEngine.Form.Height - 100); // the bottom panel
@@ -82,20 +92,19 @@ namespace Empires.Tests
 		[Fact]
 		public void ALeftClickSelectsTheHoveredTileAndItsFirstUnit()
 		{
-			Tile capital = TestGame.Capital(TestGame.Rome).Location;
-			Unit first = capital.UnitsOn.First();
-			HoverOn(capital);
-			Vector3 point = ScreenPoint(capital);
+			Unit first = tile.UnitsOn.First();
+			HoverOn(tile);
+			Vector3 point = ScreenPoint(tile);
 			Raise("MouseClick", new MouseEventArgs(MouseButtons.Left, 1, (int)point.X, (int)point.Y, 0));
 			Frames(1);
 
-			Assert.Equal(capital, GameEngine.Graphics.UIPanel.SelectedLocation);
+			Assert.Equal(tile, GameEngine.Graphics.UIPanel.SelectedLocation);
 			Assert.Equal(first, GameEngine.Graphics.UIPanel.SelectedUnit);
-			Assert.Equal("Selected Tile: " + capital.Name, Text("SelectedTile"));
+			Assert.Equal("Selected Tile: " + tile.Name, Text("SelectedTile"));
 			Assert.Equal($"Selected Unit: {first.Type.Name} ({first.Id})", Text("SelectedUnit"));
 
 			// The panel shows an icon per unit on the tile, 36 pixels apart; a click on one selects it.
-			Unit second = capital.UnitsOn.ElementAt(1);
+			Unit second = tile.UnitsOn.ElementAt(1);
 			Raise("MouseClick", new MouseEventArgs(MouseButtons.Left, 1, 154 + 36 + 16, GameEngine.Form.Height - 200 + 16, 0));
 			Frames(1);
 			Assert.Equal(second, GameEngine.Graphics.UIPanel.SelectedUnit);

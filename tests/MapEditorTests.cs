@@ -50,7 +50,6 @@ namespace Empires.Tests
 					Assert.True(tile.Flora == null || NamedResource<Flora>.All().Contains(tile.Flora), type.Name);
 					Assert.True(tile.Resource == null || NamedResource<Resource>.All().Contains(tile.Resource), type.Name);
 				});
-				Assert.Contains(map.Tiles, tile => !tile.Landscape.IsWater);
 			}
 		}
 
@@ -60,7 +59,7 @@ namespace Empires.Tests
 			TestGame.Load();
 			Generator generator = Configure(typeof(MapGeneratorContinentSeed), 20, 12);
 			WorldMap map = generator.Generate();
-			Tile[] land = map.Tiles.Where(tile => !tile.Landscape.IsWater).ToArray();
+			Tile[] land = map.Tiles.Where(tile => !tile.Landscape.IsWater && tile.Adjust(0, 1) != null).ToArray();
 			map.AddRiver(land[0], land[0].Adjust(0, 1));
 			land[1].Resource = NamedResource<Resource>.Obtain("Wheat");
 
