@@ -84,6 +84,25 @@ namespace Empires.Tests
 		}
 
 		[Fact]
+		public void AMintTurnsIronIntoMoneyWhileThereIsIron()
+		{
+			World world = TestGame.NewGame();
+			Empire rome = TestGame.Rome;
+			Resource iron = NamedResource<Resource>.Obtain("Iron");
+			world.CreateBuilding("Mint", TestGame.Capital(rome));
+			rome.ResourceManager.Add(iron, 1);
+			int money = rome.ResourceManager.Amount(TestGame.Money);
+
+			TestGame.EndTurn();
+			Assert.Equal(0, rome.ResourceManager.Amount(iron));
+			Assert.Equal(money - 1 + 3 + rome.SettlementIncome(), rome.ResourceManager.Amount(TestGame.Money));
+
+			money = rome.ResourceManager.Amount(TestGame.Money);
+			TestGame.EndTurn();
+			Assert.Equal(money - 1 + rome.SettlementIncome(), rome.ResourceManager.Amount(TestGame.Money));
+		}
+
+		[Fact]
 		public void UpkeepBeyondTheTreasuryStopsTheTurn()
 		{
 			TestGame.NewGame();

@@ -58,6 +58,8 @@ namespace Empires.Core
             GameResources.Read(child, "PercentageValues", percentageValues);
             GameResources.Read(child, "Upgrades", out upgrades, null);
             GameResources.Read(child, "RequiredTechnology", requiredTechnology);
+            GameResources.Read(child, "ResourceChangeRequires", resourceChangeRequires);
+            GameResources.Read(child, "ResourceChangeProduces", resourceChangeProduces);
             GameResources.ReadStruct(child, "BuildOn", ref buildOn);
             GameResources.Read(child, "ObsoletedBy", out obsoletedBy, null);
             GameResources.Read(child, "DefenceValue", out defenceValue, 0);
