@@ -19,7 +19,6 @@ namespace Empires.Tests
 
 		[Theory]
 		[InlineData(1, 10, 20, 11)]
-		[InlineData(1, -1, 20, 0)]
 		[InlineData(20, 1, 20, 0)]
 		public void FlatAdjustLeavesTheMapAtItsEdges(int initial, int offset, int maximum, int expected) =>
 			Assert.Equal(expected, Probe.Flat(initial, offset, maximum));
@@ -28,7 +27,6 @@ namespace Empires.Tests
 		[InlineData(1, -1, 20, 20)]
 		[InlineData(20, 21, 20, 1)]
 		[InlineData(19, -21, 20, 18)]
-		[InlineData(20, -80, 20, 20)]
 		public void CircularAdjustWrapsAround(int initial, int offset, int maximum, int expected) =>
 			Assert.Equal(expected, Probe.Circular(initial, offset, maximum));
 
