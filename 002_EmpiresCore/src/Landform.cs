@@ -6,35 +6,47 @@ using Newtonsoft.Json.Linq;
 namespace Empires.Core
 {
     /// <summary>
-    /// The ground of a tile, read from the "Landscapes" array of Landform.json. Every tile has
-    /// one; "Ocean" is the default.
+    /// A part of a tile's land read from Landform.json: its name and the values it adds to the
+    /// tile.
     /// </summary>
-    public sealed class Landscape : NamedResource<Landscape>
+    public abstract class Landform<T> : NamedResource<T> where T : Landform<T>
     {
         private readonly string name;
         private readonly TileValues values = new TileValues(0, 0, 0, 0);
-        private readonly bool isWater;
-        private readonly bool isFreshWater;
-        private readonly double movementCost;
 
-        private Landscape(JToken child)
+        protected Landform(JToken child)
         {
             name = (string)child["Name"];
             if (name == null)
-                throw new EmpiresException("A Landscape must have a name");
+                throw new EmpiresException("A " + typeof(T).Name + " must have a name");
             GameResources.Read(child, "Values", values);
-            GameResources.Read(child, "IsWater", out isWater, false);
-            GameResources.Read(child, "IsFreshWater", out isFreshWater, false);
-            GameResources.Read(child, "MovementCost", out movementCost, 1);
         }
-
-        internal static void LoadAll(JToken array) => items.AddRange(array.Select(child => new Landscape(child)));
 
         [Pure]
         public override string Name => name;
 
         [Pure]
         public TileValues Values => values;
+    }
+
+    /// <summary>
+    /// The ground of a tile, read from the "Landscapes" array of Landform.json. Every tile has
+    /// one; "Ocean" is the default.
+    /// </summary>
+    public sealed class Landscape : Landform<Landscape>
+    {
+        private readonly bool isWater;
+        private readonly bool isFreshWater;
+        private readonly double movementCost;
+
+        private Landscape(JToken child) : base(child)
+        {
+            GameResources.Read(child, "IsWater", out isWater, false);
+            GameResources.Read(child, "IsFreshWater", out isFreshWater, false);
+            GameResources.Read(child, "MovementCost", out movementCost, 1);
+        }
+
+        internal static void LoadAll(JToken array) => items.AddRange(array.Select(child => new Landscape(child)));
 
         [Pure]
         public bool IsWater => isWater;
@@ -51,30 +63,18 @@ namespace Empires.Core
     /// The lie of a tile's land (flat, hills, mountains), read from the "Reliefs" array of
     /// Landform.json. A tile may have none.
     /// </summary>
-    public sealed class Relief : NamedResource<Relief>
+    public sealed class Relief : Landform<Relief>
     {
-        private readonly string name;
-        private readonly TileValues values = new TileValues(0, 0, 0, 0);
         private readonly int defence;
         private readonly double movementCost;
 
-        private Relief(JToken child)
+        private Relief(JToken child) : base(child)
         {
-            name = (string)child["Name"];
-            if (name == null)
-                throw new EmpiresException("A Relief must have a name");
-            GameResources.Read(child, "Values", values);
             GameResources.Read(child, "Defence", out defence, 0);
             GameResources.Read(child, "MovementCost", out movementCost, 0);
         }
 
         internal static void LoadAll(JToken array) => items.AddRange(array.Select(child => new Relief(child)));
-
-        [Pure]
-        public override string Name => name;
-
-        [Pure]
-        public TileValues Values => values;
 
         [Pure]
         public int Defence => defence;
@@ -88,32 +88,20 @@ namespace Empires.Core
     /// What grows on a tile (forest, jungle, reef), read from the "Floras" array of
     /// Landform.json. A tile may have none.
     /// </summary>
-    public sealed class Flora : NamedResource<Flora>
+    public sealed class Flora : Landform<Flora>
     {
-        private readonly string name;
-        private readonly TileValues values = new TileValues(0, 0, 0, 0);
         private readonly int defence;
         private readonly double movementCost;
         private readonly bool inWater;
 
-        private Flora(JToken child)
+        private Flora(JToken child) : base(child)
         {
-            name = (string)child["Name"];
-            if (name == null)
-                throw new EmpiresException("A Flora must have a name");
-            GameResources.Read(child, "Values", values);
             GameResources.Read(child, "Defence", out defence, 0);
             GameResources.Read(child, "MovementCost", out movementCost, 0);
             GameResources.Read(child, "InWater", out inWater, false);
         }
 
         internal static void LoadAll(JToken array) => items.AddRange(array.Select(child => new Flora(child)));
-
-        [Pure]
-        public override string Name => name;
-
-        [Pure]
-        public TileValues Values => values;
 
         [Pure]
         public int Defence => defence;
@@ -132,28 +120,16 @@ namespace Empires.Core
     /// name lists the sides and corners that border water, as Tile.UpdateCoast builds it: edges
     /// from Bottom, Left, Top, Right, then corners from BL, TL, TR, BR, separated by spaces.
     /// </summary>
-    public sealed class Coast : NamedResource<Coast>
+    public sealed class Coast : Landform<Coast>
     {
-        private readonly string name;
-        private readonly TileValues values = new TileValues(0, 0, 0, 0);
         private readonly string[] bordersWaterOn;
 
-        private Coast(JToken child)
+        private Coast(JToken child) : base(child)
         {
-            name = (string)child["Name"];
-            if (name == null)
-                throw new EmpiresException("A Coast must have a name");
-            GameResources.Read(child, "Values", values);
-            bordersWaterOn = name.Split(' ');
+            bordersWaterOn = Name.Split(' ');
         }
 
         internal static void LoadAll(JToken array) => items.AddRange(array.Select(child => new Coast(child)));
-
-        [Pure]
-        public override string Name => name;
-
-        [Pure]
-        public TileValues Values => values;
 
         /// <summary>The parts of the name: each side or corner that borders water.</summary>
         [Pure]
