@@ -149,7 +149,8 @@ namespace Empires.Tests
 				Assert.Contains(sent, e => e.name == "AddItem" && e.args["o"] is UnitQueue && ((UnitType)e.args["1"]).Name == "Settler");
 				Assert.Contains(sent, e => e.name == "AddItem" && e.args["o"] is BuildingQueue);
 				Assert.Contains(sent, e => e.name == "AddItem" && e.args["o"] is ResearchQueue && e.args["1"] is Technology);
-				Assert.All(sent, e => Assert.True(e.args["o"] is Empire || ((dynamic)e.args["o"]).Owner == rome || e.args["o"] is Unit));
+				// Every order is for something of the AI's own empire.
+				Assert.All(sent, e => Assert.Equal(rome, (Empire)(e.args["o"] as Empire ?? ((dynamic)e.args["o"]).Owner)));
 			}
 		}
 

@@ -10,21 +10,10 @@ namespace Empires.Utils.Collections
 	{
 		IEnumerable<TKey> Keys { get; }
 
-		IEnumerable<TValue> Values { get; }
-
 		/// <summary>The values of the key, empty for an unknown key.</summary>
 		IEnumerable<TValue> this[TKey key] { get; }
 
 		IEnumerable<TValue> GetValues(TKey key);
-
-		bool TryGetValue(TKey key, out IEnumerable<TValue> values);
-
-		bool ContainsEntry(TKey key, TValue value);
-
-		bool ContainsValue(TValue value);
-
-		/// <summary>The number of keys.</summary>
-		int Count { get; }
 
 		/// <summary>The number of values under all keys.</summary>
 		int CountValues();
