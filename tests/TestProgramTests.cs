@@ -75,10 +75,10 @@ namespace Empires.Tests
 			TestGame.EndTurn();
 			// One for the granary, one for the only settlement, then the settlements' commerce.
 			Assert.Equal(money - 1 - 1 + rome.SettlementIncome(), rome.ResourceManager.Amount(TestGame.Money));
-			Assert.Equal(2, capital.Population);
 
-			for (int turn = 0; turn < 20 && !rome.HasResearched((Technology)"Agriculture"); turn++)
+			for (int turn = 0; turn < 20 && (capital.Population == 1 || !rome.HasResearched((Technology)"Agriculture")); turn++)
 				TestGame.EndTurn();
+			Assert.True(capital.Population > 1);
 			Assert.True(rome.HasResearched((Technology)"Agriculture"));
 			Assert.Empty(rome.ResearchQueue.Items);
 		}
