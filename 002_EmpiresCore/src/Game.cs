@@ -251,9 +251,6 @@ namespace Empires.Core
 		}
 		
 		/// <summary>
-		/// Increase population of settlements by dynamic settlement growth rates.
-		/// </summary>
-		/// <summary>
 		/// Puts this turn's production, research and improvement work into every queue.
 		/// </summary>
 		private static void ProcessQueues()
@@ -276,6 +273,9 @@ namespace Empires.Core
 			}
 		}
 
+		/// <summary>
+		/// Increase population of settlements by dynamic settlement growth rates.
+		/// </summary>
 		private static void PopulationGrowth()
 		{
 			foreach (var world in universe.Worlds)
