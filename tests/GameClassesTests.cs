@@ -1,10 +1,11 @@
+using System.Collections.Generic;
 using System.Linq;
 using Empires.Core;
 using Xunit;
 
 namespace Empires.Tests
 {
-	/// <summary>The rules that Improvement, OnLandform and the landform classes carry.</summary>
+	/// <summary>The rules that Improvement, OnLandform, the landform classes and the game's objects carry.</summary>
 	public class GameClassesTests
 	{
 		/// <summary>A land tile of the empire next to its capital, off rivers, one step along a row or column.</summary>
@@ -105,6 +106,116 @@ namespace Empires.Tests
 			TestGame.EndTurn();
 			Assert.True(world.ImprovementExists("Farm", tile));
 			Assert.Empty(tile.ImprovementQueue.Items);
+		}
+
+		[Fact]
+		public void QueueIdsStayUniqueAfterItemsAreReordered()
+		{
+			TestGame.NewGame();
+			UnitQueue queue = TestGame.Capital(TestGame.Rome).UnitQueue;
+			UnitType warrior = NamedResource<UnitType>.Obtain("Warrior");
+			var first = queue.AddItem(warrior);
+			var second = queue.AddItem(warrior);
+			queue.PositionSwap(first, second);
+			var third = queue.AddItem(warrior);
+
+			Assert.Equal(3, queue.Items.Select(item => item.Id).Distinct().Count());
+			Assert.Same(third, queue.Get(third.Id));
+		}
+
+		[Fact]
+		public void ResourceSumsAndDifferencesKeepWhatOneSideDoesNotList()
+		{
+			TestGame.Load();
+			Resource iron = NamedResource<Resource>.Obtain("Iron");
+			var table = new ResourceDictionary { [TestGame.Money] = 10, [iron] = 5 };
+			var ironOnly = new Dictionary<Resource, int> { [iron] = 2 };
+
+			Assert.Equal((10, 3), (Resource.Minus(table, ironOnly)[TestGame.Money], Resource.Minus(table, ironOnly)[iron]));
+			Assert.Equal((10, 7), (Resource.Add(table, ironOnly)[TestGame.Money], Resource.Add(table, ironOnly)[iron]));
+			Assert.Throws<EmpiresException>(() => Resource.Minus(new ResourceDictionary(), ironOnly));
+		}
+
+		[Fact]
+		public void ACitysDefenceKeepsItsDamageWhenItsValuesAreUpdated()
+		{
+			World world = TestGame.NewGame();
+			Settlement capital = TestGame.Capital(TestGame.Rome);
+			Assert.True(world.CreateBuilding("Walls", capital));
+			int maximum = capital.MaximumDefenceValue();
+			// New walls' defence comes as the city recovers, a tenth of the maximum a turn.
+			for (int turn = 0; turn < 20 && capital.Defence < maximum; turn++)
+				TestGame.EndTurn();
+			Assert.Equal(maximum, capital.Defence);
+
+			capital.ReceiveDefenceDamage(10);
+			capital.UpdateValues();
+			Assert.Equal(maximum - 10, capital.Defence);
+		}
+
+		[Fact]
+		public void TradesMoveRequestedItemsToTheOffererAndOnlyWhileTheyCanStillBePerformed()
+		{
+			TestGame.NewGame();
+			Empire rome = TestGame.Rome, carthage = Game.Universe.GetEmpire("Carthage");
+			Tile romes = TestGame.Capital(rome).Location.SurroundingTiles1(false).First(t => t.Owner == rome);
+			Tile carthages = TestGame.Capital(carthage).Location.SurroundingTiles1(false).First(t => t.Owner == carthage);
+
+			Trade trade = rome.TradeManager.CreateTrade(carthage);
+			trade.Offering.Add(new TileTradeItem(romes));
+			trade.Requesting.Add(new TileTradeItem(carthages));
+			Assert.Throws<EmpiresException>(() => trade.Requesting.Add(new TileTradeItem(romes)));
+			rome.TradeManager.Offer(trade);
+			carthage.TradeManager.Accept(trade);
+			Assert.Equal((carthage, rome), (romes.Owner, carthages.Owner));
+
+			// The offered tile is lost before the trade is accepted: nothing moves.
+			Trade stale = carthage.TradeManager.CreateTrade(rome);
+			stale.Offering.Add(new TileTradeItem(romes));
+			stale.Requesting.Add(new TileTradeItem(carthages));
+			carthage.TradeManager.Offer(stale);
+			romes.Owner = null;
+			Assert.Throws<EmpiresException>(() => rome.TradeManager.Accept(stale));
+			Assert.Equal((null, rome), (romes.Owner, carthages.Owner));
+		}
+
+		[Fact]
+		public void APathGoesOnPastATileOfTheSameFitnessAsAnother()
+		{
+			// From S the two diagonal tiles ahead have the same fitness; the one on one side is a
+			// dead end, the other leads on to E. Both sides are tried, as either may come first.
+			foreach (int side in new[] { -1, 1 })
+			{
+				World world = TestGame.NewGame();
+				IEnumerable<Tile> Block(Tile t) =>
+					from row in Enumerable.Range(-2, 5) from column in Enumerable.Range(-1, 7) select t.Adjust(row, column);
+				Tile start = world.WorldMap.Tiles.First(t => Block(t).All(b => b != null && b.Owner == null && !b.UnitsOn.Any() && !b.IsOnRiver()));
+				foreach (Tile b in Block(start))
+				{
+					TestGame.Rome.DiscoverTile(b);
+					(b.Landscape, b.Relief, b.Flora) = (NamedResource<Landscape>.Obtain("Ocean"), null, null);
+				}
+				Tile end = start.Adjust(0, 4);
+				foreach (Tile land in new[] { start, start.Adjust(side, 1), start.Adjust(-side, 1), start.Adjust(-side, 2), start.Adjust(-side, 3), end })
+					(land.Landscape, land.Relief) = (NamedResource<Landscape>.Obtain("Grassland"), NamedResource<Relief>.Obtain("Flat"));
+				Unit warrior = world.CreateUnit(NamedResource<UnitType>.Obtain("Warrior"), TestGame.Rome, start);
+
+				Assert.Same(end, warrior.GetPath(start, end).Last().Tile);
+			}
+		}
+
+		[Fact]
+		public void AGroupLetsGoOfACarrierThatCarriesNothing()
+		{
+			World world = TestGame.NewGame();
+			Tile ocean = world.WorldMap.Tiles.First(t => t.Landscape.Name == "Ocean");
+			UnitType galley = NamedResource<UnitType>.Obtain("Galley");
+			Unit[] galleys = { world.CreateUnit(galley, TestGame.Rome, ocean), world.CreateUnit(galley, TestGame.Rome, ocean) };
+			UnitGroup group = world.CreateUnitGroup(TestGame.Rome, ocean, galleys);
+
+			group.Remove(galleys[0]);
+			Assert.False(galleys[0].IsGrouped);
+			Assert.Single(group.Members);
 		}
 	}
 }

@@ -59,8 +59,10 @@ namespace Empires.Tests
 			TestGame.Load();
 			Generator generator = Configure(typeof(MapGeneratorContinentSeed), 20, 12);
 			WorldMap map = generator.Generate();
-			Tile[] land = map.Tiles.Where(tile => !tile.Landscape.IsWater && tile.Adjust(0, 1) != null).ToArray();
+			Tile[] land = map.Tiles.Where(tile => !tile.Landscape.IsWater && tile.Adjust(0, 1) != null && tile.Adjust(1, 0) != null).ToArray();
 			map.AddRiver(land[0], land[0].Adjust(0, 1));
+			// A tile that starts two rivers.
+			map.AddRiver(land[0], land[0].Adjust(1, 0));
 			land[1].Resource = NamedResource<Resource>.Obtain("Wheat");
 
 			// Written as MainWindow.SaveFile writes it.
@@ -80,6 +82,7 @@ namespace Empires.Tests
 			Assert.Equal(map.Tiles.Select(Describe), loaded.Tiles.Select(Describe));
 			Assert.True(loaded.HasRiver(loaded.Get(land[0].Name), loaded.Get(land[0].Adjust(0, 1).Name)));
 			Assert.Equal(map.Tiles.Count(t => t.IsOnRiver()), loaded.Tiles.Count(t => t.IsOnRiver()));
+			Assert.Equal(map.Rivers.Select(r => r.A.Name + r.B.Name), loaded.Rivers.Select(r => r.A.Name + r.B.Name));
 		}
 	}
 }

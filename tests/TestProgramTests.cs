@@ -3,7 +3,9 @@ using System.Diagnostics;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
+using System.Reflection;
 using Empires.Core;
+using Empires.Core.Serialization;
 using Newtonsoft.Json.Linq;
 using Xunit;
 
@@ -60,6 +62,28 @@ namespace Empires.Tests
 				Assert.Equal((string)JObject.Parse(reader.ReadToEnd())["Hash"], Convert.ToBase64String(Game.Hash()));
 			Assert.Equal(new[] { "Carthage", "Rome" }, Game.Universe.Empires.Select(e => e.Name).OrderBy(n => n));
 			Assert.Equal(3, Game.Universe.Worlds.First().Settlements.Count());
+		}
+
+		[Fact]
+		public void AGameSavedToAPathLoadsFromItWithItsTeamsAndReligions()
+		{
+			TestGame.NewGame();
+			Game.Universe.CreateReligion("Sun", TestGame.Rome);
+			string path = Path.Combine(NewFolder(), "game.json"), hash = Convert.ToBase64String(Game.Hash());
+			Game.Save(path);
+
+			// As in a new process, team ids count from 0 until a save says otherwise.
+			typeof(Game).GetField("teamIdCounter", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, 0);
+			Game.LoadSave(path);
+			Assert.Equal(hash, Convert.ToBase64String(Game.Hash()));
+			Team team = Game.CreateTeam();
+			Assert.Single(Game.Teams, t => t.Id == team.Id);
+			Game.RemoveTeam(team);
+
+			var universe = new JTokenWriter();
+			Game.Universe.Serialize(universe, SerializeLevel.Minimum);
+			Game.Universe.Deserialize(universe.Token);
+			Assert.Single(Game.Universe.Religions);
 		}
 
 		[Fact]

@@ -26,6 +26,10 @@ namespace Empires.Client.AI
         /// </summary>
         readonly AutoResetEvent endTurn = new AutoResetEvent(false);
         readonly ManualResetEvent reqIdentity = new ManualResetEvent(false);
+        /// <summary>
+        /// The server's reason for refusing the identity; null until a refusal arrives.
+        /// </summary>
+        string identityRefusal;
 
         internal readonly Queues         queues;
         internal readonly Units          units;
@@ -52,8 +56,8 @@ namespace Empires.Client.AI
         }
 
         /// <summary>
-        /// Blocks the calling thread until the server confirms the identity; a rejection throws on
-        /// the message thread instead, so this wait does not return.
+        /// Blocks the calling thread until the server answers; a refusal throws here as well as on
+        /// the message thread.
         /// </summary>
         public void Identify()
         {
@@ -69,9 +73,7 @@ namespace Empires.Client.AI
                     writer.WriteEndObject();
                     writer.Flush();
 
-                    // GetBuffer returns the whole backing array, which can be longer than the
-                    // written bytes; the receiver must rely on the BSON length prefix.
-                    var buffer = stream.GetBuffer();
+                    var buffer = stream.ToArray();
                     Program.Connection.Send(buffer);
                 }
             }
@@ -80,6 +82,8 @@ namespace Empires.Client.AI
             // Dispose disposes it again later.
             reqIdentity.WaitOne();
             reqIdentity.Dispose();
+            if (identityRefusal != null)
+                throw new EmpiresException($"Failed to set identity: {identityRefusal}");
         }
 
         /// <summary>
@@ -93,6 +97,8 @@ namespace Empires.Client.AI
             {
                 string text = (string) root["Text"];
                 Debug.Error(text);
+                identityRefusal = text;
+                reqIdentity.Set();
                 throw new EmpiresException($"Failed to set identity: {text}");
             }
 

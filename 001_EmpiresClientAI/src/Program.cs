@@ -81,7 +81,7 @@ namespace Empires.Client.AI
                 // When the DebugHashFail parameter is set, the full state is also saved per turn
                 // for comparison with the server's copy.
                 if((bool)Game.Parameters["DebugHashFail"])
-                    Game.Save($@"HashFail\{Game.TurnCount}.client",
+                    Game.Save($@"HashFail\{Game.TurnCount}.client.json",
                         Formatting.Indented,
                         SerializeLevel.Detailed,
                         CompressionLevel.NoCompression);
@@ -186,7 +186,7 @@ namespace Empires.Client.AI
                     writer.WriteEndObject();
                     writer.Flush();
 
-                    var buffer = stream.GetBuffer();
+                    var buffer = stream.ToArray();
                     conn.Send(buffer);
                 }
             }
@@ -215,7 +215,7 @@ namespace Empires.Client.AI
                     writer.WriteEndObject();
                     writer.Flush();
 
-                    var buffer = stream.GetBuffer();
+                    var buffer = stream.ToArray();
                     conn.Send(buffer);
                 }
             }

@@ -146,9 +146,8 @@ namespace Empires.Core
                 throw new EmpiresException("Unable to add " + type.Name + ".");
             }
 
-            // Ids grow from the last item rather than the highest one, so after reordering a lower
-            // id can be reused; the invariant only requires ids unique within the queue.
-            int id = this.items.Count == 0 ? 1 : this.items.Last().Id + 1;
+            // Ids grow from the highest one, so they stay unique within the queue after reordering.
+            int id = this.items.Count == 0 ? 1 : this.items.Max(i => i.Id) + 1;
             var item = new Item(this, id, type, type.UnitsRequired(this.Owner));
             this.items.Add(item);
 

@@ -276,7 +276,7 @@ namespace Empires.Core
             Contract.Requires<ArgumentNullException>(h != null);
 
             foreach (KeyValuePair<Empire, Relation> pair in relations
-                .OrderBy(pair => pair.Key.Name))
+                .OrderBy(pair => pair.Key.Name).ThenBy(pair => pair.Value.Name))
             {
                 h.Update(pair.Key.Name);
                 h.Update(pair.Value.Name);

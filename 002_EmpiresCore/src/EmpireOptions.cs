@@ -19,7 +19,7 @@ namespace Empires.Core
         /// A sorted dictionary keeps keys in ordinal-comparer order, so serialisation and hashing
         /// visit options in the same order on every copy of the game.
         /// </summary>
-        private readonly SortedDictionary<string, string> options = new SortedDictionary<string, string>();
+        private readonly SortedDictionary<string, string> options = new SortedDictionary<string, string>(System.StringComparer.Ordinal);
 
         /// <summary>
         /// Initialises a new instance of the <see cref="EmpireOptions"/> class.

@@ -561,7 +561,7 @@ namespace Empires.Core
 			}
 
 			// We use json as the serialization format //
-			using (var stream = new FileStream(path + ".json", FileMode.Create, FileAccess.Write))
+			using (var stream = new FileStream(path, FileMode.Create, FileAccess.Write))
 			{
 				// The gzip wrapper is used even at NoCompression, so every save is a gzip stream.
 				// LoadSave always decompresses to match.
@@ -601,6 +601,8 @@ namespace Empires.Core
 				w.WriteValue(unitIdCounter);
 				w.WritePropertyName("UnitGroupIdCounter");
 				w.WriteValue(unitGroupIdCounter);
+				w.WritePropertyName("TeamIdCounter");
+				w.WriteValue(teamIdCounter);
 				
 				// Victory conditions //
 				w.WritePropertyName("VictoryConditions");
@@ -698,6 +700,7 @@ namespace Empires.Core
 			// Id counters //
 			GameResources.Read(root, "UnitIdCounter", out unitIdCounter, 0);
 			GameResources.Read(root, "UnitGroupIdCounter", out unitGroupIdCounter, 0);
+			GameResources.Read(root, "TeamIdCounter", out teamIdCounter, 0);
 
 			// Read victory conditions //
 			IReadOnlyList<VictoryCondition> victor;

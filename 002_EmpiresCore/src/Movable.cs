@@ -303,8 +303,7 @@ namespace Empires.Core
 
             public void MoveBestToClosed()
             {
-                // SortedSet compares by Fitness only, so two members with equal fitness count as
-                // duplicates and the later one is never added.
+                // SortedSet orders by Fitness, then by tile, so the lowest fitness comes first.
                 current = open.Min;
                 closed.Add(current);
                 closedTiles.Add(current.Tile);

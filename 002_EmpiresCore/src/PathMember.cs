@@ -32,7 +32,13 @@ namespace Empires.Core
         static readonly double Sqrt2 = Math.Sqrt(2);
 
         [Pure]
-        public int CompareTo(PathMember other) { return Fitness.CompareTo(other.Fitness); }
+        public int CompareTo(PathMember other)
+        {
+            // Equal fitness is common, so the tile breaks the tie; otherwise a sorted set keeps
+            // only one of the members.
+            int byFitness = Fitness.CompareTo(other.Fitness);
+            return byFitness != 0 ? byFitness : Tile.Index.CompareTo(other.Tile.Index);
+        }
 
         [Pure]
         double TileCost(Movable movable)

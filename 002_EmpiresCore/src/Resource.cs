@@ -37,8 +37,9 @@ namespace Empires.Core
         public static ResourceDictionary Minus(IReadOnlyDictionary<Resource, int> left, IReadOnlyDictionary<Resource, int> right)
         {
             var clone = new ResourceDictionary();
-            // Only keys of right are visited; since ResourceDictionary always holds every
-            // resource, resources missing from right end up as 0 in the result.
+            // The result starts as left, so resources missing from right keep left's amount.
+            foreach (var pair in left)
+                clone[pair.Key] = pair.Value;
             foreach (var pair in right)
             {
                 if (left[pair.Key] >= right[pair.Key])
@@ -58,10 +59,12 @@ namespace Empires.Core
         public static ResourceDictionary Add(IReadOnlyDictionary<Resource, int> left, IReadOnlyDictionary<Resource, int> right)
         {
             var clone = new ResourceDictionary();
+            foreach (var pair in left)
+                clone[pair.Key] = pair.Value;
             foreach (var pair in right)
             {
                 // Sums use plain int arithmetic with no overflow check.
-                clone[pair.Key] = left[pair.Key] + right[pair.Key];
+                clone[pair.Key] += pair.Value;
             }
             return clone;
         }

@@ -830,8 +830,9 @@ namespace Empires.Core
                 values.PlusEquals(tile.Values);
             }
 
-            // Start with location.
-            defenceValue = location.DefenceValue();
+            // Start with location. The sum is the most defence the city can have now; damage it
+            // has taken stays, and RecoverDefenceEndTurn restores it.
+            int maximumDefence = location.DefenceValue();
 
             // Names for multiplication / percent: (From Freecol, https://sourceforge.net/p/freecol/)
             //  * Bonus.              Yields.
@@ -850,9 +851,10 @@ namespace Empires.Core
                     {
                         values.CheckedPlusEquals(this, building.Values);
                         percentile.CheckedPlusEquals(this, building.PercentageValues);
-                        defenceValue += building.Defence;
+                        maximumDefence += building.Defence;
                     }
                 }
+                defenceValue = Math.Min(defenceValue, maximumDefence);
 
                 // Enlisted specialists.
                 foreach (var specialist in enlisted)

@@ -68,7 +68,7 @@ namespace Empires.Core
             Contract.Requires<ArgumentNullException>(to != null, "to");
 
             // Ownership moves straight to the receiver. Whether the sender still owns the tile is
-            // only checked by CanPerform when the item is added.
+            // checked by CanPerform when the item is added and again when the trade is accepted.
             tile.Owner = to;
         }
 

@@ -25,10 +25,10 @@ namespace Empires.Core
 
             this.from = from;
             this.to = to;
-            // Both sides belong to this trade and check their items against the same From and To,
-            // in that direction.
+            // Both sides belong to this trade; offered items go from From to To, requested items
+            // from To to From.
             this.offering = new TradeContents(this);
-            this.requesting = new TradeContents(this);
+            this.requesting = new TradeContents(this, true);
         }
 
         #region Properties
@@ -62,8 +62,11 @@ namespace Empires.Core
         /// </summary>
         public void Accept()
         {
-            // The offered items run before the requested items. Each side runs its own items in
-            // the order they were added, and nothing is undone if an item throws partway.
+            // Every item is checked again first, so a trade that can no longer be performed moves
+            // nothing. The offered items run before the requested items, each side in the order
+            // they were added.
+            if (!offering.CanAccept() || !requesting.CanAccept())
+                throw new EmpiresException("The trade can no longer be performed.");
             offering.Accept();
             requesting.Accept();
         }

@@ -19,15 +19,23 @@ namespace Empires.Core
         /// Initializes a new TradeContents with an empty collection of items.
         /// </summary>
         /// <param name="trade">The parent trade object.</param>
-        public TradeContents(Trade trade)
+        /// <param name="requested">Whether these are the items the trade asks of its To empire.</param>
+        public TradeContents(Trade trade, bool requested = false)
         {
             // Each side keeps a link to its trade so that items are checked against the trade's
-            // From and To empires.
+            // From and To empires, in the direction its items go.
             Contract.Requires<ArgumentNullException>(trade != null, "trade");
 
             this.items = new List<ITradeItem>();
             this.trade = trade;
+            this.requested = requested;
         }
+
+        /// <summary>The empire that gives these items.</summary>
+        Empire Giver => requested ? trade.To : trade.From;
+
+        /// <summary>The empire that receives these items.</summary>
+        Empire Receiver => requested ? trade.From : trade.To;
 
         /// <summary>
         /// Adds an item to the TradeContents.
@@ -39,7 +47,7 @@ namespace Empires.Core
 
             // An item is refused, with an exception, when it cannot be done now or an equal item
             // (by SameAs) is already listed. Duplicates never enter the list through Add.
-            if (item.CanPerform(trade.From, trade.To) && !Contains(item))
+            if (item.CanPerform(Giver, Receiver) && !Contains(item))
                 items.Add(item);
             else throw new EmpiresException("Cannot offer the item: "+item+".");
         }
@@ -76,11 +84,15 @@ namespace Empires.Core
         /// </summary>
         internal void Accept()
         {
-            // Items run in the order they were added. They are not checked again here, so a
-            // condition that has changed since Add is not caught.
+            // Items run in the order they were added; Trade.Accept has checked them again first.
             foreach (var item in items)
-                item.Perform(trade.From, trade.To);
+                item.Perform(Giver, Receiver);
         }
+
+        /// <summary>
+        /// Whether every item can still be performed, as conditions may have changed since Add.
+        /// </summary>
+        internal bool CanAccept() => items.All(item => item.CanPerform(Giver, Receiver));
 
         #region IDeserializable Members
 
@@ -177,6 +189,7 @@ namespace Empires.Core
         #region Fields
 
         readonly Trade trade;        
+        readonly bool requested;
         readonly List<ITradeItem> items;
 
         #endregion

@@ -573,7 +573,9 @@ namespace Empires.Core
                 Tile nextToAttackLocation = path[path.Count - 2].Tile;
                 if (!ReferenceEquals(nextToAttackLocation, Location))
                 {
-                    Move(nextToAttackLocation);
+                    // An approach that stops short leaves the target out of reach.
+                    if (!Move(nextToAttackLocation))
+                        return false;
                 }
             }
 

@@ -111,7 +111,7 @@ namespace Empires.Core {
     #region ////////////////////////////////////////////////////////////////////////// Remove
     public void Remove(Unit unit) {
       if (unit.Group == this) {
-        if (CarryingMembers.Contains(unit))
+        if (unit.UnitsCarrying.Count > 0)
           throw new EmpiresException(
               "This unit is carrying other units, so cannot be removed from the group.");
         members.Remove(unit);
@@ -222,10 +222,9 @@ namespace Empires.Core {
           Location = stoppedOn.Tile;
         }
         else { //Unit was stopped, so this group stops here.
-          if (stoppedOn != null) { //If it is null, the group fails to move at all.
-            foreach (Unit unit in members)
-              unit.Location = stoppedOn.Tile;
-          }
+          //If it is null, the group fails to move at all, and units that moved go back.
+          foreach (Unit unit in members)
+            unit.Location = stoppedOn != null ? stoppedOn.Tile : from;
           break;
         }
       }

@@ -488,7 +488,6 @@ namespace Empires.Core
       Contract.Ensures(Contract.Exists(worlds, w => w.Name == name));
 
       var world = new World(name);
-      worlds.Add(world);
 
       // For example, location "data" and map "earth" read data/Maps/earth.json.
       using (var mapFile = System.IO.File.OpenText(Path.Combine(location, "Maps", map + ".json")))
@@ -501,6 +500,8 @@ namespace Empires.Core
         world.WorldMap.Deserialize(mapData);
         world.WorldMap.UpdateAllTileValues();
       }
+      // Registered only once its map has loaded, so a missing or malformed file leaves no world.
+      worlds.Add(world);
     }
 
     public void LoadMap(string location, string map)
@@ -579,9 +580,10 @@ namespace Empires.Core
     {
       Contract.Requires<ArgumentNullException>(root != null);
 
-      // Worlds and empires are cleared before reading; the religions list is not cleared here.
+      // Worlds, empires and religions are cleared before reading.
       worlds.Clear();
       empires.Clear();
+      religions.Clear();
 
       var worldsToken = root["Worlds"];
       var empiresToken = root["Empires"];

@@ -431,11 +431,13 @@ namespace Empires.Core
                 tile.Deserialize(t);
             });
 
-            // Rebuilds rivers and counts the way AddRiver does, but raises no events.
+            // Rebuilds rivers and counts the way AddRiver does, but raises no events. A tile that
+            // is the A end of several rivers lists their B ends in an array.
             foreach (var jrp in ((JObject)root["Rivers"]).Properties())
+            foreach (var b in jrp.Value is JArray ? jrp.Value.Values<string>() : new[] { (string)jrp.Value })
             {
                 var t1 = Get(jrp.Name);
-                var t2 = Get((string)jrp.Value);
+                var t2 = Get(b);
                 rivers.Add(RiverKey.Create(t1, t2));
 
                 int count;
@@ -475,12 +477,15 @@ namespace Empires.Core
 
             w.WritePropertyName("Rivers");
             w.WriteStartObject();
-            // Each river is written as a property named after its A tile whose value is B's name,
-            // the shape Deserialize reads back.
-            foreach (var key in rivers)
+            // Each A tile is written as a property whose value is B's name, or an array of B names
+            // where the tile is the A end of several rivers, the shape Deserialize reads back.
+            foreach (var group in rivers.GroupBy(key => key.A))
             {
-                w.WritePropertyName(key.A.Name);
-                w.WriteValue(key.B.Name);
+                w.WritePropertyName(group.Key.Name);
+                if (group.Count() == 1)
+                    w.WriteValue(group.Single().B.Name);
+                else
+                    new JArray(group.Select(key => key.B.Name)).WriteTo(w);
             }
             w.WriteEndObject();
 

@@ -75,7 +75,7 @@ namespace Empires.Networking
         {
             if (newLength > this.buffer.Length)
             {
-                int offset = newLength % Environment.SystemPageSize;
+                int offset = (Environment.SystemPageSize - newLength % Environment.SystemPageSize) % Environment.SystemPageSize;
                 newLength += offset;
 
                 Core.Debug.Info("Resized from {0} to {1} ({2} added to align on page size)", this.buffer.Length, newLength, offset);

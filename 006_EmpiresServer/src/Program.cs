@@ -58,7 +58,7 @@ namespace Empires.Server {
                 gameHashes [Game.TurnCount] = currentHash;
 
                 if ((bool) Game.Parameters ["DebugHashFail"]) {
-                    Game.Save ($@"HashFail\{Game.TurnCount}.server", Formatting.Indented, SerializeLevel.Detailed, System.IO.Compression.CompressionLevel.NoCompression);
+                    Game.Save ($@"HashFail\{Game.TurnCount}.server.json", Formatting.Indented, SerializeLevel.Detailed, System.IO.Compression.CompressionLevel.NoCompression);
                 }
             });
 
@@ -204,7 +204,7 @@ namespace Empires.Server {
                     bw.WriteEndObject ();
 
                     bw.Flush ();
-                    var buffer = ms.GetBuffer ();
+                    var buffer = ms.ToArray ();
                     conn.SendTo (socket, buffer);
                 }
             } catch (Exception ex) {
@@ -219,6 +219,9 @@ namespace Empires.Server {
                     //Result
                     bw.WritePropertyName ("Result");
                     bw.WriteValue (false);
+                    //Name, the empire asked for, so the client finds the AI that asked
+                    bw.WritePropertyName ("Name");
+                    bw.WriteValue ((String) root ["Empire"]);
                     //Text
                     bw.WritePropertyName ("Text");
                     bw.WriteValue (ex.Message);
@@ -226,7 +229,7 @@ namespace Empires.Server {
                     bw.WriteEndObject ();
 
                     bw.Flush ();
-                    var buffer = ms.GetBuffer ();
+                    var buffer = ms.ToArray ();
                     conn.SendTo (socket, buffer);
                 }
             }
@@ -249,7 +252,7 @@ namespace Empires.Server {
                 bw.WriteEndObject ();
 
                 bw.Flush ();
-                var buffer = ms.GetBuffer ();
+                var buffer = ms.ToArray ();
                 conn.SendTo (socket, buffer);
             }
         }
@@ -259,7 +262,7 @@ namespace Empires.Server {
             var hashVal = (String) root ["Hash"];
 
             if (gameHashes [hashTurn] != hashVal) {
-                Debug.Error ("Hash received from {0} is not as expected at {1}:\r\nOur Hash: {2}\r\nTheir Hash: {3}", hashTurn, socket.LocalEndPoint, gameHashes [hashTurn], hashVal);
+                Debug.Error ("Hash received from {0} is not as expected at {1}:\r\nOur Hash: {2}\r\nTheir Hash: {3}", socket.RemoteEndPoint, hashTurn, gameHashes [hashTurn], hashVal);
                 File.Create ($@"HashFail\{hashTurn}.failed").Dispose ();
             }
         }

@@ -290,7 +290,7 @@ namespace Empires.Utils.WPF
 						images.Add(riverImages["Bottom"]);
 				}
 				
-				if(Game.CurrentEmpire != null)
+				if(enableFOW && Game.CurrentEmpire != null)
 				{
 				// Improvements and units are shown only on cells that are currently visible. Cells
 				// that were seen once get only the fog overlay above their terrain.

@@ -86,6 +86,10 @@ namespace Empires.Client.AI.Thinking
 
         public void Decide()
         {
+            // Settlers that are gone, destroyed or no longer owned, stop being tracked.
+            foreach(var u in unitDestinations.Keys.Except(Settlers).ToArray())
+                unitDestinations.Remove(u);
+
             // Figure out if we've gained a unit
             Unit[] newUnits     = Settlers.Except(unitDestinations.Keys).ToArray();
             foreach(var u in newUnits)
@@ -129,12 +133,12 @@ namespace Empires.Client.AI.Thinking
                     if(type != null)
                     {
                         Program.Sender.Send(queue, "AddItem", type);
+                        queuedSettlers++;
                     }
 
                     // Cleared even when no settler type is available, so the request is dropped
                     // instead of repeated every turn.
                     trainSettler = false;
-                    queuedSettlers++;
                 }
             }
 

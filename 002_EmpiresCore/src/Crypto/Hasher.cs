@@ -292,7 +292,7 @@ namespace Empires.Core.Crypto
         [MethodImpl(MethodImplOptions.AggressiveInlining)]
         public void Final()
         {
-            HashFinal();
+            HashValue = HashFinal();
         }
     }
 }

@@ -34,8 +34,8 @@ namespace Empires.Core.Map
             //Generate seed tiles
             for (var i = 0; i < this.NumberOfContinentSeeds; i++)
             {
-                var col = this.rnd.Next(0, this.WorldMap.Width - 1);
-                var row = this.rnd.Next(0, this.WorldMap.Height - 1);
+                var col = this.rnd.Next(0, this.WorldMap.Width);
+                var row = this.rnd.Next(0, this.WorldMap.Height);
                 // Seed heights lie in [0.5, 1.0). For example, NextDouble 0.4 gives 0.5 + 0.2 =
                 // 0.7.
                 this.heightMap[row, col] = 0.5f + (float)this.rnd.NextDouble() * 0.5f;

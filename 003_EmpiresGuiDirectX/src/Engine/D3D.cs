@@ -358,7 +358,8 @@ namespace Empires.Gui.DirectX.Engine
             int width = clientRect.Width, height = clientRect.Height;
 
             // Every reference to the back buffer has to be released before ResizeBuffers, or the
-            // resize fails.
+            // resize fails: the view is unbound from the output merger, then disposed.
+            this.device.ImmediateContext.OutputMerger.SetTargets((RenderTargetView)null);
             this.renderTarget.Dispose();
 
             //Resize the swap chain

@@ -1,5 +1,6 @@
 using System;
 using System.Diagnostics.Contracts;
+using System.Globalization;
 using System.IO;
 using System.Text.RegularExpressions;
 using Empires.Gui.DirectX.Engine;
@@ -17,14 +18,20 @@ namespace Empires.Gui.DirectX.FontEngine {
         public ShaderResourceView Texture => texture;
 
         /// <summary>
-        /// The texture is loaded before the metrics file, so if the metrics fail to parse the
-        /// texture is already allocated and is only released by disposal.
+        /// The texture is loaded before the metrics file, so if the metrics fail to load the
+        /// texture is released before the exception leaves.
         /// </summary>
         public Font(D3D d3d, string fontFilename, string textureFilename) {
             Device device = d3d.Device;
             font = new FontType[95];
             texture = ShaderResourceView.FromFile(device, textureFilename);
-            LoadFontData(fontFilename);
+            try {
+                LoadFontData(fontFilename);
+            }
+            catch {
+                texture.Dispose();
+                throw;
+            }
         }
 
         public void Dispose() {
@@ -56,8 +63,8 @@ namespace Empires.Gui.DirectX.FontEngine {
                 string line;
                 while ((line = reader.ReadLine()) != null) {
                     string[] values = Regex.Split(line, " +");
-                    font[count].Left = float.Parse(values[values.Length - 3]);
-                    font[count].Right = float.Parse(values[values.Length - 2]);
+                    font[count].Left = float.Parse(values[values.Length - 3], CultureInfo.InvariantCulture);
+                    font[count].Right = float.Parse(values[values.Length - 2], CultureInfo.InvariantCulture);
                     font[count].Size = int.Parse(values[values.Length - 1]);
                     count++;
                     if (count == font.Length)

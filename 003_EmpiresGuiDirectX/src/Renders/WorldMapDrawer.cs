@@ -175,30 +175,31 @@ namespace Empires.Gui.DirectX.Renders
 
 						if (tileColourDirty)
 							dirtyTileColours = GetTileColours();
+
+						// Game events fire under the write lock, so clearing the flags while this
+						// read lock is held loses none: an event after the snapshots sets its flag
+						// again for the next frame.
+						unitsDirty = improvementsDirty = resourcesDirty = riversDirty = tileColourDirty = false;
 					}
 				}
 
 				if (!success)
 					return;
 
-				// A layer's flag is cleared only after its models are rebuilt. A non-null snapshot
-				// shows that its flag was set while the lock was held.
+				// A non-null snapshot shows that its flag was set while the lock was held.
 				if (dirtyUnits != null)
 				{
 					SetUpBitmapsHelper(d3d, dirtyUnits, unitsModels);
-					unitsDirty = false;
 				}
 
 				if (dirtyImprovements != null)
 				{
 					SetUpBitmapsHelper(d3d, dirtyImprovements, improvementsModels);
-					improvementsDirty = false;
 				}
 
 				if (dirtyResources != null)
 				{
 					SetUpBitmapsHelper(d3d, dirtyResources, resourcesModels);
-					resourcesDirty = false;
 				}
 
 				// Both river sets are filled together by GetRiverPositions, so checking both means
@@ -207,13 +208,11 @@ namespace Empires.Gui.DirectX.Renders
 				{
 					SetUpBitmapsHelper(d3d, "Assets\\Art\\Tiles\\River\\Horizontal.png", dirtyHorizontalRivers, riversModels, true, 256, 16);
 					SetUpBitmapsHelper(d3d, "Assets\\Art\\Tiles\\River\\Vertical.png", dirtyVerticalRivers, riversModels, false, 16, 256);
-					riversDirty = false;
 				}
 
 				if (dirtyTileColours != null)
 				{
 					SetUpBitmapsHelper(d3d, dirtyTileColours, tileColourModels);
-					tileColourDirty = false;
 				}
 			}
 		}
@@ -589,9 +588,9 @@ namespace Empires.Gui.DirectX.Renders
 			Vector3 pos = new Vector3();
 			foreach (Settlement settlement in world.Settlements.Except(settlementNames.Keys))
 			{
-				// Each sentence is registered under "Settlement" plus the settlement name, and
-				// removal uses that same name.
-				Sentence sentence = text.CreateSentence(d3d, "Settlement" + settlement.Name, Sentence.ScreenPosition.Game, 32);
+				// Each sentence is registered under "Settlement" plus the settlement's tile, which a
+				// rename does not change, and removal uses that same key.
+				Sentence sentence = text.CreateSentence(d3d, "Settlement" + settlement.Location.CompleteName, Sentence.ScreenPosition.Game, 32);
 
 				settlementNames.Add(settlement, sentence);
 				GetTilePosition(settlement.Location, ref pos);
@@ -603,7 +602,7 @@ namespace Empires.Gui.DirectX.Renders
 			}
 			foreach (Settlement settlement in settlementNames.Keys.Except(world.Settlements).ToArray())
 			{
-				text.RemoveSentence("Settlement" + settlement.Name);
+				text.RemoveSentence("Settlement" + settlement.Location.CompleteName);
 				settlementNames.Remove(settlement);
 			}
 			foreach (KeyValuePair<Settlement, Sentence> pair in settlementNames)

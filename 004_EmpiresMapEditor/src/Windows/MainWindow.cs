@@ -209,19 +209,30 @@ namespace Empires.MapEditor.Windows
 
             if (d.ShowDialog(this) == true)
             {
-                Filename = d.FileName;
-
-                using (StreamReader sr = File.OpenText(Filename))
-                using (JsonTextReader jr = new JsonTextReader(sr))
+                // A file that is not a map is reported, and the current map stays.
+                try
                 {
-                    var jobj = JObject.Load(jr);
+                    using (StreamReader sr = File.OpenText(d.FileName))
+                    using (JsonTextReader jr = new JsonTextReader(sr))
+                    {
+                        var jobj = JObject.Load(jr);
 
-                    // The map object is created from the same JSON it is then filled from, so the
-                    // loaded type decides which map class is used.
-                    map = World.CreateWorldMap(null, jobj);
+                        // The map object is created from the same JSON it is then filled from, so
+                        // the loaded type decides which map class is used.
+                        var loaded = World.CreateWorldMap(null, jobj);
 
-                    map.Deserialize(jobj);
+                        loaded.Deserialize(jobj);
+                        map = loaded;
+                    }
                 }
+                catch (Exception ex)
+                {
+                    MessageBox.Show(ex.ToString());
+
+                    return;
+                }
+
+                Filename = d.FileName;
 
                 // The flag guards against selection handlers while the type text changes.
                 isChangingTile = true;
@@ -247,14 +258,13 @@ namespace Empires.MapEditor.Windows
                 // Configure save file dialog box 
                 var d = new SaveFileDialog();
                 d.FileName = Filename;
-                d.DefaultExt = ".xml";
+                d.DefaultExt = ".json";
                 d.Filter = "JSON Map Files (.json)|*.json";
 
                 // Show save file dialog box
                 if (d.ShowDialog(this) == true)
                 {
-                    // SaveFile may append ".json", yet Filename keeps the name as chosen in the
-                    // dialog.
+                    // The dialog gives the name its ".json", so Filename is the file saved.
                     SaveFile(d.FileName);
 
                     Filename = d.FileName;
@@ -295,14 +305,9 @@ namespace Empires.MapEditor.Windows
             window.Activate();
             window.ShowDialog();
 
-            // The current map is dropped before the dialog result is checked, so cancelling leaves
-            // no active map, and a generator error leaves none either.
-            map = null;
-            
+            // Cancelling, or a generator error, keeps the current map.
             if (window.Process)
             {
-                Filename = "";
-
                 try
                 {
                     Generator = window.GetGenerator();
@@ -313,6 +318,8 @@ namespace Empires.MapEditor.Windows
 
                     return;
                 }
+
+                Filename = "";
 
                 map = Generator.Generate();
 
@@ -679,9 +686,9 @@ namespace Empires.MapEditor.Windows
                 if (result == MessageBoxResult.Yes)
                 {
                     Debug.Log(Debug.Type.Info, "Saving changes...");
-                    // After Yes, the window closes even if the save dialog is cancelled, since
-                    // Cancel is not set here.
+                    // A save dialog that is cancelled keeps the window open with its changes.
                     Save_Click(sender, null);
+                    e.Cancel = hasChanged;
                 }
                 else if (result == MessageBoxResult.Cancel)
                 {
@@ -689,8 +696,11 @@ namespace Empires.MapEditor.Windows
                 }
             }
 
+            // A close that Cancel keeps open keeps logging too.
+            if (e.Cancel)
+                return;
+
             Debug.Log(Debug.Type.Info, "Closing GUI.");
-            // Logging stops on every close attempt, even one that Cancel keeps open.
             Debug.StopLogging();
         }
     }

@@ -78,58 +78,82 @@ namespace Empires.Networking.Connection
                 Core.Debug.Network("\t{0}", ipAddr);
             }
 
-            IPAddress address = ipHostInfo.AddressList.FirstOrDefault(ip => ip.AddressFamily == AddressFamily.InterNetworkV6) ??
-                ipHostInfo.AddressList.FirstOrDefault(ip => ip.AddressFamily == AddressFamily.InterNetwork);
-
-
-            if (address == null)
+            // IPv6 addresses are tried first, then IPv4, until one connects.
+            foreach (IPAddress address in ipHostInfo.AddressList.Where(ip => ip.AddressFamily == AddressFamily.InterNetworkV6)
+                .Concat(ipHostInfo.AddressList.Where(ip => ip.AddressFamily == AddressFamily.InterNetwork)))
             {
-                throw new Exception(string.Format("Unable to find a valid address to connect to {0}:{1}.", host, port));
+                var socket = new Socket(address.AddressFamily, SocketType.Stream, ProtocolType.Tcp);
+
+                try
+                {
+                    socket.Connect(address, port);
+                }
+                catch (SocketException e)
+                {
+                    Core.Debug.Network("\t{0}: {1}", address, e.Message);
+                    socket.Close();
+                    continue;
+                }
+
+                this.sender = socket;
+
+                this.sender.BeginReceive(buffer, 0, BufferSize, SocketFlags.None, ReceiveCallback, null);
+                return;
             }
 
-            this.sender = new Socket(address.AddressFamily, SocketType.Stream, ProtocolType.Tcp);
-
-            this.sender.Connect(address, port);
-
-            this.sender.BeginReceive(buffer, 0, BufferSize, SocketFlags.None, ReceiveCallback, null);
+            throw new Exception(string.Format("Unable to find a valid address to connect to {0}:{1}.", host, port));
         }
 
         // Tcp is a stream so will often receive one endcode per call, so parse message
         private void ReceiveCallback(IAsyncResult ar)
         {
-            int received = this.sender.EndReceive(ar);
+            // A link that is disposed or dropped ends the receiving, not the process.
+            try
+            {
+                int received = this.sender.EndReceive(ar);
 
-            if(received > 0)
-            {
-                this.stream.Append(this.buffer, 0, received);
-            }
-            else
-            {
-                return;
-            }
-            
-            if (EndsWithFrame(this.stream.Buffer, this.stream.Length))
-            {
-                foreach (ArraySegment<byte> part in Frames(this.stream.Buffer, this.stream.Length))
+                if(received > 0)
                 {
-                    JObject element;
-
-                    using (var mem = new MemoryStream(part.Array, part.Offset, part.Count, false))
-                    using (var reader = new BsonReader(mem))
+                    this.stream.Append(this.buffer, 0, received);
+                }
+                else
+                {
+                    // The server closed the link, so this side closes too.
+                    Dispose();
+                    return;
+                }
+                
+                if (EndsWithFrame(this.stream.Buffer, this.stream.Length))
+                {
+                    foreach (ArraySegment<byte> part in Frames(this.stream.Buffer, this.stream.Length))
                     {
-                        element = JObject.Load(reader);
+                        JObject element;
+
+                        using (var mem = new MemoryStream(part.Array, part.Offset, part.Count, false))
+                        using (var reader = new BsonReader(mem))
+                        {
+                            element = JObject.Load(reader);
+                        }
+
+                        if (this.MessageReceived != null)
+                        {
+                            this.MessageReceived(this.sender, new ReceivedMessageEventArgs(element));
+                        }
                     }
 
-                    if (this.MessageReceived != null)
-                    {
-                        this.MessageReceived(this.sender, new ReceivedMessageEventArgs(element));
-                    }
+                    this.stream.Clear();
                 }
 
-                this.stream.Clear();
+                this.sender.BeginReceive(buffer, 0, BufferSize, SocketFlags.None, ReceiveCallback, null);
             }
-
-            this.sender.BeginReceive(buffer, 0, BufferSize, SocketFlags.None, ReceiveCallback, null);
+            catch (Exception e)
+            {
+                if (!this.disposed)
+                {
+                    Core.Debug.Error(e.ToString());
+                    Dispose();
+                }
+            }
         }
 
         public void Send(byte[] byteData)
@@ -154,7 +178,14 @@ namespace Empires.Networking.Connection
 
         private void SendCallback(IAsyncResult ar)
         {
-            this.sender.EndSend(ar);
+            try
+            {
+                this.sender.EndSend(ar);
+            }
+            catch (Exception e)
+            {
+                Core.Debug.Error(e.ToString());
+            }
         }
 
         public void Dispose()

@@ -43,7 +43,7 @@ namespace Empires.Networking.Connection {
         #region Private fields
         private Socket listener;
         private const int ListenerBackLog = 32;
-        private readonly ConcurrentBag<Socket> connectedSockets = new ConcurrentBag<Socket>();
+        private readonly ConcurrentDictionary<Socket, ConnState> connectedSockets = new ConcurrentDictionary<Socket, ConnState>();
         private bool disposed;
         #endregion
 
@@ -74,7 +74,7 @@ namespace Empires.Networking.Connection {
                 if(s != null) {
                     Debug.Network("Client ({0}) Connected!", s.RemoteEndPoint);
                     var state = new ConnState(s);
-                    connectedSockets.Add(s);
+                    connectedSockets.TryAdd(s, state);
                     if(ClientConnected != null)
                         ClientConnected(s, EventArgs.Empty);
                     s.BeginReceive(state.Buffer, 0, ConnState.BufferSize, SocketFlags.None, ReceiveCallback, state);
@@ -88,33 +88,56 @@ namespace Empires.Networking.Connection {
         private void ReceiveCallback(IAsyncResult ar) {
             var state = (ConnState)ar.AsyncState;
             Socket destSocket = state.WorkSocket;
-            int received = destSocket.EndReceive(ar);
-            if(received > 0) {
-                state.Stream.Append(state.Buffer, 0, received);
-            }
-            else {
-                return;
-            }
-
-            if(EndsWithFrame(state.Stream.Buffer, state.Stream.Length)) {
-                foreach(ArraySegment<byte> frame in Frames(state.Stream.Buffer, state.Stream.Length)) {
-                    JObject o;
-                    using(MemoryStream s = new MemoryStream(frame.Array, frame.Offset, frame.Count, false))
-                    using(BsonReader r = new BsonReader(s))
-                        o = JObject.Load(r);
-
-                    if(MessageReceived != null)
-                        MessageReceived(destSocket, new ReceivedMessageEventArgs(o));
+            // A reset connection or a frame that is not BSON drops this client, not the server.
+            try {
+                int received = destSocket.EndReceive(ar);
+                if(received > 0) {
+                    state.Stream.Append(state.Buffer, 0, received);
                 }
-                state.Stream.Clear();
+                else {
+                    Drop(destSocket);
+                    return;
+                }
+
+                if(EndsWithFrame(state.Stream.Buffer, state.Stream.Length)) {
+                    foreach(ArraySegment<byte> frame in Frames(state.Stream.Buffer, state.Stream.Length)) {
+                        JObject o;
+                        using(MemoryStream s = new MemoryStream(frame.Array, frame.Offset, frame.Count, false))
+                        using(BsonReader r = new BsonReader(s))
+                            o = JObject.Load(r);
+
+                        if(MessageReceived != null)
+                            MessageReceived(destSocket, new ReceivedMessageEventArgs(o));
+                    }
+                    state.Stream.Clear();
+                }
+                destSocket.BeginReceive(state.Buffer, 0, ConnState.BufferSize, SocketFlags.None, ReceiveCallback, state);
             }
-            destSocket.BeginReceive(state.Buffer, 0, ConnState.BufferSize, SocketFlags.None, ReceiveCallback, state);
+            catch(Exception e) {
+                Debug.Error(e.ToString());
+                Drop(destSocket);
+            }
+        }
+
+        /// <summary>
+        /// Closes a client's socket and forgets it, so broadcasts no longer reach it.
+        /// </summary>
+        private void Drop(Socket socket) {
+            ConnState state;
+            connectedSockets.TryRemove(socket, out state);
+            socket.Close();
         }
 
         public void SendToAll(byte[] byteData) {
             Contract.Requires<ArgumentNullException>(byteData != null, "byteData");
-            foreach(Socket s in connectedSockets) {
-                SendTo(s, byteData);
+            foreach(Socket s in connectedSockets.Keys) {
+                // One client that has gone does not keep the others from the message.
+                try {
+                    SendTo(s, byteData);
+                }
+                catch(Exception e) {
+                    Debug.Error(e.ToString());
+                }
             }
         }
 
@@ -128,7 +151,12 @@ namespace Empires.Networking.Connection {
 
         private void SendCallback(IAsyncResult ar) {
             Socket handler = (Socket)ar.AsyncState;
-            handler.EndSend(ar);
+            try {
+                handler.EndSend(ar);
+            }
+            catch(Exception e) {
+                Debug.Error(e.ToString());
+            }
         }
 
         public void Dispose() {
@@ -144,7 +172,9 @@ namespace Empires.Networking.Connection {
                 if(disposing) {
                     if(listener != null) {
                         try {
-                            listener.Shutdown(SocketShutdown.Both);
+                            // A listening socket is not connected, and Shutdown would throw.
+                            if(listener.Connected)
+                                listener.Shutdown(SocketShutdown.Both);
                             listener.Close();
                             listener = null;
                         }
@@ -154,8 +184,9 @@ namespace Empires.Networking.Connection {
                     }
 
                     while(!connectedSockets.IsEmpty) {
-                        Socket s;
-                        if(!connectedSockets.TryTake(out s))
+                        Socket s = connectedSockets.Keys.FirstOrDefault();
+                        ConnState state;
+                        if(s == null || !connectedSockets.TryRemove(s, out state))
                             continue;
                         if(s != null) {
                             try {

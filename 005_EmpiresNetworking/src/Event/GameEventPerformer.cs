@@ -14,7 +14,7 @@ using Empires.Core.Event;
 namespace Empires.Networking.Event {
     public static class GameEventPerformer {
         #region Fields
-        private static readonly Dictionary<KeyValuePair<Type, string>, MethodInfo> MethodCache = new Dictionary<KeyValuePair<Type, string>, MethodInfo>(); // (type, methodName) -> MethodInfo
+        private static readonly Dictionary<KeyValuePair<Type, string>, MethodInfo> MethodCache = new Dictionary<KeyValuePair<Type, string>, MethodInfo>(); // (type, methodName(argTypes)) -> MethodInfo
         private static readonly Dictionary<KeyValuePair<Type, string>, PropertyInfo> PropertyCache = new Dictionary<KeyValuePair<Type, string>, PropertyInfo>(); // (type, propertyName) -> PropertyInfo
         #endregion
 
@@ -30,7 +30,8 @@ namespace Empires.Networking.Event {
         }
 
         private static MethodInfo GetMethodInfo(GameEvent e, Type objType, object[] args) {
-            var key = KeyValuePair.Create(objType, e.Name);
+            // Overloads differ by their arguments' types, so those are part of the key.
+            var key = KeyValuePair.Create(objType, e.Name + "(" + string.Join(",", args.Select(arg => arg?.GetType().FullName)) + ")");
             MethodInfo m;
             if(!MethodCache.TryGetValue(key, out m)) {
                 MethodInfo[] methods = objType.GetMethods();

@@ -8,8 +8,9 @@ namespace Empires.Utils.WPF.Controls
 	{
 		protected override void OnPreviewTextInput(TextCompositionEventArgs e)
 		{
-			// Input is accepted only if appending it to the current text still parses as an int.
-			// The caret position and any selection are ignored.
+			// Input is accepted only if appending it to the current text still parses as an int, or
+			// is the lone sign that starts a negative one. The caret position and any selection
+			// are ignored.
 			e.Handled = !AreAllValidChars(e.Text);
 			base.OnPreviewTextInput(e);
 		}
@@ -18,7 +19,7 @@ namespace Empires.Utils.WPF.Controls
 		private bool AreAllValidChars(string str)
 		{
 			int i;
-			return int.TryParse(this.Text + str, out i);
+			return int.TryParse(this.Text + str, out i) || this.Text + str == "-";
 		}
 	}
 }

@@ -20,7 +20,13 @@ namespace Empires.Networking.Event.Receiver {
 
         private void ProcessEvents() {
             while(!token.IsCancellationRequested) {
-                GameEvent item = workQueue.Take();
+                GameEvent item;
+                try {
+                    item = workQueue.Take(token);
+                }
+                catch(System.OperationCanceledException) {
+                    return;
+                }
                 if(item == null) // Blocking collection returned nothing
                     continue;
 

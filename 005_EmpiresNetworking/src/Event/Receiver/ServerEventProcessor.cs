@@ -45,7 +45,7 @@ namespace Empires.Networking.Event.Receiver {
         #region Private methods
         protected override void Dispose(bool disposing) {
             if(!disposed) {
-                if(disposing) {
+                if(disposing && processingThread.ThreadState != ThreadState.Unstarted) {
                     processingThread.Abort();
                     processingThread.Join();
                 }
