@@ -165,5 +165,41 @@ namespace Empires.Tests
 			Color4 colour = GameEngine.Graphics.Text.GetSentence("FPS").Color;
 			Assert.Equal(count < 30 ? 0 : 1, colour.Green);
 		}
+
+		[Fact]
+		public void ASettlementsLabelFollowsItsRenameAndGoesWithIt()
+		{
+			var labels = (System.Collections.Generic.Dictionary<string, Empires.Gui.DirectX.Engine.Text.Sentence>)typeof(Empires.Gui.DirectX.Engine.Text)
+				.GetField("sentences", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(GameEngine.Graphics.Text);
+			Settlement carthage = TestGame.Capital(Game.Universe.GetEmpire("Carthage"));
+			carthage.Name = "Utica";
+			Frames(1);
+			Assert.Contains(labels.Values, label => label.Text == "Utica");
+
+			carthage.World.RemoveSettlement(carthage.Location);
+			Frames(1);
+			Assert.DoesNotContain(labels.Values, label => label.Text == "Utica");
+		}
+
+		[Fact]
+		public void TheFontReadsItsMetricsWhateverTheCulture()
+		{
+			System.Globalization.CultureInfo culture = System.Globalization.CultureInfo.CurrentCulture;
+			System.Globalization.CultureInfo.CurrentCulture = new System.Globalization.CultureInfo("de-DE");
+			try
+			{
+				using (var font = new Empires.Gui.DirectX.FontEngine.Font(GameEngine.Graphics.D3D, @"Assets\Font\fontdata.txt", @"Assets\Font\font.dds"))
+				{
+					var vertices = new TypeProvider.VertexType[6];
+					font.BuildVertexArray(vertices, "!", 0, 0);
+					// fontdata.txt: "33 ! 0.003180 0.007949 3"
+					Assert.Equal((0.003180f, 0.007949f), (vertices[0].Texture.X, vertices[1].Texture.X));
+				}
+			}
+			finally
+			{
+				System.Globalization.CultureInfo.CurrentCulture = culture;
+			}
+		}
 	}
 }

@@ -1,15 +1,21 @@
 using System;
 using System.Collections.Concurrent;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
 using System.Reflection;
+using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
 using Empires.Core;
 using Empires.Core.Event;
 using Empires.Networking;
 using Empires.Networking.Connection;
+using Empires.Networking.Event;
+using Empires.Networking.Event.Receiver;
 using Empires.Networking.Sender;
 using Newtonsoft.Json.Bson;
 using Newtonsoft.Json.Linq;
@@ -41,6 +47,57 @@ namespace Empires.Tests
 		}
 
 		static bool IsType(JObject message, string type) => (string)message["Type"] == type;
+
+		static readonly byte[] Frame = { (byte)'*', 1, (byte)'*', 2, (byte)'*', 3, (byte)'*', 4 };
+
+		/// <summary>
+		/// Sends a message on a bare socket and reads frames until the reply of that type; every
+		/// frame must be one whole BSON document, as long as its length prefix says.
+		/// </summary>
+		static JObject RawRequest(JObject message, string replyType)
+		{
+			using (var client = new TcpClient("localhost", 55555))
+			using (NetworkStream stream = client.GetStream())
+			{
+				var bson = new MemoryStream();
+				using (var writer = new BsonWriter(bson))
+					message.WriteTo(writer);
+				byte[] request = bson.ToArray().Concat(Frame).ToArray();
+				stream.Write(request, 0, request.Length);
+				stream.ReadTimeout = 60000;
+				var received = new List<byte>();
+				var buffer = new byte[65536];
+				while (true)
+				{
+					received.AddRange(buffer.Take(stream.Read(buffer, 0, buffer.Length)));
+					for (int end; (end = IndexOfFrame(received)) >= 0; received.RemoveRange(0, end + Frame.Length))
+					{
+						byte[] frame = received.Take(end).ToArray();
+						Assert.Equal(frame.Length, BitConverter.ToInt32(frame, 0));
+						using (var reader = new BsonReader(new MemoryStream(frame)))
+						{
+							JObject reply = JObject.Load(reader);
+							if (IsType(reply, replyType))
+								return reply;
+						}
+					}
+				}
+			}
+		}
+
+		static int IndexOfFrame(List<byte> bytes) =>
+			Enumerable.Range(0, Math.Max(0, bytes.Count - Frame.Length + 1)).Where(i => bytes.Skip(i).Take(Frame.Length).SequenceEqual(Frame)).DefaultIfEmpty(-1).First();
+
+		static ClientConnection Connect(int port)
+		{
+			var conn = new ClientConnection();
+			for (int attempt = 0; !conn.Connected; attempt++)
+			{
+				try { conn.Connect("localhost", port); }
+				catch (Exception) when (attempt < 20) { Thread.Sleep(200); }
+			}
+			return conn;
+		}
 
 		static string EventName(JObject message) => ((JObject)message["Event"]).Properties().First().Name;
 
@@ -77,6 +134,15 @@ namespace Empires.Tests
 					JObject unknown = Next(messages, m => IsType(m, "Identify-R"));
 					Assert.False((bool)unknown["Result"]);
 					Assert.Contains("Nobody", (string)unknown["Text"]);
+					// A frame that is not BSON drops that client, not the server.
+					using (var garbage = new TcpClient("localhost", 55555))
+					{
+						byte[] bytes = Encoding.ASCII.GetBytes("not a BSON document").Concat(Frame).ToArray();
+						garbage.GetStream().Write(bytes, 0, bytes.Length);
+						Thread.Sleep(500);
+					}
+					Assert.Equal("Nobody", (string)RawRequest(new JObject { ["Type"] = "Identify", ["Empire"] = "Nobody" }, "Identify-R")["Name"]);
+					Assert.NotNull(RawRequest(new JObject { ["Type"] = "RequestGame" }, "RequestGame-R")["Game"]);
 
 					// Events flow once the AI client holds every empire; they come back for each turn.
 					JObject endTurn = Next(messages, m => IsType(m, "GameEvent") && EventName(m) == "EndTurn");
@@ -84,6 +150,20 @@ namespace Empires.Tests
 					JObject held = Next(messages, m => IsType(m, "Identify-R"));
 					Assert.False((bool)held["Result"]);
 					Assert.Equal("Another user is already that empire", (string)held["Text"]);
+
+					// An AI client refused its empire says why and ends.
+					var refused = new ProcessStartInfo("mono", "AIClient.exe localhost 55555 Rome")
+					{
+						WorkingDirectory = folder, UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardInput = true,
+					};
+					refused.EnvironmentVariables["MONO_IOMAP"] = "all";
+					using (Process client = Process.Start(refused))
+					{
+						client.StandardInput.Close();
+						var said = client.StandardOutput.ReadToEndAsync();
+						Assert.True(client.WaitForExit(60000), "the refused AI client ends");
+						Assert.Contains("Failed to set identity: Another user is already that empire", said.Result);
+					}
 
 					TestGame.Load();
 					int settlements = 0, turn = 0;
@@ -151,6 +231,102 @@ namespace Empires.Tests
 				Assert.Contains(sent, e => e.name == "AddItem" && e.args["o"] is ResearchQueue && e.args["1"] is Technology);
 				// Every order is for something of the AI's own empire.
 				Assert.All(sent, e => Assert.Equal(rome, (Empire)(e.args["o"] as Empire ?? ((dynamic)e.args["o"]).Owner)));
+			}
+		}
+
+		[Fact]
+		public void TheAIStopsTrackingASettlerThatIsGone()
+		{
+			World world = TestGame.NewGame();
+			Empire rome = TestGame.Rome;
+			Unit settler = world.CreateUnit(NamedResource<UnitType>.Obtain("Settler"), rome, TestGame.Capital(rome).Location);
+			Assembly client = Assembly.LoadFrom(Path.Combine(TestGame.Folder, "AIClient.exe"));
+			object ai = Activator.CreateInstance(client.GetType("Empires.Client.AI.AI"), BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance, null, new object[] { rome }, null);
+			object expand = ai.GetType().GetField("expandEmpire", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(ai);
+			var tracked = (System.Collections.IDictionary)expand.GetType().GetField("unitDestinations", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(expand);
+			MethodInfo decide = expand.GetType().GetMethod("Decide");
+
+			decide.Invoke(expand, null);
+			Assert.True(tracked.Contains(settler));
+			world.RemoveUnit(settler);
+			decide.Invoke(expand, null);
+			Assert.False(tracked.Contains(settler));
+		}
+
+		[Fact]
+		public void AServerBroadcastsPastAClientThatLeftAndFreesItsPort()
+		{
+			TestGame.Load();
+			int port = 55900 + new Random().Next(300);
+			var received = new BlockingCollection<JObject>();
+			var heard = new BlockingCollection<JObject>();
+			var listener = new ServerConnection();
+			listener.MessageReceived += (o, e) => received.Add(e.Message);
+			Task.Run(() => listener.Listen(port));
+			using (ClientConnection left = Connect(port), staying = Connect(port))
+			{
+				staying.MessageReceived += (o, e) => heard.Add(e.Message);
+				left.Dispose();
+				Thread.Sleep(500);
+				for (int ping = 0; ping < 3; ping++)
+				{
+					var bson = new MemoryStream();
+					using (var writer = new BsonWriter(bson))
+						new JObject { ["Type"] = "Ping", ["Number"] = ping }.WriteTo(writer);
+					listener.SendToAll(bson.ToArray());
+					Assert.Equal(ping, (int)Next(heard, m => IsType(m, "Ping"), 10)["Number"]);
+				}
+				Send(staying, new JObject { ["Type"] = "Pong" });
+				Next(received, m => IsType(m, "Pong"), 10);
+			}
+			listener.Dispose();
+
+			using (var socket = new Socket(AddressFamily.InterNetworkV6, SocketType.Stream, ProtocolType.Tcp))
+			{
+				socket.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
+				socket.Bind(new IPEndPoint(IPAddress.IPv6Any, port));
+			}
+		}
+
+		[Fact]
+		public void AClientClosesWithItsLinkAndItsEventsStopOnCancel()
+		{
+			TestGame.Load();
+			int port = 56200 + new Random().Next(300);
+			var listener = new ServerConnection();
+			Task.Run(() => listener.Listen(port));
+			using (ClientConnection conn = Connect(port))
+			{
+				Thread.Sleep(300);
+				listener.Dispose();
+				for (int wait = 0; wait < 50 && conn.Connected; wait++)
+					Thread.Sleep(100);
+				Assert.False(conn.Connected);
+			}
+
+			var cts = new CancellationTokenSource();
+			var processor = new ClientEventProcessor(cts.Token);
+			Task run = Task.Run(() => processor.Run());
+			Thread.Sleep(300);
+			cts.Cancel();
+			Assert.True(run.Wait(5000), "the event loop ends on cancel");
+		}
+
+		public sealed class Overloaded
+		{
+			public string Taken;
+			public void Take(int value) => Taken = "int " + value;
+			public void Take(string value) => Taken = "string " + value;
+		}
+
+		[Fact]
+		public void EventsCallTheOverloadThatFitsTheirArguments()
+		{
+			var target = new Overloaded();
+			foreach (object value in new object[] { 3, "three" })
+			{
+				GameEventPerformer.PerformEvent(new GameEvent("Take", new ArgDictionary(new[] { new Arg("o", target), new Arg("0", value) }), null));
+				Assert.Equal(value.GetType() == typeof(int) ? "int 3" : "string three", target.Taken);
 			}
 		}
 
