@@ -86,7 +86,7 @@ namespace Empires.Client.AI.Thinking
 
         public void Decide()
         {
-            // Settlers that are gone, destroyed or no longer owned, stop being tracked.
+            // Settlers that are gone (destroyed or no longer owned) stop being tracked.
             foreach(var u in unitDestinations.Keys.Except(Settlers).ToArray())
                 unitDestinations.Remove(u);
 

@@ -114,7 +114,9 @@ namespace Empires.Networking.Connection {
                 destSocket.BeginReceive(state.Buffer, 0, ConnState.BufferSize, SocketFlags.None, ReceiveCallback, state);
             }
             catch(Exception e) {
-                Debug.Error(e.ToString());
+                // A receive still pending when the server is disposed ends here too.
+                if(!disposed)
+                    Debug.Error(e.ToString());
                 Drop(destSocket);
             }
         }
