@@ -184,12 +184,19 @@ namespace Empires.Tests
 		{
 			// From S the two diagonal tiles ahead have the same fitness; the one on one side is a
 			// dead end, the other leads on to E. Both sides are tried, as either may come first.
+			// A start with a free block around it is looked for in new games, as the empires start at random.
 			foreach (int side in new[] { -1, 1 })
 			{
-				World world = TestGame.NewGame();
+				World world;
+				Tile start;
 				IEnumerable<Tile> Block(Tile t) =>
 					from row in Enumerable.Range(-2, 5) from column in Enumerable.Range(-1, 7) select t.Adjust(row, column);
-				Tile start = world.WorldMap.Tiles.First(t => Block(t).All(b => b != null && b.Owner == null && !b.UnitsOn.Any() && !b.IsOnRiver()));
+				do
+				{
+					world = TestGame.NewGame();
+					start = world.WorldMap.Tiles.FirstOrDefault(t => Block(t).All(b => b != null && b.Owner == null && !b.UnitsOn.Any() && !b.IsOnRiver()));
+				}
+				while (start == null);
 				foreach (Tile b in Block(start))
 				{
 					TestGame.Rome.DiscoverTile(b);
