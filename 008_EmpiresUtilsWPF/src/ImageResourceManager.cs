@@ -47,8 +47,8 @@ namespace Empires.Utils.WPF
 				() => LoadImagesFor(resourceImages, @"Resources"),
 				() => LoadImagesFor(improvementImages, @"Improvements"),
 				() => LoadImagesFor(unitImages, @"Units"),
-				() => LoadImagesFor(unitMissions, @"Missions"),
-				() => LoadImagesFor(specialists, @"Specialists")
+				() => LoadImagesFor(missionImages, @"Missions"),
+				() => LoadImagesFor(specialistImages, @"Specialists")
 			);
 		}
 
@@ -90,11 +90,11 @@ namespace Empires.Utils.WPF
 		
 		private static readonly
 			Dictionary<UnitMission, BitmapImage>
-		unitMissions = new Dictionary<UnitMission, BitmapImage>();
+		missionImages = new Dictionary<UnitMission, BitmapImage>();
 		
 		private static readonly
 			Dictionary<Specialist, BitmapImage>
-		specialists = new Dictionary<Specialist, BitmapImage>();
+		specialistImages = new Dictionary<Specialist, BitmapImage>();
 		
 		private static string assets = "";
 		
@@ -108,26 +108,25 @@ namespace Empires.Utils.WPF
 			where T : NamedResource<T>
 		{
 			DirectoryInfo di = new DirectoryInfo(Path.Combine(Assets, "Art", directory));
-			FileInfo[] fi = di.GetFiles();
 			
-			foreach(FileInfo f in fi)
+			foreach(FileInfo f in di.GetFiles())
 			{
-				BitmapImage j = new BitmapImage(
+				BitmapImage image = new BitmapImage(
 					new Uri(f.FullName, UriKind.Absolute)
 				);
 				
 				// The image is frozen so that images loaded on worker threads can be used on the
 				// UI thread.
-				j.CacheOption = BitmapCacheOption.Default;
+				image.CacheOption = BitmapCacheOption.Default;
 				
-				if(j.CanFreeze)
+				if(image.CanFreeze)
 				{
-					j.Freeze();  // Make this object thread-safe
+					image.Freeze();  // Make this object thread-safe
 				}
 				
 				dict.Add(
 					NamedResource<T>.Obtain(Path.GetFileNameWithoutExtension(f.Name)),
-					j
+					image
 				);
 			}
 		}
@@ -140,22 +139,21 @@ namespace Empires.Utils.WPF
 		LoadImagesFor(Dictionary<string, BitmapImage> dict, string directory)
 		{
 			DirectoryInfo di = new DirectoryInfo(Path.Combine(Assets, "Art", directory));
-			FileInfo[] fi = di.GetFiles();
 			
-			foreach(FileInfo f in fi)
+			foreach(FileInfo f in di.GetFiles())
 			{
-				BitmapImage j = new BitmapImage(
+				BitmapImage image = new BitmapImage(
 					new Uri(f.FullName, UriKind.Absolute)
 				);
 				
-				j.CacheOption = BitmapCacheOption.Default;
+				image.CacheOption = BitmapCacheOption.Default;
 				
-				if(j.CanFreeze)
+				if(image.CanFreeze)
 				{
-					j.Freeze();  // Make this object thread-safe
+					image.Freeze();  // Make this object thread-safe
 				}
 				
-				dict.Add(Path.GetFileNameWithoutExtension(f.Name), j);
+				dict.Add(Path.GetFileNameWithoutExtension(f.Name), image);
 			}
 		}
 		
@@ -231,13 +229,13 @@ namespace Empires.Utils.WPF
 				{
 					// One overlay is added per water side, so a cell bordering water on three
 					// sides gets three coast layers.
-					foreach(string v in tile.Coast.BordersWaterOn)
+					foreach(string side in tile.Coast.BordersWaterOn)
 					{
 						BitmapImage
 							coast
 						;
 						
-						if(coastImages.TryGetValue(v, out coast))
+						if(coastImages.TryGetValue(side, out coast))
 						{
 							images.Add(coast);
 						}
@@ -363,14 +361,14 @@ namespace Empires.Utils.WPF
 		public static ImageSource GetImageSource(UnitMission unitMission)
 		{
 			Contract.Requires<ArgumentNullException>(unitMission != null);
-			return unitMissions[unitMission];
+			return missionImages[unitMission];
 		}
 		
 		[Pure]
 		public static ImageSource GetImageSource(Specialist specialist)
 		{
 			Contract.Requires<ArgumentNullException>(specialist != null);
-			return specialists[specialist];
+			return specialistImages[specialist];
 		}
 		
 		/// <summary>
@@ -441,13 +439,13 @@ namespace Empires.Utils.WPF
 				
 				if(!showError && tile.Coast != null)
 				{
-					foreach(string v in tile.Coast.BordersWaterOn)
+					foreach(string side in tile.Coast.BordersWaterOn)
 					{
 						BitmapImage
 							coast
 						;
 						
-						if(coastImages.TryGetValue(v, out coast))
+						if(coastImages.TryGetValue(side, out coast))
 						{
 							images.Add(coast);
 						}
