@@ -35,8 +35,8 @@ namespace Empires.Test
 
             // The universe must exist before any test runs, because the map tests and scripts read
             // it.
-            Empires.Core.Game.CreateUniverse();
-            Empires.Core.Game.Universe.LoadMap("Assets", "3");
+            Game.CreateUniverse();
+            Game.Universe.LoadMap("Assets", "3");
 
             TestRecords tests = new TestRecords();
 
@@ -68,10 +68,10 @@ namespace Empires.Test
 
             // The four saves cover both detail levels with and without compression, so their
             // output files can be compared for size.
-            Game.Save("Save.detailed.indented.json", Newtonsoft.Json.Formatting.Indented, SerializeLevel.Detailed, CompressionLevel.NoCompression);
-            Game.Save("Save.minimum.unindented.json", Newtonsoft.Json.Formatting.None, SerializeLevel.Minimum, CompressionLevel.NoCompression);
-            Game.Save("Save.detailed.compressed.json", Newtonsoft.Json.Formatting.Indented, SerializeLevel.Detailed, CompressionLevel.Optimal);
-            Game.Save("Save.minimum.compressed.json", Newtonsoft.Json.Formatting.Indented, SerializeLevel.Minimum, CompressionLevel.Optimal);
+            Game.Save("Save.detailed.indented.json", Formatting.Indented, SerializeLevel.Detailed, CompressionLevel.NoCompression);
+            Game.Save("Save.minimum.unindented.json", Formatting.None, SerializeLevel.Minimum, CompressionLevel.NoCompression);
+            Game.Save("Save.detailed.compressed.json", Formatting.Indented, SerializeLevel.Detailed, CompressionLevel.Optimal);
+            Game.Save("Save.minimum.compressed.json", Formatting.Indented, SerializeLevel.Minimum, CompressionLevel.Optimal);
 
             Console.WriteLine();
             // Milliseconds divided by 1000.0 give seconds as a fraction, e.g. 1534 ms prints

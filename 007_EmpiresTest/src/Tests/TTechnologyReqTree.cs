@@ -37,9 +37,7 @@ namespace Empires.Test.Tests
                 }
                 catch (Exception e)
                 {
-                    // The cast to object makes the exception a format argument, so it is not
-                    // mistaken for a params array.
-                    Debug.Test("Failed to test {0}. {1}", number, (object)e);
+                    Debug.Test("Failed to test {0}. {1}", number, e);
                     result = Result.Failed;
                 }
             }
