@@ -117,33 +117,32 @@ namespace Empires.Server {
             }
         }
 
-        private static Process[] CreateAIProcesses(bool single) {
-            // If we are single, create AI for each empire, else only for the empire that is specified.
-            String cur = Assembly.GetExecutingAssembly ().Location;
-            cur = Path.GetDirectoryName (cur);
-            String server = Path.Combine (cur, "AIClient.exe");
+        private static Process[] CreateAIProcesses(bool singleProcess) {
+            // One process plays every empire, or else each empire gets a process of its own.
+            String directory = Path.GetDirectoryName (Assembly.GetExecutingAssembly ().Location);
+            String aiClient = Path.Combine (directory, "AIClient.exe");
 
 
-            if (single) {
+            if (singleProcess) {
                 String empires = String.Join (",", Game.Universe.Empires.Select ((e) => e.Name));
 
                 var p = new Process ();
-                p.StartInfo.FileName = server;
-                p.StartInfo.Arguments = "localhost " + Program.Port + " " + empires;
+                p.StartInfo.FileName = aiClient;
+                p.StartInfo.Arguments = "localhost " + Port + " " + empires;
                 p.Start ();
                 return new [] {p};
             } else {
-                var ret = new Process[Game.Universe.Empires.Count];
-                var retIx = 0;
+                var processes = new Process[Game.Universe.Empires.Count];
+                var index = 0;
                 foreach (var e in Game.Universe.Empires) {
                     var p = new Process ();
-                    p.StartInfo.FileName = server;
-                    p.StartInfo.Arguments = "localhost " + Program.Port + " " + e.Name;
+                    p.StartInfo.FileName = aiClient;
+                    p.StartInfo.Arguments = "localhost " + Port + " " + e.Name;
                     p.Start ();
-                    ret [retIx] = p;
-                    retIx++;
+                    processes [index] = p;
+                    index++;
                 }
-                return ret;
+                return processes;
             }
         }
 
