@@ -17,7 +17,7 @@ namespace Empires.Networking
             Contract.Requires<ArgumentNullException>(w != null);
             Contract.Requires<ArgumentNullException>(e != null);
 
-            WriteGameEvent(w, e.Name, (IEnumerable<Arg>)e.Args);
+            WriteGameEvent(w, e.Name, e.Args);
         }
 
         public static void WriteGameEvent(JsonWriter w, string name, params Arg[] args)
@@ -59,9 +59,7 @@ namespace Empires.Networking
             string name = prop.Name;
             ArgDictionary args = NetworkConversion.ConvertToEventArgs((JObject)prop.Value);
 
-            GameEvent e = new GameEvent(name, args, socket);
-
-            return e;
+            return new GameEvent(name, args, socket);
         }
     }
 }

@@ -114,10 +114,8 @@ namespace Empires.Networking
         [Pure]
         public static ArgDictionary ConvertToEventArgs(JObject root)
         {
-            // Requires.
             Requires<ArgumentNullException>(root != null);
 
-            // Proceed.
             return new ArgDictionary(
                 root.Properties().Select(p =>
                 {

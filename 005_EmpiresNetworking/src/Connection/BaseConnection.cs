@@ -33,18 +33,18 @@ namespace Empires.Networking.Connection
         }
 
         [Pure]
-        static IEnumerable<int> StartingIndex(byte[] x, int length, byte[] y)
+        static IEnumerable<int> StartingIndex(byte[] bytes, int length, byte[] pattern)
         {
             int pos = 0;
 
-            while (pos < length - y.Length + 1)
+            while (pos < length - pattern.Length + 1)
             {
                 // If the whole value matches
                 bool match = true;
 
-                for(int i = 0; i < y.Length; i++)
+                for(int i = 0; i < pattern.Length; i++)
                 {
-                    if(x[pos + i] != y[i])
+                    if(bytes[pos + i] != pattern[i])
                     {
                         match = false;
                         break;

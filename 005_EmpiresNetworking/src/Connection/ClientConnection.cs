@@ -14,7 +14,7 @@ namespace Empires.Networking.Connection
         public delegate void MessageReceivedHandler(object sender, ReceivedMessageEventArgs e);
         public event MessageReceivedHandler MessageReceived;
 
-        private Socket sender;
+        private Socket socket;
         
         private readonly static int BufferSize = Environment.SystemPageSize * 4;
         private readonly byte[] buffer;
@@ -32,7 +32,7 @@ namespace Empires.Networking.Connection
         {
             get
             {
-                return this.sender != null && this.sender.Connected;
+                return this.socket != null && this.socket.Connected;
             }
         }
 
@@ -41,12 +41,12 @@ namespace Empires.Networking.Connection
         {
             get
             {
-                if (this.sender == null)
+                if (this.socket == null)
                 {
                     return -1;
                 }
 
-                IPEndPoint endpoint = this.sender.LocalEndPoint as IPEndPoint;
+                IPEndPoint endpoint = this.socket.LocalEndPoint as IPEndPoint;
 
                 if (endpoint == null)
                 {
@@ -95,9 +95,9 @@ namespace Empires.Networking.Connection
                     continue;
                 }
 
-                this.sender = socket;
+                this.socket = socket;
 
-                this.sender.BeginReceive(buffer, 0, BufferSize, SocketFlags.None, ReceiveCallback, null);
+                this.socket.BeginReceive(buffer, 0, BufferSize, SocketFlags.None, ReceiveCallback, null);
                 return;
             }
 
@@ -110,7 +110,7 @@ namespace Empires.Networking.Connection
             // A link that is disposed or dropped ends the receiving, not the process.
             try
             {
-                int received = this.sender.EndReceive(ar);
+                int received = this.socket.EndReceive(ar);
 
                 if(received > 0)
                 {
@@ -137,14 +137,14 @@ namespace Empires.Networking.Connection
 
                         if (this.MessageReceived != null)
                         {
-                            this.MessageReceived(this.sender, new ReceivedMessageEventArgs(element));
+                            this.MessageReceived(this.socket, new ReceivedMessageEventArgs(element));
                         }
                     }
 
                     this.stream.Clear();
                 }
 
-                this.sender.BeginReceive(buffer, 0, BufferSize, SocketFlags.None, ReceiveCallback, null);
+                this.socket.BeginReceive(buffer, 0, BufferSize, SocketFlags.None, ReceiveCallback, null);
             }
             catch (Exception e)
             {
@@ -160,14 +160,14 @@ namespace Empires.Networking.Connection
         {
             Contract.Requires<ArgumentNullException>(byteData != null);
 
-            if(this.sender == null)
+            if(this.socket == null)
             {
                 throw new Exception("A connection must be made before attempting to send data");
             }
 
             // WARNING: This is designed to not conflict with bson since bson docs can't start with *, but
             // is not bulletproof.
-            this.sender.BeginSend(new[]
+            this.socket.BeginSend(new[]
             { 
                 new ArraySegment<byte>(byteData),
                 new ArraySegment<byte>(Frame)
@@ -180,7 +180,7 @@ namespace Empires.Networking.Connection
         {
             try
             {
-                this.sender.EndSend(ar);
+                this.socket.EndSend(ar);
             }
             catch (Exception e)
             {
@@ -205,13 +205,13 @@ namespace Empires.Networking.Connection
             
             if (disposing)
             {
-                if (this.sender != null)
+                if (this.socket != null)
                 {
                     try
                     {
-                        this.sender.Shutdown(SocketShutdown.Both);
-                        this.sender.Close();
-                        this.sender = null;
+                        this.socket.Shutdown(SocketShutdown.Both);
+                        this.socket.Close();
+                        this.socket = null;
                     }
                     catch (Exception e)
                     {

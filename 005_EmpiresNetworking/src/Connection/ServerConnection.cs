@@ -57,27 +57,27 @@ namespace Empires.Networking.Connection {
         public void Listen(int port) {
             Debug.Network("Buffer size: {0}KB", ConnState.BufferSize/1024);
 
-            var local = new IPEndPoint(IPAddress.IPv6Any, port);
+            var endPoint = new IPEndPoint(IPAddress.IPv6Any, port);
 
             listener = new Socket(AddressFamily.InterNetworkV6, SocketType.Stream, ProtocolType.Tcp);
             listener.SetSocketOption(SocketOptionLevel.IPv6, SocketOptionName.IPv6Only, 0);
 
-            Debug.Network("Bound on {0}", local);
+            Debug.Network("Bound on {0}", endPoint);
 
-            listener.Bind(local);
+            listener.Bind(endPoint);
             listener.Listen(ListenerBackLog);
 
             Debug.Network("Waiting for client...");
 
             while(true) {
-                var s = listener.Accept();
-                if(s != null) {
-                    Debug.Network("Client ({0}) Connected!", s.RemoteEndPoint);
-                    var state = new ConnState(s);
-                    connectedSockets.TryAdd(s, state);
+                var client = listener.Accept();
+                if(client != null) {
+                    Debug.Network("Client ({0}) Connected!", client.RemoteEndPoint);
+                    var state = new ConnState(client);
+                    connectedSockets.TryAdd(client, state);
                     if(ClientConnected != null)
-                        ClientConnected(s, EventArgs.Empty);
-                    s.BeginReceive(state.Buffer, 0, ConnState.BufferSize, SocketFlags.None, ReceiveCallback, state);
+                        ClientConnected(client, EventArgs.Empty);
+                    client.BeginReceive(state.Buffer, 0, ConnState.BufferSize, SocketFlags.None, ReceiveCallback, state);
                 }
                 else {
                     Debug.Error("Accepted a null socket");
@@ -87,15 +87,15 @@ namespace Empires.Networking.Connection {
 
         private void ReceiveCallback(IAsyncResult ar) {
             var state = (ConnState)ar.AsyncState;
-            Socket destSocket = state.WorkSocket;
+            Socket socket = state.WorkSocket;
             // A reset connection or a frame that is not BSON drops this client, not the server.
             try {
-                int received = destSocket.EndReceive(ar);
+                int received = socket.EndReceive(ar);
                 if(received > 0) {
                     state.Stream.Append(state.Buffer, 0, received);
                 }
                 else {
-                    Drop(destSocket);
+                    Drop(socket);
                     return;
                 }
 
@@ -107,17 +107,17 @@ namespace Empires.Networking.Connection {
                             o = JObject.Load(r);
 
                         if(MessageReceived != null)
-                            MessageReceived(destSocket, new ReceivedMessageEventArgs(o));
+                            MessageReceived(socket, new ReceivedMessageEventArgs(o));
                     }
                     state.Stream.Clear();
                 }
-                destSocket.BeginReceive(state.Buffer, 0, ConnState.BufferSize, SocketFlags.None, ReceiveCallback, state);
+                socket.BeginReceive(state.Buffer, 0, ConnState.BufferSize, SocketFlags.None, ReceiveCallback, state);
             }
             catch(Exception e) {
                 // A receive still pending when the server is disposed ends here too.
                 if(!disposed)
                     Debug.Error(e.ToString());
-                Drop(destSocket);
+                Drop(socket);
             }
         }
 
@@ -152,9 +152,9 @@ namespace Empires.Networking.Connection {
         }
 
         private void SendCallback(IAsyncResult ar) {
-            Socket handler = (Socket)ar.AsyncState;
+            Socket socket = (Socket)ar.AsyncState;
             try {
-                handler.EndSend(ar);
+                socket.EndSend(ar);
             }
             catch(Exception e) {
                 Debug.Error(e.ToString());

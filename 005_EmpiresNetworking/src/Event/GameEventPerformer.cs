@@ -35,12 +35,12 @@ namespace Empires.Networking.Event {
             MethodInfo m;
             if(!MethodCache.TryGetValue(key, out m)) {
                 MethodInfo[] methods = objType.GetMethods();
-                m = methods.Where(m2 => m2.Name == e.Name).Where(m2 => {
-                    ParameterInfo[] parameters = m2.GetParameters();
+                m = methods.Where(candidate => candidate.Name == e.Name).Where(candidate => {
+                    ParameterInfo[] parameters = candidate.GetParameters();
                     return parameters.Count(p => !p.IsOptional) <= args.Length &&
                            args.Length <= parameters.Count();
-                }).Where(m2 => {
-                    ParameterInfo[] parameters = m2.GetParameters();
+                }).Where(candidate => {
+                    ParameterInfo[] parameters = candidate.GetParameters();
 
                     return args.Zip(parameters, (arg, pi) => pi.ParameterType == arg.GetType()).All(a => a);
                 }).FirstOrDefault();
@@ -77,24 +77,24 @@ namespace Empires.Networking.Event {
             MethodInfo m = GetMethodInfo(e, objType, args);
 
             if(m != null) {
-                object[] margs = args;
-                int diff = m.GetParameters().Count() - args.Length;
-                if(diff > 0) {
-                    margs = args.Concat(Enumerable.Repeat(Type.Missing, m.GetParameters().Count() - args.Length)).ToArray();
+                object[] methodArgs = args;
+                int missing = m.GetParameters().Count() - args.Length;
+                if(missing > 0) {
+                    methodArgs = args.Concat(Enumerable.Repeat(Type.Missing, missing)).ToArray();
                 }
-                m.Invoke(o, margs);
+                m.Invoke(o, methodArgs);
                 Debug.Debugging("Executed {0}.{1} with parameters: {2}", o.GetType().FullName, e.Name, string.Join(",", args.Select(p => p.ToString()).ToArray()));
             }
             else {
                 PropertyInfo p = GetPropertyInfo(e, objType, args);
                 if(p != null) {
-                    int num = p.GetIndexParameters().Length;
-                    if(num > 0) {
+                    int indexCount = p.GetIndexParameters().Length;
+                    if(indexCount > 0) {
                         // indexer assumed.
                         if(args.Length < 2) {
                             throw new Exception(string.Format("Unsure how to set a propery here ({0})", o));
                         }
-                        if(num != args.Length - 1) {
+                        if(indexCount != args.Length - 1) {
                             throw new Exception(string.Format("Not enough arguments were provided to this property ({0})", o));
                         }
                         p.SetValue(o, args[args.Length - 1], args.Take(args.Length - 1).ToArray());
@@ -105,7 +105,7 @@ namespace Empires.Networking.Event {
                         }
                         p.SetValue(o, args[0]);
                     }
-                    Debug.Debugging("Set property {0}.{1} with parameters: {2}", o.GetType().FullName, e.Name, string.Join(",", args.Select(p2 => p2.ToString()).ToArray()));
+                    Debug.Debugging("Set property {0}.{1} with parameters: {2}", o.GetType().FullName, e.Name, string.Join(",", args.Select(arg => arg.ToString()).ToArray()));
                 }
                 else {
                     Debug.Error("Don't know how to execute event called `{0}'.", e.Name);

@@ -31,14 +31,14 @@ namespace Empires.Networking.Sender
 
 			// Slot 0 holds the target under key "o"; argument i goes under key i+1, so three args
 			// give keys "1" to "3".
-			var argsarr = new Arg[args.Length + 1];
-			argsarr[0] = new Arg("o", obj);
+			var eventArgs = new Arg[args.Length + 1];
+			eventArgs[0] = new Arg("o", obj);
 			for (var i = 0; i < args.Length; i++)
 			{
-				argsarr[i + 1] = new Arg((i + 1).ToString(), args[i]);
+				eventArgs[i + 1] = new Arg((i + 1).ToString(), args[i]);
 			}
 
-			SendEvent(name, argsarr);
+			SendEvent(name, eventArgs);
 		}
 
 		private void SendEvent(string name, params Arg[] args)

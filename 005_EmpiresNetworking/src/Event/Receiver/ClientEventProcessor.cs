@@ -30,8 +30,8 @@ namespace Empires.Networking.Event.Receiver {
                 if(item == null) // Blocking collection returned nothing
                     continue;
 
-                using(var controller = new LockManager(GameLock.Lock)) {
-                    controller.EnterWriteLock();
+                using(var lockManager = new LockManager(GameLock.Lock)) {
+                    lockManager.EnterWriteLock();
                     ProcessEvent(item);
                 }
             }

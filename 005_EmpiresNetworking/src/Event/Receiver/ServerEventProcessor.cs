@@ -61,8 +61,8 @@ namespace Empires.Networking.Event.Receiver {
                     if(item == null) // Blocking collection returned nothing
                         continue;
 
-                    using(var controller = new LockManager(GameLock.Lock)) {
-                        controller.EnterWriteLock();
+                    using(var lockManager = new LockManager(GameLock.Lock)) {
+                        lockManager.EnterWriteLock();
                         ServerProcessEvent(item);
                     }
                 }
