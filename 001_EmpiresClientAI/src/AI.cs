@@ -73,8 +73,7 @@ namespace Empires.Client.AI
                     writer.WriteEndObject();
                     writer.Flush();
 
-                    var buffer = stream.ToArray();
-                    Program.Connection.Send(buffer);
+                    Program.Connection.Send(stream.ToArray());
                 }
             }
 

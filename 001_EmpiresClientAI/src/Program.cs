@@ -186,16 +186,14 @@ namespace Empires.Client.AI
                     writer.WriteEndObject();
                     writer.Flush();
 
-                    var buffer = stream.ToArray();
-                    conn.Send(buffer);
+                    conn.Send(stream.ToArray());
                 }
             }
         }
         
         static void ReceiveRequestGameResponse(JToken root)
         {
-            JToken game = root["Game"];
-            Game.Deserialize(game);
+            Game.Deserialize(root["Game"]);
             reqGame.Set();
         }
         
@@ -215,8 +213,7 @@ namespace Empires.Client.AI
                     writer.WriteEndObject();
                     writer.Flush();
 
-                    var buffer = stream.ToArray();
-                    conn.Send(buffer);
+                    conn.Send(stream.ToArray());
                 }
             }
         }

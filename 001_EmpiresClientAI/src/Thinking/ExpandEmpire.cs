@@ -105,13 +105,13 @@ namespace Empires.Client.AI.Thinking
             if(turnsSinceLastGrowthCheck > TurnsBetweenGrowthCheck && WantToTrainSettlers())
             {
                 int radius                  = (int)GameResources.Config["CityRadius"];
-                int tilesInSettlerInfluence = ai.Empire.TilesNotUnderSettlementInfluence();
+                int tilesNotUnderSettlementInfluence = ai.Empire.TilesNotUnderSettlementInfluence();
                 int minTileCountForNewCity  = Tile.NumberOfSurroundingTiles(radius);
 
 
                 // A new city is only worth it when the free land is over twice one city's area;
                 // below that the check waits another full period.
-                if(tilesInSettlerInfluence > minTileCountForNewCity * 2)
+                if(tilesNotUnderSettlementInfluence > minTileCountForNewCity * 2)
                 {
                     trainSettler = true;
                 }

@@ -7,7 +7,7 @@ namespace Empires.Client.AI.Thinking
     internal sealed class Units
     {
         private readonly AI ai;
-        private readonly Random r = new Random();
+        private readonly Random random = new Random();
         public Units(AI ai)
         {
             this.ai = ai;
@@ -45,7 +45,7 @@ namespace Empires.Client.AI.Thinking
             // Each offset is drawn from -radius to radius inclusive, since Random.Next excludes
             // its upper bound; with 2 moves left, dx and dy each fall in -2..2, and 0,0 picks the
             // unit's own tile.
-            return tile.Adjust(r.Next(-radius, radius + 1), r.Next(-radius, radius + 1));
+            return tile.Adjust(random.Next(-radius, radius + 1), random.Next(-radius, radius + 1));
         }
 
         public void UpgradeUnits()
