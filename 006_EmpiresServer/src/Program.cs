@@ -203,8 +203,7 @@ namespace Empires.Server {
                     bw.WriteEndObject ();
 
                     bw.Flush ();
-                    var buffer = ms.ToArray ();
-                    conn.SendTo (socket, buffer);
+                    conn.SendTo (socket, ms.ToArray ());
                 }
             } catch (Exception ex) {
                 Debug.Error ("Failed to identify: {0}", ex);
@@ -228,8 +227,7 @@ namespace Empires.Server {
                     bw.WriteEndObject ();
 
                     bw.Flush ();
-                    var buffer = ms.ToArray ();
-                    conn.SendTo (socket, buffer);
+                    conn.SendTo (socket, ms.ToArray ());
                 }
             }
         }
@@ -251,8 +249,7 @@ namespace Empires.Server {
                 bw.WriteEndObject ();
 
                 bw.Flush ();
-                var buffer = ms.ToArray ();
-                conn.SendTo (socket, buffer);
+                conn.SendTo (socket, ms.ToArray ());
             }
         }
 
