@@ -21,7 +21,7 @@ namespace Empires.MapEditor
 	    [System.STAThreadAttribute()]
 	    public static void Main()
 	    {
-		    Empires.MapEditor.App app = new Empires.MapEditor.App();
+		    App app = new App();
 		    app.InitializeComponent();
 		    app.Run();
 	    }

@@ -27,7 +27,7 @@ namespace Empires.MapEditor.Models
 
         private readonly ObservableDictionary<string, Control> generationOptions = new ObservableDictionary<string, Control>();
 
-        private readonly System.Type[] generatorTypes;
+        private readonly Type[] generatorTypes;
         private readonly Dictionary<Type, PropertyInfo[]> generatorProperties = new Dictionary<Type, PropertyInfo[]>();
 
 
@@ -136,8 +136,8 @@ namespace Empires.MapEditor.Models
         /// </summary>
         private static bool IsSubclassOfRawGeneric(Type generic, Type toCheck) {
             while (toCheck != null && toCheck != typeof(object)) {
-                var cur = toCheck.IsGenericType ? toCheck.GetGenericTypeDefinition() : toCheck;
-                if (generic == cur)
+                var definition = toCheck.IsGenericType ? toCheck.GetGenericTypeDefinition() : toCheck;
+                if (generic == definition)
                     return true;
                 toCheck = toCheck.BaseType;
             }
@@ -153,19 +153,16 @@ namespace Empires.MapEditor.Models
         {
             if (control is ComboBox)
             {
-                ComboBox castedControl = (ComboBox)control;
-                return castedControl.SelectedItem;
+                return ((ComboBox)control).SelectedItem;
             }
             if (control is IntegerTextBox)
             {
-                IntegerTextBox castedControl = (IntegerTextBox)control;
                 // int.Parse throws on empty or non-numeric text, and double.Parse below likewise.
-                return int.Parse(castedControl.Text);
+                return int.Parse(((IntegerTextBox)control).Text);
             }
             if (control is DoubleTextBox)
             {
-                DoubleTextBox castedControl = (DoubleTextBox)control;
-                return double.Parse(castedControl.Text);
+                return double.Parse(((DoubleTextBox)control).Text);
             }
 
             throw new InvalidOperationException($"Unsure with what to do with [{control}]");
@@ -179,10 +176,10 @@ namespace Empires.MapEditor.Models
             Type selectedType = this.generatorTypes.First(type => type.Name == this.SelectedMapGenerator);
             object instance = Activator.CreateInstance(selectedType);
 
-            foreach(KeyValuePair<string, Control> options in this.GenerationOptions)
+            foreach(KeyValuePair<string, Control> option in this.GenerationOptions)
             {
-                PropertyInfo propertyInfo = (PropertyInfo)options.Value.Tag;
-                propertyInfo.GetSetMethod().Invoke(instance, new object[1] { ExtractSelected(options.Value) });
+                PropertyInfo propertyInfo = (PropertyInfo)option.Value.Tag;
+                propertyInfo.GetSetMethod().Invoke(instance, new object[1] { ExtractSelected(option.Value) });
             }
 
             return (Generator)instance;

@@ -17,7 +17,6 @@ using System.Text;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
-using Empires.MapEditor.Windows;
 
 namespace Empires.MapEditor.Windows
 {
@@ -202,17 +201,17 @@ namespace Empires.MapEditor.Windows
         private void Open_Click(object sender, RoutedEventArgs e)
         {
             // Configure open file dialog box 
-            var d = new Microsoft.Win32.OpenFileDialog();
-            d.FileName = "";
-            d.DefaultExt = ".json";
-            d.Filter = "JSON Map Files (.json)|*.json";
+            var dialog = new OpenFileDialog();
+            dialog.FileName = "";
+            dialog.DefaultExt = ".json";
+            dialog.Filter = "JSON Map Files (.json)|*.json";
 
-            if (d.ShowDialog(this) == true)
+            if (dialog.ShowDialog(this) == true)
             {
                 // A file that is not a map is reported, and the current map stays.
                 try
                 {
-                    using (StreamReader sr = File.OpenText(d.FileName))
+                    using (StreamReader sr = File.OpenText(dialog.FileName))
                     using (JsonTextReader jr = new JsonTextReader(sr))
                     {
                         var jobj = JObject.Load(jr);
@@ -232,7 +231,7 @@ namespace Empires.MapEditor.Windows
                     return;
                 }
 
-                Filename = d.FileName;
+                Filename = dialog.FileName;
 
                 // The flag guards against selection handlers while the type text changes.
                 isChangingTile = true;
@@ -256,18 +255,18 @@ namespace Empires.MapEditor.Windows
             if (map != null && map.Tiles.Count > 0)
             {
                 // Configure save file dialog box 
-                var d = new SaveFileDialog();
-                d.FileName = Filename;
-                d.DefaultExt = ".json";
-                d.Filter = "JSON Map Files (.json)|*.json";
+                var dialog = new SaveFileDialog();
+                dialog.FileName = Filename;
+                dialog.DefaultExt = ".json";
+                dialog.Filter = "JSON Map Files (.json)|*.json";
 
                 // Show save file dialog box
-                if (d.ShowDialog(this) == true)
+                if (dialog.ShowDialog(this) == true)
                 {
                     // The dialog gives the name its ".json", so Filename is the file saved.
-                    SaveFile(d.FileName);
+                    SaveFile(dialog.FileName);
 
-                    Filename = d.FileName;
+                    Filename = dialog.FileName;
 
                     hasChanged = false;
                 }
@@ -360,10 +359,10 @@ namespace Empires.MapEditor.Windows
             // Handlers on the old images are removed before they are dropped, so events from old
             // images no longer reach this window.
             if (tileImages != null)
-            foreach (var i in tileImages)
+            foreach (var image in tileImages)
             {
-                i.MouseDown -= Tile_Click;
-                i.MouseEnter -= Tile_Enter;
+                image.MouseDown -= Tile_Click;
+                image.MouseEnter -= Tile_Enter;
             }
 
             MapCanvas.Children.Clear();
