@@ -126,7 +126,7 @@ namespace Empires.Gui.DirectX.Engine
                                          MinimumLod = 0,
                                          MaximumLod = float.MaxValue
                                      };
-            this.sampleState = new SamplerState(device, samplerDescription);
+            this.samplerState = new SamplerState(device, samplerDescription);
 
             var bufferDescription = new BufferDescription
                                     {

@@ -84,16 +84,15 @@ namespace Empires.Gui.DirectX.Engine
                         //Find the refresh rate of the primary screen's resolution
                         foreach (var mode in output.GetDisplayModeList(Format.R8G8B8A8_UNorm, DisplayModeEnumerationFlags.Interlaced))
                         {
-                            var currentMode = mode;
                             // Takes the first listed mode whose size matches the primary screen's
                             // bounds, which is not necessarily the one with the highest refresh
                             // rate.
-                            if (currentMode.Width == Screen.PrimaryScreen.Bounds.Width)
+                            if (mode.Width == Screen.PrimaryScreen.Bounds.Width)
                             {
-                                if (currentMode.Height == Screen.PrimaryScreen.Bounds.Height)
+                                if (mode.Height == Screen.PrimaryScreen.Bounds.Height)
                                 {
-                                    numerator = currentMode.RefreshRate.Numerator;
-                                    denominator = currentMode.RefreshRate.Denominator;
+                                    numerator = mode.RefreshRate.Numerator;
+                                    denominator = mode.RefreshRate.Denominator;
 
                                     Debug.Info("Found refresh rate of {0}/{1}", numerator, denominator);
                                     break;
@@ -102,7 +101,7 @@ namespace Empires.Gui.DirectX.Engine
                         }
 
                         //Find and display the amount of video memory
-                        long memory = adapter.Description.SharedSystemMemory / 1024 / 1024;
+                        long sharedSystemMemory = adapter.Description.SharedSystemMemory / 1024 / 1024;
                         long dedicatedSystemMemory = adapter.Description.DedicatedSystemMemory / 1024 / 1024;
                         long dedicatedVideoMemory = adapter.Description.DedicatedVideoMemory / 1024 / 1024;
                         string description = adapter.Description.Description;
@@ -110,7 +109,7 @@ namespace Empires.Gui.DirectX.Engine
                         Debug.Info("Graphics Card description: {0}", description);
                         Debug.Info("Graphics Card memory: {0}MB", dedicatedVideoMemory);
                         Debug.Info("Unshared memory: {0}MB", dedicatedSystemMemory);
-                        Debug.Info("Shared memory: {0}MB", memory);
+                        Debug.Info("Shared memory: {0}MB", sharedSystemMemory);
                     }
                 }
             }
@@ -164,15 +163,15 @@ namespace Empires.Gui.DirectX.Engine
 
             this.ResetViewport(width, height);
 
-            this.alphaEnableBlendingState = this.CreateAlphaBlendStates(true);
-            this.alphaDisableBlendingState = this.CreateAlphaBlendStates(false);
+            this.alphaEnableBlendingState = this.CreateAlphaBlendState(true);
+            this.alphaDisableBlendingState = this.CreateAlphaBlendState(false);
         }
 
         private void CreateRenderTargetView()
         {
             // The back buffer reference is released right away. The view keeps the resource alive
             // on its own.
-            using (Texture2D backBuffer = SharpDX.Direct3D11.Resource.FromSwapChain<Texture2D>(this.swapChain, 0))
+            using (Texture2D backBuffer = Resource.FromSwapChain<Texture2D>(this.swapChain, 0))
             {
                 this.renderTarget = new RenderTargetView(this.device, backBuffer);
             }
@@ -279,7 +278,7 @@ namespace Empires.Gui.DirectX.Engine
             this.device.ImmediateContext.Rasterizer.State = this.rasterState;
         }
 
-        private BlendState CreateAlphaBlendStates(bool blend)
+        private BlendState CreateAlphaBlendState(bool blend)
         {
             var blendDescription = new BlendStateDescription();
             blendDescription.RenderTarget[0].IsBlendEnabled = blend;
@@ -307,7 +306,7 @@ namespace Empires.Gui.DirectX.Engine
 
         #endregion
 
-        public void BeginSceen(Color4 color)
+        public void BeginScene(Color4 color)
         {
             DeviceContext dc = this.device.ImmediateContext;
 

@@ -135,7 +135,7 @@ namespace Empires.Gui.DirectX.Engine {
         private void Render() {
             // Depth testing is off, so draw order alone decides what appears on top: map, then
             // panel, then text.
-            d3d.BeginSceen(backgroundColour);
+            d3d.BeginScene(backgroundColour);
             d3d.TurnZBufferOff();
             d3d.TurnOnAlphaBlending();
             worldMap.Render(d3d, camera, textureShader, colouredTextureShader);

@@ -85,7 +85,7 @@ namespace Empires.Gui.DirectX.Engine {
                 MinimumLod = 0,
                 MaximumLod = float.MaxValue
             };
-            sampleState = new SamplerState(device, samplerStateDescription);
+            samplerState = new SamplerState(device, samplerStateDescription);
         }
 
         /// <summary>

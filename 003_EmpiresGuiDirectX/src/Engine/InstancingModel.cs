@@ -127,15 +127,15 @@ namespace Empires.Gui.DirectX.Engine
         instanceBuffer = null;
       }
       // The sequence is read once into an array so that the count and the buffer contents agree.
-      var p = positions.Select(vec => new InstanceType(vec)).ToArray();
-      instanceCount = p.Length;
+      var instances = positions.Select(vec => new InstanceType(vec)).ToArray();
+      instanceCount = instances.Length;
       var desc = new BufferDescription
       {
         Usage = ResourceUsage.Immutable,
-        SizeInBytes = InstanceType.SizeInBytes * p.Length,
+        SizeInBytes = InstanceType.SizeInBytes * instances.Length,
         BindFlags = BindFlags.VertexBuffer
       };
-      instanceBuffer = Buffer.Create(d3d.Device, p, desc);
+      instanceBuffer = Buffer.Create(d3d.Device, instances, desc);
     }
 
     public struct InstanceType

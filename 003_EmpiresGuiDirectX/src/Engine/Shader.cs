@@ -13,7 +13,7 @@ namespace Empires.Gui.DirectX.Engine
         protected PixelShader pixelShader;
         protected InputLayout layout;
 
-        protected SamplerState sampleState;
+        protected SamplerState samplerState;
 
         #region Disposable
 
@@ -41,7 +41,7 @@ namespace Empires.Gui.DirectX.Engine
                     this.vertexShader.Dispose();
                     this.pixelShader.Dispose();
                     this.layout.Dispose();
-                    this.sampleState.Dispose();
+                    this.samplerState.Dispose();
                 }
             }
         }
@@ -64,7 +64,7 @@ namespace Empires.Gui.DirectX.Engine
             dc.VertexShader.Set(vertexShader);
             dc.PixelShader.Set(pixelShader);
             // The sampler goes in slot 0, which the pixel shader's sampler register must match.
-            dc.PixelShader.SetSampler(0, sampleState);
+            dc.PixelShader.SetSampler(0, samplerState);
             // Render the triangle.
             dc.DrawIndexed(indexCount, 0, 0);
         }
@@ -77,7 +77,7 @@ namespace Empires.Gui.DirectX.Engine
 
             dc.VertexShader.Set(vertexShader);
             dc.PixelShader.Set(pixelShader);
-            dc.PixelShader.SetSampler(0, sampleState);
+            dc.PixelShader.SetSampler(0, samplerState);
 
             // Draws without an index buffer. The vertex and instance buffers must already be bound
             // by the caller.

@@ -83,7 +83,7 @@ namespace Empires.Gui.DirectX.FontEngine {
                 MinimumLod = 0,
                 MaximumLod = float.MaxValue
             };
-            sampleState = new SamplerState(device, samplerStateDescription);
+            samplerState = new SamplerState(device, samplerStateDescription);
 
             // Pixel buffer description.
             BufferDescription pixelBufferDescription = new BufferDescription {

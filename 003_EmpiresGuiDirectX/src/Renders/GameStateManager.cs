@@ -12,9 +12,8 @@ namespace Empires.Gui.DirectX.Renders {
             map.TileClick += (o, e) => {
                 Tile tile = (Tile) o;
                 // Reselecting the same tile does nothing. A right click never changes the
-                // selection, and the cast to object compares references, avoiding any overloaded
-                // equality on Tile.
-                if (e.Button == MouseButtons.Left && (object) selectedTile != tile) {
+                // selection.
+                if (e.Button == MouseButtons.Left && selectedTile != tile) {
                     selectedTile = tile;
                     GameEngine.Graphics.UIPanel.SelectedLocation = selectedTile;
                     // The selected unit is the tile's first unit, or null when the tile is empty.

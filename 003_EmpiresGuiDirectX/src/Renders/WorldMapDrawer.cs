@@ -267,8 +267,8 @@ namespace Empires.Gui.DirectX.Renders
 					if (t.Flora != null)
 						floras.Add(t.Flora, t);
 					if (t.Coast != null)
-						foreach (string s in t.Coast.BordersWaterOn)
-							coasts.Add(@"Assets\Art\Tiles\Coast\" + s + ".png", t);
+						foreach (string side in t.Coast.BordersWaterOn)
+							coasts.Add(@"Assets\Art\Tiles\Coast\" + side + ".png", t);
 				}
 			}
 		}
@@ -311,15 +311,15 @@ namespace Empires.Gui.DirectX.Renders
 		[Pure]
 		private MultiValueDictionary<EmpireColour, Tile> GetTileColours()
 		{
-			var units = new MultiValueDictionary<EmpireColour, Tile>();
+			var colours = new MultiValueDictionary<EmpireColour, Tile>();
 
 			foreach (Tile t in World.WorldMap)
 			{
 				if (t.Owner != null)
-					units.Add(t.Owner.Colour, t);
+					colours.Add(t.Owner.Colour, t);
 			}
 
-			return units;
+			return colours;
 		}
 
 		[MethodImpl(MethodImplOptions.AggressiveInlining)]
@@ -451,15 +451,15 @@ namespace Empires.Gui.DirectX.Renders
 
 		public ShaderResourceView GetTexture<T>(D3D d3d, T named) where T : NamedResource<T>
 		{
-			string s;
+			string path;
 			// Resource paths are cached by Name, so two resources sharing a Name share one
 			// texture.
-			if (!modelPaths.TryGetValue(named.Name, out s))
+			if (!modelPaths.TryGetValue(named.Name, out path))
 			{
-				s = named.ResourcePath();
-				modelPaths.Add(named.Name, s);
+				path = named.ResourcePath();
+				modelPaths.Add(named.Name, path);
 			}
-			return GetTexture(d3d, s);
+			return GetTexture(d3d, path);
 		}
 
 		public ShaderResourceView GetTexture(D3D d3d, EmpireColour colour)
@@ -470,37 +470,37 @@ namespace Empires.Gui.DirectX.Renders
 		}
 		#endregion
 
-		#region SetupRenderStuff
+		#region Rendering
 		/// <summary>
 		/// For each model, its vertex and instance buffers are bound before the shader draws them.
 		/// </summary>
 		private void RenderModels(D3D d3d, InstanceTextureShader textureShader, IReadOnlyDictionary<string, InstancingModel> dict)
 		{
-			foreach (var stuff in dict)
+			foreach (var pair in dict)
 			{
-				stuff.Value.Render(d3d);
-				ShaderResourceView texture = GetTexture(d3d, stuff.Key);
-				textureShader.Render(d3d, stuff.Value.VertexCount, stuff.Value.InstanceCount, texture);
+				pair.Value.Render(d3d);
+				ShaderResourceView texture = GetTexture(d3d, pair.Key);
+				textureShader.Render(d3d, pair.Value.VertexCount, pair.Value.InstanceCount, texture);
 			}
 		}
 
 		private void RenderModels<T>(D3D d3d, InstanceTextureShader textureShader, IReadOnlyDictionary<T, InstancingModel> dict) where T : NamedResource<T>
 		{
-			foreach (var stuff in dict)
+			foreach (var pair in dict)
 			{
-				stuff.Value.Render(d3d);
-				ShaderResourceView texture = GetTexture(d3d, stuff.Key);
-				textureShader.Render(d3d, stuff.Value.VertexCount, stuff.Value.InstanceCount, texture);
+				pair.Value.Render(d3d);
+				ShaderResourceView texture = GetTexture(d3d, pair.Key);
+				textureShader.Render(d3d, pair.Value.VertexCount, pair.Value.InstanceCount, texture);
 			}
 		}
 
 		private void RenderModels(D3D d3d, ColouredInstanceTextureShader textureShader, IReadOnlyDictionary<EmpireColour, InstancingModel> dict)
 		{
-			foreach (var stuff in dict)
+			foreach (var pair in dict)
 			{
-				stuff.Value.Render(d3d);
-				ShaderResourceView texture = GetTexture(d3d, stuff.Key);
-				textureShader.Render(d3d, stuff.Value.VertexCount, stuff.Value.InstanceCount, texture, stuff.Key.ToColor());
+				pair.Value.Render(d3d);
+				ShaderResourceView texture = GetTexture(d3d, pair.Key);
+				textureShader.Render(d3d, pair.Value.VertexCount, pair.Value.InstanceCount, texture, pair.Key.ToColor());
 			}
 		}
 
@@ -527,7 +527,7 @@ namespace Empires.Gui.DirectX.Renders
 		}
 		#endregion
 
-		#region Mouse stuff
+		#region Mouse
 		[Pure]
 		public Tile GetTilePointedTo()
 		{
