@@ -345,8 +345,7 @@ namespace Empires.Core
         {
             Contract.Requires<ArgumentNullException>(type != null, "type");
             // An empty function array allows every type.
-            bool retVal = this.CanAddFunctions().None(fn => fn.Invoke(type));
-            return retVal;
+            return this.CanAddFunctions().None(fn => fn.Invoke(type));
         }
 
         /// <summary>

@@ -162,8 +162,7 @@ namespace Empires.Core
         protected override int InitialAmount(Item item)
         {
             Contract.Requires<ArgumentNullException>(item != null);
-            var toStart = 0;
-            return toStart;
+            return 0;
         }
 
         [Pure]

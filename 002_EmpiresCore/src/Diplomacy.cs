@@ -113,8 +113,7 @@ namespace Empires.Core {
             }
             // Throws KeyNotFoundException for an empire not in the dictionary rather than
             // returning Unmet.
-            Relationship relation = this.status[with];
-            return relation;
+            return this.status[with];
         }
 
         [Pure]
@@ -123,8 +122,7 @@ namespace Empires.Core {
 
             // Reads the other empire's own dictionary, so it depends on that empire having run
             // UpdateEmpires too.
-            Relationship relation = with.Diplomacy.OurStatus(this.empire);
-            return relation;
+            return with.Diplomacy.OurStatus(this.empire);
         }
 
         [Pure]

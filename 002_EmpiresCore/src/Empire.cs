@@ -1113,8 +1113,7 @@ namespace Empires.Core {
 			var resource = NamedResource<Resource>.Obtain("Money");
 			int income = SettlementIncome() + TradeRouteIncome();
 			int maintenance = UnitMaintenance()[resource] + BuildingMaintenance()[resource] + SettlementMaintenance(settlementCount);
-			var result = income > maintenance;
-			return result;
+			return income > maintenance;
 		}
 
 		/// <summary>
@@ -1183,9 +1182,7 @@ namespace Empires.Core {
 
 			// Upkeep grows with the square of the count. For example, a base of 2 and 3
 			// settlements gives 2*3*3 = 18.
-			var cost = Math.Max(0, baseCost * count * count);
-
-			return cost;
+			return Math.Max(0, baseCost * count * count);
 		}
 
 		/// <summary>

@@ -470,8 +470,7 @@ namespace Empires.Core
 		public static bool RemoveVictoryCondition([NotNull] VictoryCondition vc)
 		{
 			Contract.Requires<ArgumentNullException>(vc != null);
-			bool res = victoryConditions.Remove(vc);
-			return res; 
+			return victoryConditions.Remove(vc); 
 		}
 
 		/// <summary>

@@ -204,8 +204,7 @@ namespace Empires.Core
             Contract.Requires<ArgumentNullException>(to != null);
 
             var path = GetPath(location, to);
-            var retTile = FirstCanMoveTo(path);
-            return retTile;
+            return FirstCanMoveTo(path);
         }
 
         /// <summary>

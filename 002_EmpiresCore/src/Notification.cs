@@ -87,8 +87,7 @@ namespace Empires.Core
 
             // An unknown name throws KeyNotFoundException from the dictionary rather than
             // returning null.
-            string retVal = this.details[name];
-            return retVal;
+            return this.details[name];
         }
 
         /// <summary>

@@ -72,8 +72,7 @@ namespace Empires.Core
             var percentageEmpiresResearched = (double)Game.Universe.Empires.Where(empire => empire.HasResearched(item.Type)).Count() / (double)Game.Universe.Empires.Count;
             // Progress granted at enqueue, capped by the configured maximum share; e.g. 2 of 4
             // empires, cap 0.25, cost 200 gives floor(0.25 * 200) = 50.
-            var toStart = Math.Max(0, (int)Math.Floor(Math.Min(percentageEmpiresResearched, percentageStart) * item.StartingCost));
-            return toStart;
+            return Math.Max(0, (int)Math.Floor(Math.Min(percentageEmpiresResearched, percentageStart) * item.StartingCost));
         }
     }
 }

@@ -38,8 +38,7 @@ namespace Empires.Core
 
             // Affordability is checked for every resource in the rush cost; an item from another
             // queue cannot be rushed.
-            bool retVal = Owner.ResourceManager.Enough(CostToRush(item)) && this.Contains(item);
-            return retVal;
+            return Owner.ResourceManager.Enough(CostToRush(item)) && this.Contains(item);
         }
 
         public bool Rush(Item item)

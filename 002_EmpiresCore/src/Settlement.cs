@@ -1104,8 +1104,7 @@ namespace Empires.Core
         public int Distance(Settlement other)
         {
             Contract.Requires<ArgumentNullException>(other != null, "other");
-            var distance = Location.Distance(other.Location);
-            return distance;
+            return Location.Distance(other.Location);
         }
 
         /// <summary>

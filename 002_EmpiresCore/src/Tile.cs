@@ -179,9 +179,7 @@ namespace Empires.Core
 
             // This is a strict less-than ordering, false for equal rows, so it can be used as a
             // "less" predicate when sorting.
-            bool res = left.RowAsInt < right.RowAsInt;
-
-            return res;
+            return left.RowAsInt < right.RowAsInt;
         }
 
         /// <summary>
@@ -193,9 +191,7 @@ namespace Empires.Core
             Contract.Requires<ArgumentNullException>(left != null);
             Contract.Requires<ArgumentNullException>(right != null);
 
-            bool res = left.Column < right.Column;
-
-            return res;
+            return left.Column < right.Column;
         }
 
         /// <summary>
@@ -521,9 +517,7 @@ namespace Empires.Core
 
             // This is the Manhattan distance on raw coordinates and ignores any wrapping that
             // RowAdjust or ColumnAdjust may apply. For example, A1 to C4 gives 2 + 3 = 5.
-            int result = Math.Abs(this.RowAsInt - other.RowAsInt) + Math.Abs(this.Column - other.Column);
-
-            return result;
+            return Math.Abs(this.RowAsInt - other.RowAsInt) + Math.Abs(this.Column - other.Column);
         }
 
         /// <summary>
@@ -536,8 +530,7 @@ namespace Empires.Core
             {
                 // The array can contain nulls for edges that fall off the map. Unlike
                 // SurroundingTiles, the nulls are not filtered out.
-                Tile[] retTiles = new[] { this.Adjust(0, -1), this.Adjust(-1, 0), this.Adjust(1, 0), this.Adjust(0, 1) };
-                return retTiles;
+                return new[] { this.Adjust(0, -1), this.Adjust(-1, 0), this.Adjust(1, 0), this.Adjust(0, 1) };
             }
         }
 
@@ -549,14 +542,13 @@ namespace Empires.Core
         {
             get
             {
-                Tile[] retTiles = new[]
+                return new[]
                         {
                             this.Adjust(-1, -1),
                             this.Adjust(1, -1),
                             this.Adjust(-1, 1),
                             this.Adjust(1, 1)
                         };
-                return retTiles;
             }
         }
 
@@ -779,9 +771,7 @@ namespace Empires.Core
             int width = (radius * 2) + 1;
 
             // sq
-            int container = width * width;
-
-            return container;
+            return width * width;
         }
 
         /// <summary>

@@ -349,8 +349,7 @@ namespace Empires.Core
 
             // The upgrade costs only the difference between the new and the current type's
             // resources.
-            ResourceDictionary cost = Resource.Minus(upgrade.ResourceRequired, Type.ResourceRequired);
-            return cost;
+            return Resource.Minus(upgrade.ResourceRequired, Type.ResourceRequired);
         }
 
 

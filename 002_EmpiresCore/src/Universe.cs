@@ -181,8 +181,7 @@ namespace Empires.Core
       var team = Game.CreateTeam();
       try
       {
-        var empire = CreateEmpire(world, team, name, colour, naming, difficulty, traits);
-        return empire;
+        return CreateEmpire(world, team, name, colour, naming, difficulty, traits);
       }
       catch
       {
@@ -456,9 +455,7 @@ namespace Empires.Core
       // resolved without knowing its world in advance.
       Tile.ExtractWorldColumnAndRow(location, out world, out column, out row);
 
-      var tile = GetWorld(world).WorldMap.Get(column, row);
-
-      return tile;
+      return GetWorld(world).WorldMap.Get(column, row);
     }
     #endregion Tiles
 

@@ -16,8 +16,7 @@ namespace Empires.Core {
 			// Only ASCII letters are accepted; case is ignored, so 'a' and 'A' both map to 1 and
 			// 'Z' to 26.
 			Contract.Requires<ArgumentOutOfRangeException>((ch >= 'A' && ch <= 'Z') || (ch >= 'a' && ch <= 'z'));
-			var value = (int)char.ToUpper(ch) - 'A' + 1;
-			return value;
+			return (int)char.ToUpper(ch) - 'A' + 1;
 		}
 
 		/// <summary>

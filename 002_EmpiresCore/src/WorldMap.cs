@@ -140,8 +140,7 @@ namespace Empires.Core
             // numeric part becomes the column.
             Tile.ExtractColumnAndRow(location, out column, out row);
 
-            var tile = Get(column, row);
-            return tile;
+            return Get(column, row);
         }
 
         /// <summary>Returns the tile at the given row and column.</summary>
@@ -150,8 +149,7 @@ namespace Empires.Core
         {
             Contract.Requires<ArgumentNullException>(!String.IsNullOrEmpty(row));
 
-            var tile = Get(Util.AlphaToInt(row), column);
-            return tile;
+            return Get(Util.AlphaToInt(row), column);
         }
 
         /// <summary>Returns the tile at the given row and column.</summary>
@@ -178,8 +176,7 @@ namespace Empires.Core
             Contract.Requires<ArgumentOutOfRangeException>(column >= 1);
 
             int i = Index(row, column);
-            var tile = tiles[i];
-            return tile;
+            return tiles[i];
         }
         #endregion
 
@@ -193,8 +190,7 @@ namespace Empires.Core
             Contract.Requires<ArgumentOutOfRangeException>(column <= Width);
 
             // 1-based row-major, e.g. width 10, row 3, column 4 gives 2 * 10 + 3 = 23.
-            int result = (row - 1) * Width + column - 1;
-            return result;
+            return (row - 1) * Width + column - 1;
         }
         #endregion
 
