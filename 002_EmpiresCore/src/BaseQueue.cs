@@ -15,7 +15,7 @@ namespace Empires.Core
     /// Base queue.  This contains Items that represent stuff an empire has queued up.
     /// </summary>
     /// <typeparam name="T">The kind of <seealso cref="NamedResource{T}" /> this queue modifies, impacting empire</typeparam>
-    public abstract partial class BaseQueue<T> : IDeserializable, ISerializable, IHashable where T : NamedResource<T>, IQueueable
+    public abstract class BaseQueue<T> : IDeserializable, ISerializable, IHashable where T : NamedResource<T>, IQueueable
     {
         /// <summary>
         ///     UnitsAvailable is the amount of things available to progress towards this queue

@@ -84,10 +84,10 @@ namespace Empires.Core
 				}
 
 				int pid = System.Diagnostics.Process.GetCurrentProcess().Id;
-				dynamic directory = Path.Combine((string)Game.Parameters["LogFileLocation"], "Logs");
+				string directory = Path.Combine((string)Game.Parameters["LogFileLocation"], "Logs");
 				Directory.CreateDirectory(directory);
 				// Naming the file by process id gives each running process its own log.
-				dynamic file = Path.Combine(directory, pid + ".empires.log");
+				string file = Path.Combine(directory, pid + ".empires.log");
 				// Appends to an existing file unless overwrite is true.
 				StreamWriter writer = new StreamWriter(file, !overwrite);
 				writer.AutoFlush = true;

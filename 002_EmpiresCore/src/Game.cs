@@ -834,24 +834,24 @@ namespace Empires.Core
 				{
 					// LoggingEnabled is expected to be an array of Debug.Type names. Flags are
 					// OR-ed, so ["A", "B"] enables both.
-					foreach (dynamic dtype in (dynamic)Parameters["LoggingEnabled"])
+					foreach (string name in (object[])Parameters["LoggingEnabled"])
 					{
 						try
 						{
-							logging |= (Debug.Type)Enum.Parse(typeof(Debug.Type), dtype);
+							logging |= (Debug.Type)Enum.Parse(typeof(Debug.Type), name);
 						}
 						catch (ArgumentException ex)
 						{
 							// An unknown name is reported and skipped, and the remaining names are
 							// still applied.
-							Console.WriteLine("Failed to understand the debug type enum name `" + dtype + "'. Exception: " + ex);
+							Console.WriteLine("Failed to understand the debug type enum name `" + name + "'. Exception: " + ex);
 						}
 					}
 					// Logging starts only if at least one name parsed. OverwriteLogFiles must then
 					// be present and boolean.
 					if (logging != 0)
 					{
-						bool overwriteLogFiles = (bool)(dynamic)Parameters["OverwriteLogFiles"];
+						bool overwriteLogFiles = (bool)Parameters["OverwriteLogFiles"];
 						Debug.StartLogging(logging, overwriteLogFiles);
 					}
 				}

@@ -8,7 +8,7 @@ using System.Runtime.CompilerServices;
 
 namespace Empires.Core {
 	/// <summary>
-	/// Contains miscallaneous utility functions.
+	/// Contains miscellaneous utility functions.
 	/// </summary>
 	public static class Util {
 		[Pure]
@@ -16,7 +16,7 @@ namespace Empires.Core {
 			// Only ASCII letters are accepted; case is ignored, so 'a' and 'A' both map to 1 and
 			// 'Z' to 26.
 			Contract.Requires<ArgumentOutOfRangeException>((ch >= 'A' && ch <= 'Z') || (ch >= 'a' && ch <= 'z'));
-			return (int)char.ToUpper(ch) - 'A' + 1;
+			return char.ToUpper(ch) - 'A' + 1;
 		}
 
 		/// <summary>
@@ -46,15 +46,15 @@ namespace Empires.Core {
 		[Pure]
 		public static string IntToAlpha(int integer) {
 			Contract.Requires<ArgumentOutOfRangeException>(integer > 0);
-			var builder = string.Empty;
+			var alpha = string.Empty;
 			while(integer > 0) {
 				// Decrementing before the modulo makes the digits run 1..26 rather than 0..25,
 				// which makes this the inverse of AlphaToInt. Example: 28 becomes 27, giving 'B'
 				// and 1, then 0 gives 'A', so the result is "AB".
-				builder = ((char)('A' + ((integer = integer - 1) % 26))) + builder;
+				alpha = ((char)('A' + ((integer = integer - 1) % 26))) + alpha;
 				integer /= 26;
 			}
-			return builder;
+			return alpha;
 		}
 	}
 }

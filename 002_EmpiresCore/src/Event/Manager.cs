@@ -18,7 +18,7 @@ namespace Empires.Core.Event
         /// <summary>
         /// The functions for processing events.
         /// </summary>
-        private static readonly Dictionary<string, List<Action<ArgDictionary>>> fns = new Dictionary<string, List<Action<ArgDictionary>>>();
+        private static readonly Dictionary<string, List<Action<ArgDictionary>>> handlers = new Dictionary<string, List<Action<ArgDictionary>>>();
 
         /// <summary>
         /// Handles the event with the given name and arguments.
@@ -33,16 +33,16 @@ namespace Empires.Core.Event
             Contract.Requires<System.ArgumentNullException>(!string.IsNullOrEmpty(name));
             try
             {
-                List<Action<ArgDictionary>> dels;
+                List<Action<ArgDictionary>> eventHandlers;
                 // An event nobody registered for is only logged, not treated as an error.
-                if (fns.TryGetValue(name, out dels))
+                if (handlers.TryGetValue(name, out eventHandlers))
                 {
                     // The params array is wrapped without a copy, so every handler sees the same
                     // arguments.
                     var dictionary = new ArgDictionary(args);
-                    foreach (var del in dels)
+                    foreach (var handler in eventHandlers)
                     {
-                        del(dictionary);
+                        handler(dictionary);
                     }
                 }
                 else
@@ -94,12 +94,12 @@ namespace Empires.Core.Event
                         // Creates an empty handler list even when the event lists no handlers, so
                         // Handle finds the name and skips the missing-handler log.
                         SetupForRegister(name);
-                        foreach (var val in property.Value.Values<string>())
+                        foreach (var handlerName in property.Value.Values<string>())
                         {
                             // A name the scripts did not define, or one not convertible to the
                             // delegate type, throws and aborts the rest of registration.
-                            var del = GameResources.ScriptScope.GetVariable<Action<ArgDictionary>>(val);
-                            Register(name, del);
+                            var handler = GameResources.ScriptScope.GetVariable<Action<ArgDictionary>>(handlerName);
+                            Register(name, handler);
                         }
                     }
                 }
@@ -120,9 +120,9 @@ namespace Empires.Core.Event
         {
             // Leaves an existing list untouched so earlier registrations for the same event
             // survive.
-            if (!fns.ContainsKey(name))
+            if (!handlers.ContainsKey(name))
             {
-                fns.Add(name, new List<Action<ArgDictionary>>());
+                handlers.Add(name, new List<Action<ArgDictionary>>());
             }
         }
 
@@ -136,15 +136,15 @@ namespace Empires.Core.Event
         {
             Contract.Requires<System.ArgumentNullException>(name != null);
             Contract.Requires<System.ArgumentNullException>(fn != null);
-            List<Action<ArgDictionary>> cur;
-            if (!fns.TryGetValue(name, out cur))
+            List<Action<ArgDictionary>> eventHandlers;
+            if (!handlers.TryGetValue(name, out eventHandlers))
             {
-                cur = new List<Action<ArgDictionary>>();
-                fns.Add(name, cur);
+                eventHandlers = new List<Action<ArgDictionary>>();
+                handlers.Add(name, eventHandlers);
             }
 
             // The same delegate may be added twice and will then run twice.
-            cur.Add(fn);
+            eventHandlers.Add(fn);
         }
 
         /// <summary>
