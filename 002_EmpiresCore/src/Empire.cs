@@ -847,26 +847,26 @@ namespace Empires.Core {
 		/// </summary>
 		[Pure]
 		public int MilitaryMight() {
-			int mm = 0;
-			mm += PerceivedUnitMilitaryMight(OwnedUnits);
+			int might = 0;
+			might += PerceivedUnitMilitaryMight(OwnedUnits);
 
 			foreach (var settlement in OwnedSettlements) {
 				foreach (var building in settlement.Buildings) {
-					mm += building.MilitaryStrength;
+					might += building.MilitaryStrength;
 				}
 			}
 
 			foreach (var tile in OwnedTiles) {
 				foreach (var improvement in tile.Improvements) {
-					mm += improvement.MilitaryStrength;
+					might += improvement.MilitaryStrength;
 				}
 			}
 
 			foreach (var tech in Researched) {
-				mm += tech.MilitaryStrength;
+				might += tech.MilitaryStrength;
 			}
 
-			return mm;
+			return might;
 		}
 
 		/// <summary>
@@ -877,35 +877,35 @@ namespace Empires.Core {
 		/// </summary>
 		[Pure]
 		public int PerceivedMilitaryMight(Empire other) {
-			int mm = 0;
+			int might = 0;
 
 			// Only the other empire's units, settlements and improvements inside this empire's
 			// line of sight are counted.
 			var units = other.OwnedUnits.Where((unit) => los.Contains(unit.Location));
-			mm += PerceivedUnitMilitaryMight(units);
+			might += PerceivedUnitMilitaryMight(units);
 
 			var settlements = other.OwnedSettlements.Where((settlement) => los.Contains(settlement.Location));
 			foreach (var settlement in settlements) {
 				foreach (var building in settlement.Buildings) {
-					mm += building.MilitaryStrength;
+					might += building.MilitaryStrength;
 				}
 			}
 
 			var tiles = other.OwnedTiles.Where((tile) => los.Contains(tile));
 			foreach (var tile in tiles) {
 				foreach (var improvement in tile.Improvements) {
-					mm += improvement.MilitaryStrength;
+					might += improvement.MilitaryStrength;
 				}
 			}
 
 			// The other empire's technologies count only when both empires can trade.
 			if (CanTrade() && other.CanTrade()) {
 				foreach (var tech in other.Researched) {
-					mm += tech.MilitaryStrength;
+					might += tech.MilitaryStrength;
 				}
 			}
 
-			return mm;
+			return might;
 		}
 
 		/// <summary>

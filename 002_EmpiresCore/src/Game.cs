@@ -658,15 +658,15 @@ namespace Empires.Core
 							var href = root["Hash"];
 							if (href != null)
 							{
-								var hr = (string)href;
+								var savedHash = (string)href;
 								// The hash is recomputed from the state just loaded and compared
 								// as a Base64 string, the same form Serialize wrote. Saves without
 								// a "Hash" property skip the check.
 								var hash = Convert.ToBase64String(Hash());
-								if (hr != hash) // Compare not equal //
+								if (savedHash != hash) // Compare not equal //
 								{
 									// A mismatch is logged and loading still goes ahead.
-									Debug.Error("When loading save game, hash is not as expected.\r\nObtained: {0}\r\nExpected: {1}", hash, hr);
+									Debug.Error("When loading save game, hash is not as expected.\r\nObtained: {0}\r\nExpected: {1}", hash, savedHash);
 
 									// Save so that we can see what is different. Save with formatting and non-compacted //
 									Save("Save.hashfail.json", Newtonsoft.Json.Formatting.Indented, SerializeLevel.Detailed, CompressionLevel.NoCompression);

@@ -311,28 +311,28 @@ namespace Empires.Core
             // The base score is the sum of all four tile yields. Only the focused yield is then
             // weighted by WeightModifier. For example, yields of Commerce 1, Happiness 0,
             // Population 2 and Production 3 under Production focus give 6 + 3*9 = 33.
-            double f = tile.Values.Commerce + tile.Values.Happiness + tile.Values.Population + tile.Values.Production;
+            double value = tile.Values.Commerce + tile.Values.Happiness + tile.Values.Population + tile.Values.Production;
             switch (focus)
             {
                 case WorkingFocus.Population:
                 // Tiles have no research yield, so Research focus scores tiles by Population. In
                 // the same way, Culture focus scores tiles by Happiness.
                 case WorkingFocus.Research:
-                    f += tile.Values.Population * WeightModifier;
+                    value += tile.Values.Population * WeightModifier;
                     break;
                 case WorkingFocus.Commerce:
-                    f += tile.Values.Commerce * WeightModifier;
+                    value += tile.Values.Commerce * WeightModifier;
                     break;
                 case WorkingFocus.Happiness:
                 case WorkingFocus.Culture:
-                    f += tile.Values.Happiness * WeightModifier;
+                    value += tile.Values.Happiness * WeightModifier;
                     break;
                 case WorkingFocus.Production:
-                    f += tile.Values.Production * WeightModifier;
+                    value += tile.Values.Production * WeightModifier;
                     break;
             }
 
-            return f;
+            return value;
         }
 
         /// <summary>
@@ -350,30 +350,30 @@ namespace Empires.Core
             
             // The specialist score also counts Culture and Research, so a specialist can outscore
             // a tile that has the same four shared yields.
-            double f = specialist.Values.Commerce + specialist.Values.Happiness + specialist.Values.Population + specialist.Values.Production + specialist.Values.Culture + specialist.Values.Research;
+            double value = specialist.Values.Commerce + specialist.Values.Happiness + specialist.Values.Population + specialist.Values.Production + specialist.Values.Culture + specialist.Values.Research;
             switch (focus)
             {
                 case WorkingFocus.Research:
-                    f += specialist.Values.Research * WeightModifier;
+                    value += specialist.Values.Research * WeightModifier;
                     break;
                 case WorkingFocus.Population:
-                    f += specialist.Values.Population * WeightModifier;
+                    value += specialist.Values.Population * WeightModifier;
                     break;
                 case WorkingFocus.Commerce:
-                    f += specialist.Values.Commerce * WeightModifier;
+                    value += specialist.Values.Commerce * WeightModifier;
                     break;
                 case WorkingFocus.Culture:
-                    f += specialist.Values.Culture * WeightModifier;
+                    value += specialist.Values.Culture * WeightModifier;
                     break;
                 case WorkingFocus.Happiness:
-                    f += specialist.Values.Happiness * WeightModifier;
+                    value += specialist.Values.Happiness * WeightModifier;
                     break;
                 case WorkingFocus.Production:
-                    f += specialist.Values.Production * WeightModifier;
+                    value += specialist.Values.Production * WeightModifier;
                     break;
             }
 
-            return f;
+            return value;
         }
 
         /// <summary>

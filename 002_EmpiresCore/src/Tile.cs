@@ -227,9 +227,9 @@ namespace Empires.Core
         /// <summary>
         /// Creates a new instance of the class <see cref="Tile"/>.
         /// </summary>
-        public Tile(WorldMap wmap, int row, int column, Landscape defaultLandscape)
+        public Tile(WorldMap worldMap, int row, int column, Landscape defaultLandscape)
         {
-            Contract.Requires<ArgumentNullException>(wmap != null);
+            Contract.Requires<ArgumentNullException>(worldMap != null);
             Contract.Requires<ArgumentOutOfRangeException>(row >= 1);
             Contract.Requires<ArgumentOutOfRangeException>(column >= 1);
             Contract.Requires<ArgumentNullException>(defaultLandscape != null);
@@ -237,7 +237,7 @@ namespace Empires.Core
             // The row and column must be set before name and index are computed, since both read
             // them. improvementQueue receives this tile before the coordinates exist, so the
             // queue's constructor must not read them.
-            this.map = wmap;
+            this.map = worldMap;
             this.improvementQueue = new ImprovementQueue(this);
             this.column = column;
             this.rowAsInt = row;

@@ -81,7 +81,7 @@ namespace Empires.Core {
 		[Pure]
 		public UnitPromotion LeadsTo() {
 			return All().FirstOrDefault((promotion) => {
-				return (object)promotion.Requires == (object)this;
+				return promotion.Requires == this;
 			});
 		}
 

@@ -342,9 +342,7 @@ namespace Empires.Core
             // CityRadius from the config sets how many rings around the tile are scanned. The true
             // argument passed here also reaches SurroundingTiles.
             int settlementRadius = (int)GameResources.Config["CityRadius"];
-            var s = tile.SurroundingTiles(settlementRadius, true);
-
-            return s.None(t => t.HasSettlement());
+            return tile.SurroundingTiles(settlementRadius, true).None(t => t.HasSettlement());
         }
 
         /// <summary>
