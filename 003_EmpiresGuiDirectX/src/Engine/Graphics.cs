@@ -86,7 +86,7 @@ namespace Empires.Gui.DirectX.Engine {
         public void Frame() {
             // Camera movement is bounded to the map at 256 world units per tile; a 10 by 8 map
             // allows x from 0 to 2560 and y from 0 to 2048.
-            camera.HandleMovement(0, 256 * worldMap.World.WorldMap.Width, 0, 256 * worldMap.World.WorldMap.Height);
+            camera.HandleMovement(0, WorldMapDrawer.Size * worldMap.World.WorldMap.Width, 0, WorldMapDrawer.Size * worldMap.World.WorldMap.Height);
             worldMap.Frame();
             UpdateFPSText();
             Render();

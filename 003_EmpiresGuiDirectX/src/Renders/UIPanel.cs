@@ -211,10 +211,10 @@ namespace Empires.Gui.DirectX.Renders {
 
         // Converts back to top-left client pixels, matching mouse coordinates; e.g. the first
         // icon's X is 154.
-        var rect = new RectangleF(position.X + x, -(position.Y - y), 32,32);
+        var rect = new RectangleF(position.X + x, -(position.Y - y), UnitSize, UnitSize);
         unitsShown.Add(rect, unit);
         // Step is icon size plus padding, 36 pixels per unit.
-        position.X += 32 + 4;
+        position.X += UnitSize + UnitPadding;
       }
       SetUpBitmapsHelper(unitPositions, unitsModels);
     }

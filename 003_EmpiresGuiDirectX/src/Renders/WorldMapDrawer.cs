@@ -206,8 +206,8 @@ namespace Empires.Gui.DirectX.Renders
 				// the river flag was handled.
 				if (dirtyVerticalRivers != null && dirtyHorizontalRivers != null)
 				{
-					SetUpBitmapsHelper(d3d, "Assets\\Art\\Tiles\\River\\Horizontal.png", dirtyHorizontalRivers, riversModels, true, 256, 16);
-					SetUpBitmapsHelper(d3d, "Assets\\Art\\Tiles\\River\\Vertical.png", dirtyVerticalRivers, riversModels, false, 16, 256);
+					SetUpBitmapsHelper(d3d, "Assets\\Art\\Tiles\\River\\Horizontal.png", dirtyHorizontalRivers, riversModels, true, Size, RiverWidth);
+					SetUpBitmapsHelper(d3d, "Assets\\Art\\Tiles\\River\\Vertical.png", dirtyVerticalRivers, riversModels, false, RiverWidth, Size);
 				}
 
 				if (dirtyTileColours != null)
@@ -329,7 +329,7 @@ namespace Empires.Gui.DirectX.Renders
 			// Maps the 1-based column and row to world space. Y is negated so rows grow downwards.
 			// For example, column 3 and row 2 give (512, -256, 1).
 			position.X = (tile.Column - 1) * Size + 0;
-			position.Y = (-1) * (tile.RowAsInt - 1) * 256 - 0;
+			position.Y = (-1) * (tile.RowAsInt - 1) * Size - 0;
 			position.Z = 1;
 		}
 
@@ -390,13 +390,13 @@ namespace Empires.Gui.DirectX.Renders
 				position.X = (tile.Column - 1) * Size + 0;
 				// A horizontal strip is offset by RiverWidth / 2 (8) on Y, and a vertical strip by
 				// the same amount on X, so the strip sits centred on the tile edge.
-				position.Y = (-1) * (tile.RowAsInt - 1) * 256 - 0 + RiverWidth / 2;
+				position.Y = (-1) * (tile.RowAsInt - 1) * Size - 0 + RiverWidth / 2;
 				position.Z = 1;
 			}
 			else
 			{
 				position.X = (tile.Column - 1) * Size + 0 - RiverWidth / 2;
-				position.Y = (-1) * (tile.RowAsInt - 1) * 256 - 0;
+				position.Y = (-1) * (tile.RowAsInt - 1) * Size - 0;
 				position.Z = 1;
 			}
 		}
@@ -532,7 +532,7 @@ namespace Empires.Gui.DirectX.Renders
 		public Tile GetTilePointedTo()
 		{
 			// The bottom 200 pixels of the form never select a tile.
-			if (GameEngine.Mouse.Position.Y >= GameEngine.Form.Height - 200)
+			if (GameEngine.Mouse.Position.Y >= GameEngine.Form.Height - UIPanel.Height)
 				return null;
 
 			D3D d3d = GameEngine.Graphics.D3D;
