@@ -4,7 +4,7 @@ namespace Empires.Utils
 {
 	public static class EnumExtension
 	{
-		private static readonly System.Random random = new System.Random();
+		private static readonly Random random = new Random();
 
 		/// <summary>One of the values TEnum declares, picked at random.</summary>
 		public static TEnum RandomValue<TEnum>() where TEnum : struct

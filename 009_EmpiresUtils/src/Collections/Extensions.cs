@@ -12,13 +12,13 @@ namespace Empires.Utils.Collections
 
 		/// <summary>The element with the greatest key; the first of equals.</summary>
 		public static T MaxElement<T, TKey>(this IEnumerable<T> source, Func<T, TKey> selector) =>
-			Select(source, selector, 1);
+			Extreme(source, selector, 1);
 
 		/// <summary>The element with the least key; the first of equals.</summary>
 		public static T MinElement<T, TKey>(this IEnumerable<T> source, Func<T, TKey> selector) =>
-			Select(source, selector, -1);
+			Extreme(source, selector, -1);
 
-		private static T Select<T, TKey>(IEnumerable<T> source, Func<T, TKey> selector, int sign)
+		private static T Extreme<T, TKey>(IEnumerable<T> source, Func<T, TKey> selector, int sign)
 		{
 			Comparer<TKey> comparer = Comparer<TKey>.Default;
 			using (IEnumerator<T> e = source.GetEnumerator())
