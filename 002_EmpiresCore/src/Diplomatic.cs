@@ -203,9 +203,9 @@ namespace Empires.Core
             foreach (JProperty pair in ((JObject) root["Values"]).Properties())
             {
                 Empire other = Game.Universe.GetEmpire(pair.Name);
-                IReadOnlyList<Relation> empires;
-                GameResources.Read(pair.Value, out empires);
-                relations.Add(other, empires);
+                IReadOnlyList<Relation> relationsWithOther;
+                GameResources.Read(pair.Value, out relationsWithOther);
+                relations.Add(other, relationsWithOther);
             }
 
             foreach (JProperty fpair in ((JObject) root["Forgetting"]).Properties())

@@ -16,7 +16,7 @@ namespace Empires.Core {
 	public static class GameResources {
 		static ScriptEngine						engine;
 		static ScriptScope						scope;
-		static ExceptionOperations				eo;
+		static ExceptionOperations				exceptionOperations;
 
 		static readonly Dictionary<string, object>				configuration	= new Dictionary<string, object>();
 		static readonly TileValues								riverValues		= new TileValues(0, 0, 0, 0);
@@ -60,9 +60,8 @@ namespace Empires.Core {
 			engine.Execute("from System.Collections.Generic import List, HashSet, Dictionary, KeyValuePair",
 																								scope);
 			engine.Execute("from Empires.Core import *",										scope);
-			// eo is set only here, so FormatScriptException works only after InitScripting has
-			// run.
-			eo		= ScriptEngine.GetService<ExceptionOperations>(new object[] { });
+			// Set only here, so FormatScriptException works only after InitScripting has run.
+			exceptionOperations		= ScriptEngine.GetService<ExceptionOperations>(new object[] { });
 			Debug.Info("Python Version: " + engine.LanguageVersion.ToString());
 
 		}
@@ -344,6 +343,6 @@ namespace Empires.Core {
 		[Pure]
 		public static ScriptScope		ScriptScope		{ get { return scope; } }
 		[Pure]
-		public static string			FormatScriptException(System.Exception e) { return eo.FormatException(e); }
+		public static string			FormatScriptException(System.Exception e) { return exceptionOperations.FormatException(e); }
 	}
 }

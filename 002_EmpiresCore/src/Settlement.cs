@@ -928,7 +928,7 @@ namespace Empires.Core
         public void ReceiveDefenceDamage(int damage)
         {
             Contract.Requires<ArgumentOutOfRangeException>(damage >= 0, "damage >= 0");
-            int prevDmg = defenceValue;
+            int previousDefence = defenceValue;
 
             // Damage larger than the current defence stops at zero, so the defence never goes
             // negative.
@@ -944,7 +944,7 @@ namespace Empires.Core
             Event.Manager.Handle(
                 "SettlementDefenceDamage",
                 new Event.Arg("Received", damage),
-                new Event.Arg("Previous", prevDmg),
+                new Event.Arg("Previous", previousDefence),
                 new Event.Arg("Settlement", this));
         }
 
@@ -1035,8 +1035,8 @@ namespace Empires.Core
         {
             // A domestic route always uses a relationship of 1. A foreign owner at relationship 0
             // or below gives a route worth 0, which still takes a slot.
-            var otype = settlement.Owner != Owner ? Owner.Diplomacy.Relations.OurRelationship(settlement.Owner) : 1;
-            if (otype <= 0)
+            var relationship = settlement.Owner != Owner ? Owner.Diplomacy.Relations.OurRelationship(settlement.Owner) : 1;
+            if (relationship <= 0)
             {
                 return 0;
             }
@@ -1046,7 +1046,7 @@ namespace Empires.Core
             // Worth grows with distance, relationship, and the other city's population raised to
             // the power 1.2. For example, distance 4, relationship 1 and population 10 give 4 *
             // 15.85 ≈ 63.4 before the modifier.
-            double value = otherDistance * otype * Math.Pow(settlement.Population, 1.2);
+            double value = otherDistance * relationship * Math.Pow(settlement.Population, 1.2);
             double modifier = 1;
 
             if (Owner == settlement.Owner)

@@ -887,10 +887,10 @@ namespace Empires.Core
                 group = World.GetUnitGroup((int)token);
                 // Carried units are read only when a group is present, matching Serialize, which
                 // writes them only for grouped units.
-                JToken carryingTiken = root["Carrying"];
-                if (carryingTiken != null)
+                JToken carryingToken = root["Carrying"];
+                if (carryingToken != null)
                 {
-                    foreach (JToken carryingUnit in carryingTiken)
+                    foreach (JToken carryingUnit in carryingToken)
                     {
                         carrying.Add(World.GetUnit((int)carryingUnit));
                     }

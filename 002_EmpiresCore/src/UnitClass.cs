@@ -107,13 +107,11 @@ namespace Empires.Core {
         Newtonsoft.Json.Linq.JArray jroot = Newtonsoft.Json.Linq.JArray.Load(textReader);
         foreach (var child in jroot)
           items.Add(new UnitClass(child));
-        //1.2 Load in other information
-        #region 1,2
+        // A second pass reads CanAttack, which names other unit classes, once all are loaded.
         foreach (var child in jroot) {
           UnitClass unitClass = Obtain((string)child["Name"]);
           GameResources.Read(child, "CanAttack", out unitClass.canAttack);
         }
-        #endregion ///////////////////////////////////////////////////////////////////////// 1,2
       }
     }
   }
