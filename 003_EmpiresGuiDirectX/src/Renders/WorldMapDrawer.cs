@@ -141,12 +141,12 @@ namespace Empires.Gui.DirectX.Renders
 				MultiValueDictionary<UnitType, Tile> dirtyUnits = null;
 				MultiValueDictionary<EmpireColour, Tile> dirtyTileColours = null;
 				bool success = false;
-				using (var lck = new LockManager(GameLock.Lock))
+				using (var lockManager = new LockManager(GameLock.Lock))
 				{
 					// If the game read lock is not taken within 8, the frame skips the rebuild and
 					// returns. The dirty flags stay set, so the same work is tried again next
 					// frame.
-					if (lck.TryEnterReadLock(8))
+					if (lockManager.TryEnterReadLock(8))
 					{
 						success = true;
 
