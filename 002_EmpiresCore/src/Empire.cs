@@ -1059,8 +1059,8 @@ namespace Empires.Core {
 
 				// We do it in a queue because it may have never stopping loops (disbanding units) otherwise.
 				while (evict.Any()) {
-					var del = evict.Dequeue();
-					del.World.RemoveUnit(del);
+					var unit = evict.Dequeue();
+					unit.World.RemoveUnit(unit);
 					// Income is checked again after each removal, and the strike ends as soon as
 					// the empire earns money, so only as many units are removed as needed.
 					if (IsEarningMoney()) {

@@ -157,12 +157,12 @@ namespace Empires.Core {
 					Relief.LoadAll(entity["Reliefs"]);
 					Flora.LoadAll(entity["Floras"]);
 					Coast.LoadAll(entity["Coasts"]);
-					var ent = entity["River"];
+					var river = entity["River"];
 					// The river entry is optional only inside the Landform file: if "River" is
-					// missing, ent is null and the indexer throws, while a missing file is ignored
+					// missing, river is null and the indexer throws, while a missing file is ignored
 					// by the catch below.
-					Read(ent, "Values", riverValues);
-					Read(ent, "MovementCost", out riverMovementCost);
+					Read(river, "Values", riverValues);
+					Read(river, "MovementCost", out riverMovementCost);
 				}
 			} catch(System.IO.FileNotFoundException) { }
 		}
@@ -170,11 +170,11 @@ namespace Empires.Core {
 			using(var file = System.IO.File.OpenText(location))
 			using(var reader = new JsonTextReader(file)) {
 				var array = JArray.Load(reader);
-				foreach(var thing in array) {
+				foreach(var detail in array) {
 					TechnologyReqTree tech		= new TechnologyReqTree();
 					OnLandform landform			= new OnLandform();
-					Read(thing, "TechnologyReq", tech);
-					landform.Deserialize(thing["BuildOn"]);
+					Read(detail, "TechnologyReq", tech);
+					landform.Deserialize(detail["BuildOn"]);
 					buildOnDetails.Add(KeyValuePair.Create(tech, landform));
 				}
 			}
