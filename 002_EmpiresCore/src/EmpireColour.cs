@@ -106,10 +106,9 @@ namespace Empires.Core
                 var array = JArray.Load(jr);
                 // Entries are added to the shared store that the implicit string conversion
                 // resolves names from.
-                var dict = items;
                 foreach (var child in array)
                 {
-                    dict.Add(new EmpireColour(child));
+                    items.Add(new EmpireColour(child));
                 }
             }
         }

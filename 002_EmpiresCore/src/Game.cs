@@ -451,15 +451,15 @@ namespace Empires.Core
 		{
 			Contract.Requires<ArgumentNullException>(vc != null);
 			// Only add the victory condition if it is not found and thus not added //
-			bool op;
-			// Assignment inside the condition. op is true only if the condition was new, so
+			bool added;
+			// Assignment inside the condition. added is true only if the condition was new, so
 			// duplicates are never added.
-			if (op = !victoryConditions.Contains(vc))
+			if (added = !victoryConditions.Contains(vc))
 			{
 				victoryConditions.Add(vc);
 			}
 			
-			return op;
+			return added;
 		}
 
 		/// <summary>
