@@ -84,5 +84,15 @@ namespace Empires.Tests
 			Assert.Equal(map.Tiles.Count(t => t.IsOnRiver()), loaded.Tiles.Count(t => t.IsOnRiver()));
 			Assert.Equal(map.Rivers.Select(r => r.A.Name + r.B.Name), loaded.Rivers.Select(r => r.A.Name + r.B.Name));
 		}
+
+		[Fact]
+		public void TheEditorsStartupWindowIsBuiltWhereAppsStartupUriLooks()
+		{
+			// App starts on "Windows/MainWindow.xaml", which WPF reads as this lower-case resource.
+			string editor = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", "..", "..", "..",
+				"004_EmpiresMapEditor", "bin", "Debug", "net48", "EmpiresMapEditor.exe"));
+			using (var reader = new System.Resources.ResourceReader(Assembly.LoadFile(editor).GetManifestResourceStream("EmpiresMapEditor.g.resources")))
+				Assert.Contains("windows/mainwindow.baml", reader.Cast<System.Collections.DictionaryEntry>().Select(entry => (string)entry.Key));
+		}
 	}
 }
