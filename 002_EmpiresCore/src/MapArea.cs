@@ -84,7 +84,7 @@ namespace Empires.Core
             var top1 = TopLeft.RowAsInt;
             // The bounds are exclusive: an area at row 3 with Height 2 covers rows 3 and 4.
             var bot1 = top + Height;
-            var check = other.RowAsInt >= top1 && other.RowAsInt < bot1;
+            var inRows = other.RowAsInt >= top1 && other.RowAsInt < bot1;
 
             if (map.VerticalWrap)
             {
@@ -93,26 +93,26 @@ namespace Empires.Core
                 // 9 and Height 4, bot1 is 13 - 10 = 3, so rows 1 and 2 also match. Max keeps the
                 // range empty when nothing overflows.
                 bot1 = Math.Max(bot1 - map.Height, top1);
-                check |= other.RowAsInt >= top1 && other.RowAsInt < bot1;
+                inRows |= other.RowAsInt >= top1 && other.RowAsInt < bot1;
             }
 
             // Horizontally
 
             var left1 = TopLeft.Column;
             var right1 = left + Width;
-            var check2 = other.Column >= left1 && other.Column < right1;
+            var inColumns = other.Column >= left1 && other.Column < right1;
 
             if (map.HorizontalWrap)
             {
                 left1 = 1;
                 // Same wrap rule for columns: overflow beyond map.Width starts again at column 1.
                 right1 = Math.Max(right1 - map.Width, left1);
-                check2 |= other.Column >= left1 && other.Column < right1;
+                inColumns |= other.Column >= left1 && other.Column < right1;
             }
 
             // A tile must fall in both the row range and the column range, including their wrapped
             // parts.
-            return check && check2;
+            return inRows && inColumns;
         }
 
         /// <summary>
